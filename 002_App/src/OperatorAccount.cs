@@ -1,0 +1,5 @@
+internal class OperatorAccount
+{
+    public string Username, Name, Plate, Salt, Hash;
+    public bool Active;
+}
