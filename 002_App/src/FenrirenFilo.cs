@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace FenrirenFilo
-{
     internal partial class MainForm : Form
     {
         public void TestConvenience()
@@ -318,4 +316,3 @@ namespace FenrirenFilo
             UpdateNav(); RefreshSections(); RefreshReport(); RefreshAccounts(); this.Invalidate(true);
         }
     }
-}

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 partial class MainForm:Form{
- void SaveCompanySettings(Form f,CompanySettings s,Dictionary<string,TextBox> d,CheckBox watermark,string image){
+ void SaveCompanySettings(Form f,CompanyDocumentSettings s,Dictionary<string,TextBox> d,CheckBox watermark,string image){
   int v,o;
   if(!int.TryParse(d["Belge geçerlilik süresi (gün)"].Text,out v)||v<1||v>365)throw new Exception("Geçerlilik süresi 1–365 gün olmalıdır.");
   if(!int.TryParse(d["Filigran saydamlığı (%)"].Text,out o)||o<2||o>40)throw new Exception("Filigran saydamlığı %2–%40 arasında olmalıdır.");

@@ -177,7 +177,7 @@ class Program
   d.Tables["Giderler"].Rows.Add(System.Guid.NewGuid().ToString(),System.DateTime.Today,"34 ABC 123","Yakıt","Dizel",2500m);
   if(Sum(d.Tables["İşler"],"Gelir")-Sum(d.Tables["Giderler"],"Tutar")!=10000m)throw new Exception("Kâr");
   if(Sum(d.Tables["İşler"],"Gelir")-Sum(d.Tables["İşler"],"Tahsilat")!=7500m)throw new Exception("Alacak");
-  string f=Path.GetTempFileName();d.WriteXml(f,XmlWriteMode.WriteSchema);DataSet loaded=new DataSet();loaded.ReadXml(f);File.Delete(f);
+  string file=Path.GetTempFileName();d.WriteXml(file,XmlWriteMode.WriteSchema);DataSet loaded=new DataSet();loaded.ReadXml(file);File.Delete(file);
   if(loaded.Tables["İşler"].Rows.Count!=1)throw new Exception("Kayıt");
   string dataFolder=Path.Combine(Environment.CurrentDirectory,"test-data");Directory.CreateDirectory(dataFolder);
   d.Tables["Makineler"].Rows.Add("34 MNT 204","Manitou MT 1840","Mehmet Yılmaz");

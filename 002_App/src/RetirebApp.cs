@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.Linq;
 using System.Windows.Forms;
-namespace WelriNor {
     internal partial class MainForm : Form {
         void TransferNotification(string notificationId,Form f,NumericUpDown income,NumericUpDown paid,NumericUpDown vat,NumericUpDown billedHours,CheckBox later,Func<decimal> grossIncome){
  decimal gross=grossIncome();
@@ -104,4 +103,3 @@ namespace WelriNor {
  panel.Controls.Add(create);panel.Controls.Add(collect);
  f.Controls.Add(grid);f.Controls.Add(panel);refresh();f.ShowDialog(this);}}
     }
-}

@@ -3,8 +3,6 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-namespace WelriNor
-{
     internal partial class MainForm
     {
         DataGridView OperatorUsersGrid()
@@ -62,4 +60,3 @@ namespace WelriNor
  g.DataBindingComplete+=delegate{foreach(string x in new[]{"Fatura Durumu","Fatura Numarası","Fatura Tarihi","Fatura Notu"})if(g.Columns.Contains(x))g.Columns[x].Visible=Preferences.AdvancedFleet&&(x=="Fatura Durumu"||x=="Fatura Numarası");};
  return g;}
     }
-}

@@ -10,24 +10,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal partial class MainForm:Form{
-  sealed class AdminOperator{public string Username,Name;public AdminOperator(string u,string n){Username=u;Name=n;}public override string ToString(){return Name+" · "+Username;}}
-  sealed class AdminLink{public string Text,Id;public AdminLink(string text,string id){Text=text;Id=id;}public override string ToString(){return Text;}}
 
-  private void EditOperatorUser(string original){var found=OperatorUsers.Load().FirstOrDefault(u=>string.Equals(u.Username,original,StringComparison.OrdinalIgnoreCase));
-    var f=new Form{Text=found==null?"Operatör Kullanıcısı Ekle":"Operatör Kullanıcısını Düzenle",ClientSize=new Size(520,440),StartPosition=FormStartPosition.CenterParent,Font=Font};
-    using(f){
-      var user=new TextBox{Text=found==null?"":found.Username};
-      var name=new TextBox{Text=found==null?"":found.Name};
-      var plateBox=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList}; foreach(DataRow r in db.Tables["Makineler"].Rows)plateBox.Items.Add(r["Plaka"]); if(found!=null)plateBox.SelectedItem=found.Plate;if(plateBox.SelectedIndex<0 && plateBox.Items.Count>0)plateBox.SelectedIndex=0;
-      var pass=new TextBox{UseSystemPasswordChar=true};
-      var active=new CheckBox{Text="Aktif kullanıcı",Checked=found==null||found.Active,AutoSize=true};
-      var panel=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,Padding=new Padding(24)};
-      Action<string,Control> add=(l,c)=>{panel.Controls.Add(new Label{Text=l,AutoSize=true});panel.Controls.Add(c);};
-      add("Kullanıcı Adı",user);add("İsim Soyisim",name);add("Atanmış Makine",plateBox);add(found==null?"Parola":"Yeni Parola (değişmeyecekse boş bırakın)",pass);
-      panel.Controls.Add(active);
-      var save=Button("Online Hesabı Kaydet",()=>{if(name.Text.Length==0)throw new Exception("İsim soyisim gereklidir.");var users=OperatorUsers.Load();var next=new OperatorAccount(user.Text,name.Text,pass.Text,plateBox.Text,active.Checked);int i=found==null?-1:users.FindIndex(u=>string.Equals(u.Username,original,StringComparison.OrdinalIgnoreCase));if(i<0)users.Add(next);else users[i]=next;OperatorUsers.Save(users);Audit.Event(found==null?"Operatör Hesabı Eklendi":"Operatör Hesabı Güncellendi",user.Text+" · "+plateBox.Text);f.Close();});
-      panel.Controls.Add(save);BusinessText.Attach(name);f.Controls.Add(panel);Theme.Style(f);f.ShowDialog(this);}
-  }
   public void ValidateOperatorInboxUi(){var t=db.Tables["OperatorBildirimleri"]; string a=Guid.NewGuid().ToString(),b=Guid.NewGuid().ToString();
     t.Rows.Add(a,"test","TEST OPERATÖR","34 MNT 204","TEST FİRMA","TEST YER","TEST İŞ","","Bekliyor","",DateTime.Today,8m,DateTime.Now);
     t.Rows.Add(b,"test","TEST OPERATÖR","34 MNT 204","TEST FİRMA","TEST YER","TEST İŞ","","Aktarıldı","job",DateTime.Today,8m,DateTime.Now.AddMinutes(-1));
@@ -172,7 +155,6 @@ internal partial class MainForm:Form{
     if(!found)throw new Exception("Makine düzenleme penceresinde silme düğmesi bulunamadı");
     if(MachineRemoval.BlockReason(db,Convert.ToString(target["Plaka"]))==null)throw new Exception("Bağlantılı makine silme koruması çalışmadı");
   }
-  private static IEnumerable<Control> AllControls(Control c){yield return c;foreach(Control child in c.Controls)foreach(var item in AllControls(child))yield return item;}
 
   private void BuildMessages(){
     messagesPage=new TabPage("Operatör Mesajları"){BackColor=Theme.Bg};

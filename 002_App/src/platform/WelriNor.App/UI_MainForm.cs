@@ -541,7 +541,6 @@ internal partial class MainForm : Form
     }
 
     private decimal OfferLineTotal(DataRow x) { return OfferDecimal(x, "Miktar", 0m) * OfferDecimal(x, "Birim Fiyat", 0m); }
-    private void OnLayoutResize(object s, EventArgs e) { ApplyResponsiveLayout(); }
     private void OnReportChanged(object s, EventArgs e) { RefreshReport(); }
     private static void OnApplicationClosed(object s, FormClosedEventArgs e) { try { Audit.Event("Oturum", "Uygulama kapatıldı"); } catch { } }
     private static void OnUpgradeLinkClicked(object s, LinkLabelLinkClickedEventArgs e) { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://wa.me/905550000000?text=" + Uri.EscapeDataString("Full sürüme geçmek istiyorum.")) { UseShellExecute = true }); }
