@@ -45,7 +45,7 @@ internal partial class MainForm : Form
             if (col.ColumnName == "Saat" && c is NumericUpDown) { var n = (NumericUpDown)c; n.DecimalPlaces = 1; n.Increment = .5M; }
             if (col.ColumnName == "Saatlik Bedel" || col.ColumnName == "Birim Fiyat") ((NumericUpDown)c).Increment = 50;
             BusinessText.Attach(c);
-            c.Dock = DockStyle.Top; c.Margin = new Padding(3, 6, 3, 6); inputs[col.ColumnName] = c;
+            c.Dock = DockStyle.Top; c.Margin = new Padding(3, 6, 3, 6); inputs[col.ColumnName] = c; c.Name = "gfield" + col.Ordinal;
             string label = Preferences.AdvancedFleet && name == "İşler" && col.ColumnName == "Plaka" ? Preferences.JobMachineLabel : name == "İşler" && col.ColumnName == "Gelir" ? "Gelir (KDV hariç) (TL)" : Preferences.AdvancedFleet && name == "İşler" && col.ColumnName == "Saat" ? "Miktar" : Preferences.AdvancedFleet && name == "Makineler" && col.ColumnName == "Saatlik Bedel" ? "Birim Bedel (TL)" : col.ColumnName + (col.ColumnName == "Tutar" || col.ColumnName == "Tahsilat" ? " (TL)" : "");
             p.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new Padding(0, 9, 0, 0) });
             p.Controls.Add(c);
@@ -59,17 +59,7 @@ internal partial class MainForm : Form
                 p.Controls.Add(vat);
                 Label vatTotal = new Label { AutoSize = true, ForeColor = Theme.Teal, Padding = new Padding(0, 7, 0, 0) };
                 Action updateVat = null;
-                updateVat = delegate {
-                    decimal net = Math.Max(0, Math.Min(10000000, ((NumericUpDown)inputs["Gelir"]).Value));
-                    string text = vat.Text.Trim().TrimEnd('%').Replace('.', ',');
-                    decimal cleaned = 0;
-                    bool valid = text.Length > 0 && text.Length <= 6 && decimal.TryParse(text, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out cleaned) && cleaned >= 0 && cleaned <= 999;
-                    decimal percent = valid ? cleaned : 0;
-                    decimal gross = Math.Round(net + net * percent / 100M, 2);
-                    vat.BackColor = Theme.Card; vat.ForeColor = text.Length == 0 || valid ? Theme.Teal : Color.Firebrick;
-                    vatTotal.ForeColor = text.Length == 0 || valid ? Theme.Teal : Color.Firebrick;
-                    vatTotal.Text = "KDV dahil toplam: " + gross.ToString("N2") + " TL";
-                };
+                updateVat = delegate { UpdateVatTotal(inputs, vat, vatTotal); };
                 vat.TextChanged += delegate(object sender,EventArgs eventArgs) { updateVat(); };
                 ((NumericUpDown)inputs["Gelir"]).ValueChanged += delegate(object sender,EventArgs eventArgs) { updateVat(); };
                 updateVat();
@@ -79,9 +69,9 @@ internal partial class MainForm : Form
         }
         ImagePicker machineImage=null;
         if(name=="Makineler") {
-          machineImage=new ImagePicker { Data=row==null?"":Convert.ToString(row["Gorsel"]), Dock=DockStyle.Top };
+          machineImage=new ImagePicker { Data=row==null?"":Convert.ToString(row["Gorsel"]), Dock=DockStyle.Top, Name="gimg" };
           ComboBox modelBox=(ComboBox)inputs["Model"];
-          modelBox.SelectedIndexChanged+=delegate { System.Windows.Forms.Timer t=new System.Windows.Forms.Timer { Interval=250 }; bool searched=false; t.Tick+=delegate { if(searched || PhotoSearch.Candidates.Length>0 || string.IsNullOrWhiteSpace(modelBox.Text)) { t.Dispose(); return; } searched=true; t.Dispose(); machineImage.Info.Text="Model görseli aranıyor..."; machineImage.Info.ForeColor=System.Drawing.Color.FromArgb(214,232,235); machineImage.PhotoChanged(machineImage,EventArgs.Empty); }; t.Start(); };
+          modelBox.SelectedIndexChanged+=delegate { ApplyModelImage(modelBox, machineImage); };
           p.Controls.Add(new Label { Text="Model Görseli", AutoSize=true, Padding=new Padding(0,10,0,0) });
           p.Controls.Add(machineImage);
         }
@@ -90,14 +80,9 @@ internal partial class MainForm : Form
             p.Controls.Add(new Label { Text = "Fiyatlandırma", AutoSize = true, Padding = new Padding(0, 12, 0, 0) }); p.Controls.Add(automaticPricing);
             pricingHint = new Label { AutoSize = true, MaximumSize = new Size(390, 0), Margin = new Padding(3, 0, 3, 8), Font = new Font("Segoe UI", 9, FontStyle.Bold) };
             p.Controls.Add(new Label()); p.Controls.Add(pricingHint);
-            calculate = delegate {
-                bool auto = automaticPricing.Checked;
-                inputs["Birim Fiyat"].Enabled = auto;
-                pricingHint.Text = auto ? "Otomatik: genel tutar " + ((NumericUpDown)inputs["Saat"]).Value.ToString("N1") + " × " + ((NumericUpDown)inputs["Birim Fiyat"]).Value.ToString("N2") + " TL olarak hesaplanır." : "Manuel: genel tutar 0 TL devralınmaz; aşağıya kullanıcının gireceği tutar yazılır.";
-                pricingHint.ForeColor = auto ? Theme.Teal : Color.Firebrick;
-            };
+            calculate = delegate { UpdatePricingHint(inputs, automaticPricing, pricingHint); };
             EventHandler recalculate = delegate { calculate(); };
-            ((NumericUpDown)inputs["Saat"]).ValueChanged += recalculate; ((NumericUpDown)inputs["Birim Fiyat"]).ValueChanged += recalculate; automaticPricing.CheckedChanged += recalculate;
+            ((NumericUpDown)inputs["Saat"]).ValueChanged += recalculate; ((NumericUpDown)inputs["Birim Fiyat"]).ValueChanged += recalculate; automaticPricing.CheckedChanged += delegate { ToggleAutomaticPricing(inputs, automaticPricing, calculate); };
             inputs["Birim Fiyat"].Enabled = automaticPricing.Checked;
             calculate();
         }
@@ -110,19 +95,7 @@ internal partial class MainForm : Form
             p.Controls.Add(new Label()); p.Controls.Add(new Label { Text="Numara otomatik atanmaz. Yazdıkça daha önce kullanılan numaralar önerilir; yeni bir numarayı da elle girebilirsiniz.", AutoSize=true, MaximumSize=new Size(390,0), ForeColor=Theme.Muted, Margin=new Padding(3,0,3,8) });
         }
         if (name == "İşler") {
-            fill = delegate {
-                bool advanced=Preferences.AdvancedFleet;
-                DataRow machine = db.Tables["Makineler"].Rows.Cast<DataRow>().FirstOrDefault(r => Convert.ToString(r["Plaka"]) == Convert.ToString(((ComboBox)inputs["Plaka"]).SelectedItem));
-                if (machine == null && row == null) return;
-                DataRow localCustomer = string.IsNullOrWhiteSpace(presetCustomerId) ? null : db.Tables["Cariler"].Rows.Find(presetCustomerId);
-                if(localCustomer==null && ((ComboBox)inputs["Müşteri"]).SelectedItem != null) { int customerIndex=((ComboBox)inputs["Müşteri"]).SelectedIndex; localCustomer = db.Tables["Cariler"].Rows.Cast<DataRow>().Where(r => (bool)r["Aktif"]).ElementAtOrDefault(customerIndex); }
-                if (machine != null && row == null) {
-                    ((ComboBox)customerPhone).BackColor=Theme.Card; ((ComboBox)customerPhone).ForeColor=Theme.Teal; ((ComboBox)customerPhone).Text = localCustomer==null ? "" : Convert.ToString(localCustomer["Telefon"]);
-                    if(advanced && inputs.ContainsKey("Birim Fiyat")) ((NumericUpDown)inputs["Birim Fiyat"]).Value = machine.Table.Columns.Contains("Saatlik Bedel") && !machine.IsNull("Saatlik Bedel") ? Convert.ToDecimal(machine["Saatlik Bedel"]) : 0;
-                    if(advanced && inputs.ContainsKey("Birim")) { ComboBox unit=(ComboBox)inputs["Birim"]; unit.SelectedItem = unit.Items.Cast<object>().FirstOrDefault(i => Convert.ToString(i)==Convert.ToString(machine["Fiyat Birimi"])) ?? "Saat"; }
-                    if(advanced && inputs.ContainsKey("Şantiye")) inputs["Şantiye"].Text = machine.Table.Columns.Contains("Şantiye") && !machine.IsNull("Şantiye") ? Convert.ToString(machine["Şantiye"]) : "";
-                }
-            };
+            fill = delegate { FillFromMachine(inputs, automaticPricing, row); };
             EventHandler selectionChanged = delegate { fill(); };
             ((ComboBox)inputs["Plaka"]).SelectedIndexChanged += selectionChanged;
             ((ComboBox)inputs["Müşteri"]).SelectedIndexChanged += selectionChanged;
@@ -133,110 +106,10 @@ internal partial class MainForm : Form
             Label note = new Label { Text = "Cari Hesap bölümünde girilen tahsilatları burada tekrar eklemeyin.", AutoSize = true, Margin = new Padding(3, 8, 3, 8) };
             p.Controls.Add(note); p.SetColumnSpan(note, 2);
         }
-        Button save = Button("Kaydet", delegate
-        {
-            DataSet snapshot = null; bool committed = false;
-            try {
-            DataTable target = db.Tables[name];
-            DataRow saved = row;
-            var values = new Dictionary<string, object>();
-            if (name == "İşler" && Preferences.AdvancedFleet) {
-                bool auto = automaticPricing.Checked; double hours = Convert.ToDouble(((NumericUpDown)inputs["Saat"]).Value); decimal price = ((NumericUpDown)inputs["Birim Fiyat"]).Value;
-                if (auto && (hours <= 0 || price <= 0)) { MessageBox.Show("Otomatik fiyatlandırmada miktar ve birim fiyat sıfırdan büyük olmalı. Manuel mod toplam tutarı elle girilir."); return; }
-                if (!auto && inputs.ContainsKey("Gelir") && ((NumericUpDown)inputs["Gelir"]).Value <= 0) { MessageBox.Show("Manuel fiyatlandırmada yazıdan çıkan genel tutarı girin."); return; }
-            }
-            decimal vatPercent = 0;
-            if (name == "İşler" && inputs.ContainsKey("KDV Oranı")) {
-                string rateText = Convert.ToString(((ComboBox)inputs["KDV Oranı"]).Text ?? "").Trim().TrimEnd('%').Replace('.', ',');
-                if (!ValueRules.TryParseEffective(rateText, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out vatPercent) || vatPercent < 0 || vatPercent > 999) { MessageBox.Show("KDV oranı boş, negatif veya orantısız bir değer içeremez."); return; }
-            }
-            foreach (string columnName in inputs.Keys)
-            {
-                Control c = inputs[columnName];
-                DataColumn col = target.Columns[columnName];
-                if (c is TextBox && col != null && col.DataType == typeof(decimal)) {
-                    string amountText = c.Text.Trim(); decimal amount = 0;
-                    if (amountText.Length > 0 && (!decimal.TryParse(amountText, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out amount) || amount < 0)) { MessageBox.Show(columnName + " geçerli bir tutar olmalı."); return; }
-                    values[columnName] = amount; continue;
-                }
-                values[columnName] = c is ComboBox || c is TextBox ? (object)c.Text.Trim() : c is DateTimePicker ? (object)((DateTimePicker)c).Value.Date : col.DataType == typeof(int) ? (object)(int)((NumericUpDown)c).Value : ((NumericUpDown)c).Value;
-            }
-            if (name == "İşler") {
-                object vatRate = target.Columns.Contains("KDV Oranı") ? (inputs.ContainsKey("KDV Oranı") ? vatPercent : row != null && !row.IsNull("KDV Oranı") ? Convert.ToDecimal(row["KDV Oranı"]) : 0M) : (object)DBNull.Value;
-                decimal quantity = Preferences.AdvancedFleet && values.ContainsKey("Saat") ? Convert.ToDecimal(values["Saat"]) : 1,
-                        unit = Preferences.AdvancedFleet && values.ContainsKey("Birim Fiyat") ? Convert.ToDecimal(values["Birim Fiyat"]) : (decimal)values["Gelir"],
-                        vatRateValue = vatRate == DBNull.Value ? 0 : Convert.ToDecimal(vatRate);
-                bool auto = !Preferences.AdvancedFleet || automaticPricing.Checked;
-                IncomeMath.Result finalIncome;
-                if (!IncomeMath.TryFinalizeWithUnitReconciliation(auto,quantity,unit,(decimal)values["Gelir"],vatRateValue,out finalIncome)) {
-                    MessageBox.Show("Toplam tutar aşırı büyük. Küsuratı artırmak yerine miktar ve birim fiyatı makul değerlere bölerek ayrı ayrı girin.");
-                    return;
-                }
-                values["Gelir"] = finalIncome.Income;
-                if (Preferences.AdvancedFleet) values["Birim Fiyat"] = finalIncome.UnitPrice;
-                if (target.Columns.Contains("Fiyat Otomatik")) values["Fiyat Otomatik"] = auto;
-                values["KDV Oranı"] = vatRate;
-                values["Hesaplama"] = IncomeMath.Display(rows(Preferences.AdvancedFleet && saved!=null && !db.Tables["İşler"].Columns.Contains("Fiyat Otomatik") ? "OT×ÜFT=GT" : auto ? "OT×ÜFT=GT" : "Genel Tutar Manuel=GT", unit, quantity), finalIncome.Income, vatRateValue);
-                values["KDV"] = IncomeMath.VatAmount(finalIncome.IncomeExclVat, vatRateValue);
-                values["Fiyat Notu"] = saved==null ? "" : Convert.ToString(saved["Fiyat Notu"]);
-            }
-            if (name == "Makineler" && machineImage != null && target.Columns.Contains("Gorsel")) values["Gorsel"] = machineImage.Data;
-            if (name != "Makineler") {
-                bool unchanged = saved != null;
-                if(unchanged) foreach(DataColumn col in target.Columns){ if(col.ColumnName=="Kimlik" || col.ColumnName=="Aktif" || col.ColumnName=="Güncelleme Zamanı" || col.ColumnName=="ArşivTarihi" || col.ColumnName=="OnayZamanı" || col.ColumnName=="ReddedilmeZamanı") continue; object current=saved.IsNull(col) ? DBNull.Value : saved[col]; object proposed=values.ContainsKey(col.ColumnName) ? values[col.ColumnName] : current; if(!Equals(current, proposed)) { unchanged=false; break; } }
-                if(unchanged) { Audit.Write(path, null, "Değişiklik Yok - Düzenleme Kaydedilmedi", name+": "+rowKey); f.Close(); return; }
-                if (name == "İşler" && row == null) {
-                    DataRow existing = inputs.ContainsKey("Makbuz No") ? Business.ExistingReceiptRow(target, Convert.ToString(values["Makbuz No"]), null) : null;
-                    if (existing != null) { MessageBox.Show(existing.IsNull("Silindi") || !(bool)existing["Silindi"] ? "Girilen makbuz/fatura no zaten kayıtlı. Lütfen ilgili kaydı düzenleyin." : "Bu makbuz/fatura no daha önce kullanılmış ve silinmiş işe ait. Makbuz numaraları yeniden kullanılmaz; lütfen yeni numara girin."); return; }
-                    values["Kimlik"] = "İŞ" + System.Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
-                }
-                if (name=="İş Setleri" && row == null) values["Kimlik"]="SET" + System.Guid.NewGuid().ToString("N").Substring(0,24).ToUpperInvariant();
-                if (target.Columns.Contains("Aktif")) values["Aktif"] = true;
-                if (name=="İşler" && !string.IsNullOrWhiteSpace(presetCustomerId)) values["CariKimlik"] = presetCustomerId;
-            } else if (target.Columns.Contains("Aktif")) values["Aktif"] = true;
-            saved = target.NewRow();
-            if (row != null) saved.ItemArray = row.ItemArray;
-            foreach (DataColumn col in target.Columns)
-            {
-                if (col.ColumnName == "TarihSaat") continue;
-                if (values.ContainsKey(col.ColumnName)) saved[col] = values[col.ColumnName];
-                else if (name == "İşler" && col.ColumnName == "Belge Dökümü" && (row == null || string.IsNullOrWhiteSpace(Convert.ToString(row[col])))) saved[col] = Business.Detail(saved)+"\r\n• Ara/Net Döküm: "+NumberEntry.MoneyText(Convert.ToDecimal(values["Gelir"])) + " TL"+(Preferences.AdvancedFleet && inputs.ContainsKey("KDV Oranı") && Convert.ToDecimal(values["KDV"])>0?"\r\n• KDV: %"+ValueRules.Effective(Convert.ToDecimal(values["KDV Oranı"])).ToString("N0")+" / "+NumberEntry.MoneyText(Convert.ToDecimal(values["KDV"]))+" TL":"")+"\r\n• KDV dahil ödeme: "+NumberEntry.MoneyText(Convert.ToDecimal(values["Gelir"])+Convert.ToDecimal(values["KDV"]))+" TL";
-                else if (name == "İşler" && col.ColumnName == "Etiketler" && (row == null || string.IsNullOrWhiteSpace(Convert.ToString(row[col])))) saved[col] = Business.Tags(saved, row == null || target.Columns.Contains("GorunurAd") && !row.IsNull("GorunurAd") && Convert.ToString(row["GorunurAd"]) == Convert.ToString(saved["Müşteri"]));
-                else if (col.ColumnName == "GorunurAd" && (row == null || row.IsNull("GorunurAd") || !target.Columns.Contains("DisplayNameTouched") || !Convert.ToBoolean(row["DisplayNameTouched"])))
-                    saved["GorunurAd"] = Business.Display(saved);
-            }
-            if (name=="İşler" && target.Columns.Contains("Fatura Durumu") && inputs.ContainsKey("Fatura Durumu")) {
-                string newState = Convert.ToString(((ComboBox)inputs["Fatura Durumu"]).SelectedItem ?? "Belirtilmedi");
-                string oldState = row==null || row.IsNull("Fatura Durumu") ? "Belirtilmedi" : Convert.ToString(row["Fatura Durumu"]);
-                if (newState != oldState) { if(target.Columns.Contains("FaturaDurumuTurkiye")) saved["FaturaDurumuTurkiye"]=DateTime.UtcNow; if(newState=="Faturalandı" && target.Columns.Contains("FaturaHatirlatmaDurdu")) saved["FaturaHatirlatmaDurdu"]=true; }
-            }
-            if (name == "İşler") {
-                decimal payableAmount = Convert.ToDecimal(saved["Gelir"]) + Convert.ToDecimal(saved["KDV"]);
-                if (Convert.ToDecimal(saved["Tahsilat"]) > payableAmount) { MessageBox.Show("Tahsilat, girilen daha büyük ödeme kayıt tutardan fazla olamaz."); return; }
-                if (row == null && Convert.ToDecimal(saved["Tahsilat"]) > 0) saved["OdemeTarihi"] = saved["Tarih"];
-                if (row != null && Convert.ToDecimal(row["Tahsilat"] == DBNull.Value ? 0 : row["Tahsilat"]) != Convert.ToDecimal(saved["Tahsilat"])) saved["OdemeTarihi"] = DateTime.Today;
-            }
-            if (name == "İşler") {
-                string customerNetLimit = ServiceRules.Validate(saved);
-                if (customerNetLimit != null) throw new ArgumentOutOfRangeException(customerNetLimit);
-            }
-            snapshot = db.Copy();
-            if(name=="İşler" && string.IsNullOrWhiteSpace(presetCustomerId)) {
-              DataRow created;
-              string customerError;
-              if(!CustomerLinks.EnsureBusinessCustomer(db, Convert.ToString(values["Müşteri"]), (string)values["Plaka"], (DateTime)values["Tarih"], Convert.ToString(customerPhone.Text).Trim(), out created, out customerError)) { MessageBox.Show(customerError); return; }
-              saved["CariKimlik"] = created["Kimlik"];
-              if(values["Müşteri"].ToString() != Convert.ToString(created["Müşteri"])) MessageBox.Show("Aynı isim/telefon ve plaka/tarih bilgisiyle kayıtlı cari hesap bedava mükerrer yerine kullanıldı: " + Convert.ToString(created["Müşteri"]));
-            }
-            if (row == null) target.Rows.Add(saved); else row.ItemArray = saved.ItemArray;
-            Commit(snapshot); committed = true;
-            if (name == "Makineler") { plate.SelectedItem = saved["Plaka"]; active = "Makineler"; view(); }
-            f.Close();
-        } catch (Exception exception) { if (snapshot != null && !committed) { db.Clear(); db.Merge(snapshot); Reload(); } MessageBox.Show(Messages.ConcreteSave(exception)); }
-        });
-        p.Controls.Add(new Label()); p.Controls.Add(save); Button delete = null;
-        if (name == "Makineler" && row != null) { string text = "Makineyi Sil"; deleteRow = delegate { if (MessageBox.Show("Makine silinsin mi?", BrandName.File, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) { OfflineLicense.RequireWrite(); DataSet snapshot=db.Copy(); try { row.Delete(); TrackDeletions(snapshot); TrackUpdates(null);
-            Save("Sil"); } catch { db.Clear(); db.Merge(snapshot); Reload(); throw; } Reload(); view(); f.Close(); } }; delete = Button(text, deleteRow); p.Controls.Add(new Label()); p.Controls.Add(delete); }
+        if (editPreset != null) machineImage = ApplyEditPreset(inputs) ?? machineImage;
+        Button save = Button("Kaydet", delegate { SaveRecord(name, rowKey, row, f, inputs, automaticPricing, machineImage, (ComboBox)customerPhone); });
+        save.Name = "save"; p.Controls.Add(new Label()); p.Controls.Add(save); Button delete = null;
+        if (name == "Makineler" && row != null) { string text = "Makineyi Sil"; deleteRow = delegate { DeleteMachineAndClose(row, f); }; delete = Button(text, deleteRow); p.Controls.Add(new Label()); p.Controls.Add(delete); }
         Theme.Style(f); if(delete != null) { delete.BackColor = Color.Firebrick; delete.ForeColor = Color.White; }
         ShowWorkspace(f);
         }

@@ -36,7 +36,7 @@ static class ResetCodes
     public static byte[] Message(string request)
     {
         request = Clean(request);
-        if (!request.StartsWith("FENRIREN-R1-") || request.Length != 51 || request.Substring(8).Any(c => !char.IsLetterOrDigit(c) && c != '-' && c != '_')) throw new Exception("Geçerli bir kullanıcı talep kodu girin.");
+        if (!request.StartsWith("FENRIREN-R1-") || request.Length != 55 || request.Substring(12).Any(c => !char.IsLetterOrDigit(c) && c != '-' && c != '_')) throw new Exception("Geçerli bir kullanıcı talep kodu girin.");
         return System.Text.Encoding.UTF8.GetBytes("Fenriren-password-reset-v1|" + request);
     }
     public static bool Verify(string request, string response)
@@ -44,7 +44,7 @@ static class ResetCodes
         try
         {
             var message = Message(request); response = Clean(response); if (!response.StartsWith("FENRIREN-S1-")) return false;
-            var signature = Convert.FromBase64String(response.Substring(8));
+            var signature = Convert.FromBase64String(response.Substring(12));
             using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("license-public.xml")) using (var reader = new System.IO.StreamReader(stream)) using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString(reader.ReadToEnd()); return rsa.VerifyData(message, "SHA256", signature); }
         }
         catch { return false; }
@@ -205,6 +205,12 @@ static class PaymentReminder
 		string message = Preferences.ReminderTemplate ?? DefaultMessageTemplate;
 		return message.Replace("{MUSTERI}", name).Replace("{TARIH}", today.ToString("dd.MM.yyyy")).Replace("{BAKIYE}", Theme.Money(balance.Net)).Replace("{GUN}", balance.Oldest.ToString()).Replace("{IBAN}", iban).Replace("{HESAP_SAHIBI}", holder.Trim());
 	}
+	public static void OpenWhatsApp(string phone, string message)
+	{
+		string url = Url("+" + phone, message);
+		Audit.Event("WhatsApp Hatırlatma", "Alıcı: +" + phone + "\nMesaj WhatsApp’ta açılıyor; gönderim kullanıcıya aittir.\n" + message);
+		System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+	}
 	public static string Url(string phone, string message)
 	{
 		if (string.IsNullOrWhiteSpace(message)) throw new Exception("Mesaj boş olamaz.");
@@ -213,6 +219,7 @@ static class PaymentReminder
 }
 class ReminderDialog : Form
 {
+	public readonly TextBox Display;
 	public ReminderDialog(string name, string phone, string message)
 	{
 		Text = "WhatsApp Ödeme Hatırlatması"; Icon = Branding.Icon; ClientSize = new Size(720, 625); StartPosition = FormStartPosition.CenterParent;
@@ -222,6 +229,9 @@ class ReminderDialog : Form
 		Controls.Add(new Label { Text = "Mesajı kontrol edip düzenleyebilirsiniz.", AutoSize = true, Location = new Point(27, 121) });
 		var input = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Text = message, MaxLength = 4000, Location = new Point(27, 151), Size = new Size(665, 338) };
 		Controls.Add(input);
+		Display = new TextBox { ReadOnly = true, BorderStyle = BorderStyle.None, Location = new Point(27, 492), Width = 665, Font = new Font("Segoe UI", 8), ForeColor = Theme.Muted };
+		input.TextChanged += (s, e) => { try { Display.Text = PaymentReminder.Url("+" + phone, input.Text); } catch (Exception v) { Display.Text = v.Message; } };
+		Display.Text = PaymentReminder.Url("+" + phone, message); Controls.Add(Display);
 		var open = ResetCodes.Button("WhatsApp'ta Aç", () => { Audit.Event("WhatsApp Hatırlatma", "Alıcı: " + name + " · " + phone + "\nMesaj WhatsApp’ta açılıyor; gönderim kullanıcıya aittir.\n" + input.Text); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PaymentReminder.Url("+" + phone, input.Text)) { UseShellExecute = true }); });
 		open.BackColor = Color.FromArgb(21, 128, 61); open.Location = new Point(27, 510); Controls.Add(open);
 		var copy = ResetCodes.Button("Mesajı Kopyala", () => { if (input.Text.Length > 0) Clipboard.SetText(input.Text); }); copy.Location = new Point(216, 510); Controls.Add(copy);

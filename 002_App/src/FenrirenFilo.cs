@@ -33,10 +33,15 @@ using System.Text.RegularExpressions;
                         if (f is AccountForm && f.Text == "Müşteri Düzenle")
                         {
                             opened = true;
-                            if (!string.IsNullOrWhiteSpace(RuntimeLog.LastError))
-                                throw new Exception(RuntimeLog.LastError);
+                            if (!string.IsNullOrWhiteSpace(CrashLog.LastError))
+                                throw new Exception(CrashLog.LastError);
+                            timer.Stop();
+                            DataSet synced = this.db.Copy(); this.db.Clear(); this.db.Merge(synced);
+                            f.Controls.OfType<TextBox>().First().Text = originalName + " GÜNCEL";
+                            f.Controls.OfType<Button>().First(b => b.Text == "Kaydet").PerformClick();
                             f.Close();
                             timer.Stop();
+                            break;
                         }
                     }
                 };
@@ -45,7 +50,7 @@ using System.Text.RegularExpressions;
             }
             if (!opened) throw new Exception("Düzenle açılmadı");
             DataRow live = this.db.Tables["Cariler"].Rows.Find(customerId);
-            if (live == null || !string.Equals(Convert.ToString(live["Müşteri"]), originalName + " GÜNCEL", StringComparison.CurrentCultureIgnoreCase))
+            if (live == null || BusinessText.Upper(Convert.ToString(live["Müşteri"])) != BusinessText.Upper(originalName + " GÜNCEL"))
                 throw new Exception("Canlı eşitleme sırasında müşteri düzenleme kaydedilemedi");
             File.WriteAllText("context-test-result.txt", "PASS: sağ tık satır seçimi, güncel müşteri ve canlı eşitleme sırasında güvenli düzenleme");
         }
@@ -64,16 +69,15 @@ using System.Text.RegularExpressions;
                 if (data == null)
                     grid.DataSource = data = new DataView(Audit.Table(), "", "Tarih DESC", DataViewRowState.CurrentRows);
                 string q = query.Text.Replace("'", "''");
-                data.RowFilter = string.IsNullOrWhiteSpace(q) ? "" : "Kullanıcı LIKE '%" + q + "%' OR İşlem LIKE '%" + q + "%' OR Detay LIKE '%" + q + "%' OR Bilgisayar LIKE '%" + q + "%'";
-                Format(grid);
+                data.RowFilter = string.IsNullOrWhiteSpace(q) ? "" : "Kullanıcı LIKE '%" + q + "%' OR İşlem LIKE '%" + q + "%' OR Detay LIKE '%" + q + "%' OR [Windows Kullanıcısı] LIKE '%" + q + "%'";
+                FormatGrid(grid);
                 grid.Columns["Tarih"].DefaultCellStyle.Format = "g";
-                grid.Columns["Kimlik"].Visible = false;
             };
             top.Controls.Add(new Label { Text = "İşlem Kayıtları · Salt okunur", AutoSize = true, Font = new Font(this.Font, FontStyle.Bold), Margin = new Padding(3, 8, 20, 0) });
             top.Controls.Add(query);
             top.Controls.Add(Button("Yazdır", () => PrintTable(data != null ? data.ToTable().Rows.Count == 0 ? null : data.ToTable() : null)));
-            top.Controls.Add(Button("Yenile", refresh));
-            top.Controls.Add(Button("Excel / CSV Aktar", () => Export(grid)));
+            top.Controls.Add(Button("Yenile", () => { data = null; refresh(); }));
+            top.Controls.Add(Button("Excel / CSV Aktar", () => { if (data != null) Export(data.ToTable()); }));
             top.Controls.Add(new Label { Text = "Detay için satıra çift tıklayın. Sonuç Bekleniyor: kesinti nedeniyle işlemin sonucu teyit edilmelidir.", AutoSize = true, Margin = new Padding(3, 12, 3, 0) });
             query.TextChanged += delegate { refresh(); };
             grid.CellDoubleClick += delegate(object sender, DataGridViewCellEventArgs e)
@@ -81,12 +85,12 @@ using System.Text.RegularExpressions;
                 if (e.RowIndex >= 0)
                 {
                     DataRowView view = (DataRowView)grid.Rows[e.RowIndex].DataBoundItem;
-                    MessageBox.Show("Zaman: " + view["Tarih"] + "\nKullanıcı: " + view["Kullanıcı"] + "\nBilgisayar: " + view["Bilgisayar"] + "\nKayıt: " + view["Tablo"] + " / " + view["Kayıt"] + "\nİşlem: " + view["İşlem"] + "\n\n" + view["Detay"], "İşlem Detayı", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("Zaman: " + view["Tarih"] + "\nKullanıcı: " + view["Kullanıcı"] + "\nBilgisayar: " + view["Windows Kullanıcısı"] + "\nDurum: " + view["Durum"] + "\nİşlem: " + view["İşlem"] + "\n\n" + view["Detay"], "İşlem Detayı", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             };
             page.Controls.Add(grid);
             page.Controls.Add(top);
-            tabs.SelectedIndexChanged += delegate { if (page.Visible) refresh(); };
+            tabs.SelectedIndexChanged += delegate { if (tabs.SelectedTab == page) { data = null; refresh(); } };
         }
 
         private void BackgroundSettings()
@@ -96,14 +100,14 @@ using System.Text.RegularExpressions;
                 var chosen = Preferences.LoginBackground;
                 var preview = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Bg };
                 Action update = null;
-                update = delegate { if (preview.Image != null) preview.Image.Dispose(); preview.Image = Theme.LoadOriginal(chosen); };
+                update = delegate { if (preview.Image != null) preview.Image.Dispose(); preview.Image = LoginBackdrop.Load(chosen); };
                 update();
                 var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 105, Padding = new Padding(12) };
-                bottom.Controls.Add(Button("Resim Seç / Kadrajla", delegate { using (var d = new OpenFileDialog { Filter = "Resimler|*.jpg;*.jpeg;*.png;*.bmp" }) if (d.ShowDialog(this) == DialogResult.OK) chosen = d.FileName; update(); }));
+                bottom.Controls.Add(Button("Resim Seç / Kadrajla", delegate { using (var d = new OpenFileDialog { Filter = "Resimler|*.jpg;*.jpeg;*.png;*.bmp" }) if (d.ShowDialog(this) == DialogResult.OK) try { chosen = BackgroundDialog.Select(this, d.FileName) ?? chosen; } catch (Exception ex) { Failure("Resim seçilemedi", ex); } update(); }));
                 bottom.Controls.Add(Button("Varsayılanı Kullan", delegate { chosen = ""; update(); }));
                 bottom.Controls.Add(Button("Kaydet", delegate
                 {
-                    try { Preferences.SaveLoginBackground(chosen); Audit.Event("Giriş Resmi", "Resim değiştirildi"); f.Close(); }
+                    try { Preferences.SaveBackground(chosen); Audit.Event("Giriş Resmi", "Resim değiştirildi"); f.Close(); }
                     catch (Exception ex) { Failure("Resim kaydedilemedi", ex); }
                 }));
                 bottom.Controls.Add(new Label { Text = "Kaydedilen resim sonraki girişte görünür. Kaydetmeden kapatırsanız değişiklik uygulanmaz.", AutoSize = true });
@@ -174,7 +178,7 @@ using System.Text.RegularExpressions;
         {
             foreach (var ui in sectionUis)
             {
-                var rows = db.Tables[ui.Name].Rows.Cast<DataRow>().Where(matches).ToArray();
+                var rows = db.Tables[ui.Name].Rows.Cast<DataRow>().Where(r => InDisplayPeriod(r) && (ui.Name != "Makineler" || Convert.ToBoolean(r["Aktif"]))).ToArray();
                 Func<DataRow, string> key; Func<DataRow, decimal> amount;
                 string[] labels; string[] values;
                 if (ui.Name == "Makineler")
@@ -229,7 +233,7 @@ using System.Text.RegularExpressions;
             {
                 if (!printer.Document.PrinterSettings.IsValid) throw new Exception("Yazdırma önizlemesi için Windows'a bir yazıcı veya Microsoft Print to PDF ekleyin.");
                 Audit.Event("Yazdırma Önizleme", title + " · " + table.Rows.Count + " kayıt");
-                ShowPrintPreview("Yazdırma Önizlemesi · " + title, printer.Document, () => Math.Max(0, printer.Range.RemainingCount), () => { printer.Range.Mode = PrintRangeMode.All; printer.Document.PrintPage -= printer.Range.PageHandler; printer.Document.PrintPage += printer.Range.PageHandler; });
+                ShowPrintPreview("Yazdırma Önizlemesi · " + title, printer.Document, () => Math.Max(0, printer.Range.RemainingCount), () => { printer.Range.Mode = PrintRangeMode.All; printer.Document.PrintPage -= printer.Range.PageHandler; printer.Document.PrintPage += printer.Range.PageHandler; using (var dialog = new PrintDialog { Document = printer.Document, UseEXDialog = true }) if (dialog.ShowDialog(this) == DialogResult.OK) { printer.Document.Print(); Audit.Event("Yazdırma", title + " · " + table.Rows.Count + " kayıt · " + printer.PagesRendered + " sayfa"); } });
             }
         }
 
@@ -282,9 +286,7 @@ using System.Text.RegularExpressions;
                 {
                     try
                     {
-                        Preferences.ThemeArgb = selected.ToArgb();
-                        Preferences.Save();
-                        Theme.BasePalette = Preferences.CurrentTheme;
+                        Preferences.SaveTheme(selected);
                         Audit.Event("Tema", "Tema rengi değiştirildi");
                         ApplyTheme();
                         f.Close();

@@ -69,30 +69,10 @@ internal partial class MainForm : Form
          });
          Button save = Button("Şirket Bilgilerini Kaydet", delegate()
          {
-             var updated = new CompanyDocumentSettings
-             {
-                 Name = fields["Firma adı"].Text.Trim(),
-                 Address = fields["Adres"].Text.Trim(),
-                 Phone = fields["Telefon"].Text.Trim(),
-                 Email = fields["E-posta"].Text.Trim(),
-                 TaxOffice = fields["Vergi dairesi"].Text.Trim(),
-                 TaxNumber = fields["Vergi numarası"].Text.Trim(),
-                 Bank = fields["Banka"].Text.Trim(),
-                 Holder = fields["Hesap sahibi"].Text.Trim(),
-                 Iban = fields["IBAN"].Text.Trim(),
-                 Swift = fields["SWIFT"].Text.Trim(),
-                 Payment = fields["Ödeme şekli"].Text.Trim(),
-                 ValidityDays = CompanyDocumentSettings.ToNumber(fields["Belge geçerlilik süresi (gün)"].Text),
-                 WatermarkOpacity = CompanyDocumentSettings.ToPercent(fields["Filigran saydamlığı (%)"].Text),
-                 Watermark = watermark.Checked,
-                 ProformaNote = fields["Proforma varsayılan notu"].Text.Trim(),
-                 QuoteNote = fields["Fiyat teklifi varsayılan notu"].Text.Trim(),
-                 LogoPath = image
-             };
-             updated.Save(CompanySettingsPath);
-             Audit.Event("Ayarlar", "Şirket bilgileri ve belge ayarları güncellendi", updated.Name);
+             try { SaveCompanySettings(dialog, settings, fields, watermark, image); }
+             catch (Exception x) { MessageBox.Show(x.Message, "Şirket bilgileri kaydedilemedi", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+             Audit.Event("Ayarlar", "Şirket bilgileri ve belge ayarları güncellendi · " + settings.Name);
              MessageBox.Show("Şirket bilgileri kaydedildi.", "Tamam", MessageBoxButtons.OK, MessageBoxIcon.Information);
-             dialog.Close();
          });
          panel.Controls.Add(new Label());
          var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top };
@@ -123,25 +103,21 @@ internal partial class MainForm : Form
      mergedRow["Müşteri"] = "Güncel kayıt";
      foreach (string type in new[] { "Proforma", "Fiyat Teklifi" })
      {
-         bool opened = false;
+         bool opened = false, separate = false;
          EventHandler ready = null;
          var timer = new System.Windows.Forms.Timer { Interval = 120 };
          try
          {
              timer.Tick += ready = delegate(object sender, EventArgs e)
              {
-                 timer.Stop();
-                 IntPtr owner = GetWindow(Handle, GW_ENABLEDPOPUP);
-                 string text = GetWindowText(owner);
-                 if (owner == IntPtr.Zero || OwnedForms.Length != 0 || !text.Contains(type))
-                     throw new Exception(type + " düzenleyicisi araçtan ayrı/sahipsiz açıldı.");
-                 opened = true;
-                 PostMessage(owner, WM_CLOSE, 0, 0);
+                 separate = OwnedForms.Length != 0;
+                 opened = CaptureEditorPreview(timer, type);
              };
              timer.Start();
              EditOffer(type, null);
          }
          finally { timer.Dispose(); }
+         if (separate) throw new Exception(type + " düzenleyicisi araçtan ayrı/sahipsiz açıldı.");
          if (!opened) throw new Exception(type + " formu açılamadı.");
      }
      File.WriteAllText("offer-editor-test-result.txt", "PASS: çevrimiçi eşitlemede kopan satır kimlikle yeniden bulundu; eski boş kayıtlar ve belge formları doğrulandı");
@@ -219,7 +195,7 @@ internal partial class MainForm : Form
   if (OfflineLicense.IsTrial)
   {
    var upgrade = new LinkLabel { Text = "7 Günlük Ücretsiz Deneme Sürümü – Avantajlı Pro Sürüme Hemen Geçin", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, AutoEllipsis = true, Font = new Font("Segoe UI", 9F, FontStyle.Bold), Cursor = Cursors.Hand };
-   upgrade.LinkClicked += (s,e) => Process.Start(new ProcessStartInfo("https://wa.me/900000000000?text=" + Uri.EscapeDataString("Full sürüme geçmek istiyorum.")) { UseShellExecute = true });
+   upgrade.LinkClicked += (s,e) => Process.Start(new ProcessStartInfo("https://wa.me/905550000000?text=" + Uri.EscapeDataString("Full sürüme geçmek istiyorum.")) { UseShellExecute = true });
    footer.Controls.Add(upgrade);
   }
   footer.Controls.Add(MediaBrand.Button());
@@ -274,7 +250,7 @@ internal partial class MainForm : Form
  private void OnOnlineConnectionChanged(bool connected)
  {
   if (IsDisposed || !IsHandleCreated) return;
-  BeginInvoke(new Action(delegate { OnlineLiveSync.ShowMenu(OnlineMenu, connected, Font); }));
+  BeginInvoke(new Action(delegate { UpdateOnlineStatus(connected); }));
  }
 
  private void ApplyOnlineXml(string xml, long generation)
@@ -303,7 +279,7 @@ internal partial class MainForm : Form
  private Button Button(string text, Action action)
  {
   var b = new RoundedButton { Text=text, AutoSize=true, Height=42, FlatStyle=FlatStyle.Flat, BackColor=Theme.Teal, ForeColor=Color.White, Cursor=Cursors.Hand, Font=new Font("Segoe UI",10F,FontStyle.Bold), Padding=new Padding(12,5,12,5), Margin=new Padding(0, 0, 10, 0)};
-  b.FlatAppearance.BorderColor=Theme.Line;b.Click+=(s,e)=>action();return b;
+  b.FlatAppearance.BorderColor=Theme.Line;b.Click+=Safe(action);return b;
  }
  private DataGridView Grid()
  {
@@ -322,9 +298,9 @@ internal partial class MainForm : Form
   {
    DataGridView grid = sender as DataGridView;
    if (grid == null) return;
-   if (grid.DataSource != null) ApplyCachedColumnWidths(grid); else gridWidthCache.Remove(grid);
-   RefreshGridWidths(grid);
-   grid.Columns.OfType<DataGridViewColumn>().Where(c=>c.DefaultCellStyle.Alignment==DataGridViewContentAlignment.MiddleRight).ToList().ForEach(c=>c.DefaultCellStyle.Font=new Font("Segoe UI",9,FontStyle.Bold));
+   if (grid.DataSource != null) ApplyResponsiveGrid(grid); else gridWidthCache.Remove(grid);
+   RefreshResponsiveGrid(grid);
+   grid.Columns.OfType<DataGridViewColumn>().Where(c=>c.DefaultCellStyle.Alignment==DataGridViewContentAlignment.MiddleRight).ToList().ForEach(c=>c.DefaultCellStyle.Font=new Font(grid.DefaultCellStyle.Font??grid.Font,FontStyle.Bold));
   };
   return g;
  }
@@ -343,16 +319,16 @@ internal partial class MainForm : Form
    costView=new DataView(db.Tables[name]){Sort="[Tarih] DESC"};
    g.DataSource=costView;
   }
-  g.DataBindingComplete += delegate { if (!AppMode.IsGrader && (name=="İşler" || name=="Giderler") && !g.Columns.Contains("Fatura Kesildi")) { var invoice=new DataGridViewCheckBoxColumn{Name="Fatura Kesildi",HeaderText="Fatura Kesildi",DataPropertyName="Fatura Kesildi",FalseValue=false,TrueValue=true,Width=115}; g.Columns.Insert(g.Columns.Count < 5 ? g.Columns.Count : 5, invoice); } ApplyStandardGridLayout(g,name);Theme.Style(g);if(g.Columns.Contains(name=="İşler"?(AppMode.IsTractor ? "Tutar" : AppMode.AmountHeader):(name=="Makineler" ? (AppMode.IsEarthworks ? "Araç Türü" : "Makine Türü") : "Açıklama")))g.Columns[name=="İşler"?(AppMode.IsTractor ? "Tutar" : AppMode.AmountHeader):(name=="Makineler" ? (AppMode.IsEarthworks ? "Araç Türü" : "Makine Türü") : "Açıklama")].AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill;if(name=="İşler")FilterJobs();else if(name=="Giderler")FilterPeriodViews();};
+  g.DataBindingComplete += delegate { if (!AppMode.IsGrader && (name=="İşler" || name=="Giderler") && !g.Columns.Contains("Fatura Kesildi")) { var invoice=new DataGridViewCheckBoxColumn{Name="Fatura Kesildi",HeaderText="Fatura Kesildi",DataPropertyName="Fatura Kesildi",FalseValue=false,TrueValue=true,Width=115}; g.Columns.Insert(g.Columns.Count < 5 ? g.Columns.Count : 5, invoice); } FormatGrid(g);Theme.Style(g);if(g.Columns.Contains(name=="İşler"?(AppMode.IsTractor ? "Tutar" : AppMode.AmountHeader):(name=="Makineler" ? (AppMode.IsEarthworks ? "Araç Türü" : "Makine Türü") : "Açıklama")))g.Columns[name=="İşler"?(AppMode.IsTractor ? "Tutar" : AppMode.AmountHeader):(name=="Makineler" ? (AppMode.IsEarthworks ? "Araç Türü" : "Makine Türü") : "Açıklama")].AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill;if(name=="İşler")FilterJobs();else if(name=="Giderler")FilterPeriodViews();};
   var actions=new FlowLayoutPanel{Dock=DockStyle.Top,Height=70,Padding=new Padding(10)};
-  actions.Controls.Add(Button("+ Yeni kayıt",()=>EditSelected(name,true)));
+  actions.Controls.Add(Button("+ Yeni kayıt",()=>Edit(name,null)));
   ConfigureInvoiceTracking(name, actions, g);
-  actions.Controls.Add(Button("Düzenle",()=>EditSelected(name,false)));
-  actions.Controls.Add(Button(name=="Makineler" ? "Arşivle" : "Sil",()=>DeleteSelected(name)));
+  actions.Controls.Add(Button("Düzenle",()=>EditCurrent(g,name)));
+  actions.Controls.Add(Button(name=="Makineler" ? "Arşivle" : "Sil",()=>DeleteCurrent(g,name)));
   if(name=="Makineler") actions.Controls.Add(Button("Makine Arşivi",()=>ShowMachineArchive()));
-  if(name=="Giderler") actions.Controls.Add(Button("Fişi / Belgeyi Gör",()=>OpenAttachment(g)));
-  actions.Controls.Add(Button("Excel / CSV Aktar",()=>Export(name)));
-  actions.Controls.Add(Button("Yazdır",()=>PrintGrid(g,name)));
+  if(name=="Giderler") actions.Controls.Add(Button("Fişi / Belgeyi Gör",()=>ShowCurrentExpenseImage(g)));
+  actions.Controls.Add(Button("Excel / CSV Aktar",()=>ExportTable(name)));
+  actions.Controls.Add(Button("Yazdır",()=>PrintNamedTable(name)));
   if(name=="İşler")
   {
    actions.Controls.Add(new Label{Text="Müşteri Ara",AutoSize=true,Padding=new Padding(8,11,0,0)});

@@ -43,7 +43,7 @@ static class OnlineLiveSync
         username = (username ?? "").Trim().ToLowerInvariant();
         JavaScriptSerializer ser = new JavaScriptSerializer();
         string token = Token();
-        System.Collections.ArrayList users = ser.DeserializeObject(OnlineSyncDialog.Get(Preferences.OnlineUrl + "/api/company/users", token)) as System.Collections.ArrayList;
+        System.Collections.IList users = ser.DeserializeObject(OnlineSyncDialog.Get(Preferences.OnlineUrl + "/api/company/users", token)) as System.Collections.IList;
         Dictionary<string,object> existing = null;
         if (users != null) foreach (object o in users) { Dictionary<string,object> user = o as Dictionary<string,object>; if (user != null && string.Equals(Convert.ToString(user["username"]), original ?? username, StringComparison.OrdinalIgnoreCase)) { existing = user; break; } }
         Dictionary<string,object> payload = new Dictionary<string,object>{{"fullName",name.Trim()},{"username",username},{"password",password ?? ""},{"role","Operator"},{"isActive",active}};

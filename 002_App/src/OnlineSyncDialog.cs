@@ -77,8 +77,8 @@ class OnlineSyncDialog : Form
             Dictionary<string,object> loginUser = response["user"] as Dictionary<string,object>;
             string role = loginUser == null ? "" : Convert.ToString(loginUser["role"]);
             list.Clear();
-            System.Collections.ArrayList arr = null;
-            if (role == "PlatformAdmin") arr = ser.DeserializeObject(Get(BaseUrl() + "/api/admin/companies", token)) as System.Collections.ArrayList;
+            System.Collections.IList arr = null;
+            if (role == "PlatformAdmin") arr = ser.DeserializeObject(Get(BaseUrl() + "/api/admin/companies", token)) as System.Collections.IList;
             else
             {
                 Dictionary<string,object> company = ser.DeserializeObject(Get(BaseUrl() + "/api/company/settings", token)) as Dictionary<string,object>;

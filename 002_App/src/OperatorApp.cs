@@ -17,9 +17,11 @@ internal static class OperatorData
         foreach (var f in fields) e.Columns.Add(f); e.Columns.Add("Tarih", typeof(DateTime)); e.Columns.Add("Tutar", typeof(decimal)); e.Columns.Add("KayitZamani", typeof(DateTime)); e.PrimaryKey = new[] { e.Columns["Kimlik"] };
     }
 
+    static string folder;
     public static string Folder
     {
-        get { return AppMode.DataFolder; }
+        get { return folder ?? AppMode.DataFolder; }
+        set { folder = value; }
     }
 
     public static DataSet Load()
@@ -47,6 +49,16 @@ internal static class OperatorWork
     public static decimal Billing(decimal exact)
     {
         return Math.Max(0.5M, Math.Round(exact * 2M, MidpointRounding.AwayFromZero) / 2M);
+    }
+
+    public static TimeSpan Time(object value)
+    {
+        TimeSpan t; return TimeSpan.TryParse(Convert.ToString(value), out t) ? t : TimeSpan.Zero;
+    }
+
+    public static string TimeText(object value)
+    {
+        TimeSpan t; return TimeSpan.TryParse(Convert.ToString(value), out t) ? t.ToString(@"hh\:mm") : "--:--";
     }
 }
 
@@ -107,7 +119,7 @@ internal class OperatorForm : Form
         {
         var date=new DateTimePicker{Format=DateTimePickerFormat.Short};var plate=new TextBox{Text=Session.Plate};var type=new ComboBox{DropDownStyle=ComboBoxStyle.DropDown};type.Items.AddRange(new object[]{"Yakıt","Bakım","Tamir","Yol","Diğer"});type.Text="Yakıt";var amount=new NumericUpDown{Maximum=1000000000,DecimalPlaces=2,ThousandsSeparator=true};var description=new TextBox{Multiline=true,Height=65};var receipt=new ImagePicker{Dock=DockStyle.Top,Height=130};
         var panel=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,Padding=new Padding(24),AutoScroll=true};panel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,155));panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));Action<string,Control>add=(label,c)=>{panel.Controls.Add(new Label{Text=label,AutoSize=true,Padding=new Padding(0,9,0,0),Font=new Font("Segoe UI",10,FontStyle.Bold)});c.Dock=DockStyle.Top;c.Margin=new Padding(0,4,0,10);panel.Controls.Add(c);};
-        add("Tarih",date);add("Plaka (serbest)",plate);add("Gider türü",type);add("Tutar",amount);add("Açıklama",description);add("Fiş / belge fotoğrafı",receipt);var send=new RoundedButton{Text="Gider Bildirimini Gönder",Height=48,Dock=DockStyle.Top,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold)};send.Click+=(s,e)=>{try{if(string.IsNullOrWhiteSpace(plate.Text)||string.IsNullOrWhiteSpace(type.Text)||amount.Value<=0||string.IsNullOrWhiteSpace(receipt.Data))throw new Exception("Plaka, gider türü, tutar ve fiş fotoğrafını doldurun.");var d=OperatorData.Load();var r=d.Tables["OperatorGiderBildirimleri"].NewRow();r["Kimlik"]=Guid.NewGuid().ToString();r["Tarih"]=date.Value.Date;r["Plaka"]=plate.Text.Trim().ToUpper(new System.Globalization.CultureInfo("tr-TR"));r["Tür"]=type.Text.Trim();r["OperatorKullanici"]=Session.Username;r["OperatorAd"]=Session.OperatorName;r["Açıklama"]=description.Text.Trim();r["Tutar"]=amount.Value;r["Gorsel"]=receipt.Data;r["Durum"]="Bekliyor";r["KayitZamani"]=DateTime.Now;r["Güncelleme Zamanı"]=DateTime.UtcNow;d.Tables["OperatorGiderBildirimleri"].Rows.Add(r);OperatorData.Save(d,"Operatör gider bildirimi · "+Session.Username+" · "+r["Plaka"]);MessageBox.Show("Fotoğraflı gider bildirimi firma yöneticisine gönderildi.");f.Close();}catch(Exception ex){MessageBox.Show(ex.Message,"Gider Gönderilemedi");}};
+        add("Tarih",date);add("Plaka (serbest)",plate);add("Gider türü",type);add("Tutar",amount);add("Açıklama",description);add("Fiş / belge fotoğrafı",receipt);var send=new RoundedButton{Text="Gider Bildirimini Gönder",Height=48,Dock=DockStyle.Top,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold)};send.Click+=(s,e)=>{try{OfflineLicense.RequireWrite();if(string.IsNullOrWhiteSpace(plate.Text)||string.IsNullOrWhiteSpace(type.Text)||amount.Value<=0||string.IsNullOrWhiteSpace(receipt.Data))throw new Exception("Plaka, gider türü, tutar ve fiş fotoğrafını doldurun.");var d=OperatorData.Load();var r=d.Tables["OperatorGiderBildirimleri"].NewRow();r["Kimlik"]=Guid.NewGuid().ToString();r["Tarih"]=date.Value.Date;r["Plaka"]=plate.Text.Trim().ToUpper(new System.Globalization.CultureInfo("tr-TR"));r["Tür"]=type.Text.Trim();r["OperatorKullanici"]=Session.Username;r["OperatorAd"]=Session.OperatorName;r["Açıklama"]=description.Text.Trim();r["Tutar"]=amount.Value;r["Gorsel"]=receipt.Data;r["Durum"]="Bekliyor";r["KayitZamani"]=DateTime.Now;r["Güncelleme Zamanı"]=DateTime.UtcNow;d.Tables["OperatorGiderBildirimleri"].Rows.Add(r);OperatorData.Save(d,"Operatör gider bildirimi · "+Session.Username+" · "+r["Plaka"]);MessageBox.Show("Fotoğraflı gider bildirimi firma yöneticisine gönderildi.");f.Close();}catch(Exception ex){MessageBox.Show(ex.Message,"Gider Gönderilemedi");}};
         panel.Controls.Add(new Label());panel.Controls.Add(send);f.Controls.Add(panel);Theme.Style(f);f.ShowDialog(this);
         }
     }

@@ -42,6 +42,12 @@ class Program
    catch(Exception ex){File.WriteAllText("revision-failure.txt",ex.ToString());Environment.Exit(1);}
    return;
   }
+  if(args.Length>0&&args[0]=="--settings-test")
+  {
+   try{SettingsTests.Run();}
+   catch(Exception ex){File.WriteAllText("settings-failure.txt",ex.ToString());Environment.Exit(1);}
+   return;
+  }
   if(args.Length>0&&args[0]=="--excel-test")
   {
    try{ExcelTests.Run();}
@@ -58,6 +64,18 @@ class Program
   {
    try{OfferTemplateTests.Run();}
    catch(Exception ex){File.WriteAllText("offer-template-failure.txt",ex.ToString());Environment.Exit(1);}
+   return;
+  }
+  if(args.Length>0&&args[0]=="--offer-test")
+  {
+   try{MainForm.OfferTests.Run();}
+   catch(Exception ex){File.WriteAllText("offer-failure.txt",ex.ToString());Environment.Exit(1);}
+   return;
+  }
+  if(args.Length>0&&args[0]=="--operator-test")
+  {
+   try{MainForm.OperatorTests.Run();}
+   catch(Exception ex){File.WriteAllText("operator-failure.txt",ex.ToString());Environment.Exit(1);}
    return;
   }
   if(args.Length>0&&args[0]=="--v162-test")
@@ -106,6 +124,12 @@ class Program
   {
    try{AccountTests.Run();}
    catch(Exception ex){File.WriteAllText("account-failure.txt",ex.ToString());Environment.Exit(1);}
+   return;
+  }
+  if(args.Length>0&&args[0]=="--online-test")
+  {
+   try{OnlineTests.Run();}
+   catch(Exception ex){File.WriteAllText("online-failure.txt",ex.ToString());Environment.Exit(1);}
    return;
   }
   if(args.Length>0&&args[0]=="--test"){try{Tests();}catch(Exception ex){File.WriteAllText("test-failure.txt",ex.ToString());Environment.Exit(1);}return;}
@@ -231,6 +255,8 @@ static class AppMode
  public static string SettingsFolder{get{return Path.Combine(Root,"Ayarlar");}}
  public static string LicenseFolder{get{return Path.Combine(Root,"Lisans");}}
  public static string ProductName{get{return Demo?"FiloOne Demo":"WelriNor";}}
+ public static bool IsTractor=false,IsGrader=false,IsEarthworks=false;
+ public static string AmountHeader{get{return "Gelir";}}
 }
 
 class Store

@@ -18,7 +18,7 @@ using System.Windows.Forms;
  string id=Guid.NewGuid().ToString();
  var r=db.Tables["İşler"].NewRow();
  r["Kimlik"]=id;r["Tarih"]=n["Tarih"];r["Plaka"]=n["Plaka"];r["Müşteri"]=customer["Müşteri"];r["Şantiye"]=n["Yer"];r["İş"]=n["YapilanIs"];r["Operatör"]=n["OperatorAd"];
- r["Saat"]=billedHours.Value;r["Gelir"]=gross;r["Tahsilat"]=later.Checked?0m:paid.Value;r["KDV Oranı"]=later.Checked?0m:vat.Value;r["CariKimlik"]=customer["Kimlik"];r["FiyatDurumu"]=later.Checked?"Fiyatlandırma Bekliyor":"Fiyatlandırıldı";
+ r["Saat"]=billedHours.Value;r["Gelir"]=later.Checked?0m:gross;r["Kayıt Zamanı"]=DateTime.Now;r["Tahsilat"]=later.Checked?0m:paid.Value;r["KDV Oranı"]=later.Checked?0m:vat.Value;r["CariKimlik"]=customer["Kimlik"];r["FiyatDurumu"]=later.Checked?"Fiyatlandırma Bekliyor":"Fiyatlandırıldı";
  db.Tables["İşler"].Rows.Add(r);
  n["Durum"]="Aktarıldı";n["IsKimlik"]=id;
  Commit(before);
@@ -77,7 +77,7 @@ using System.Windows.Forms;
  var status=new ComboBox{Width=230,DropDownStyle=ComboBoxStyle.DropDownList};status.Items.AddRange(new object[]{"Tümü","Fatura bekliyor","Faturalandı"});
  var summary=new Label{AutoSize=true,Padding=new Padding(12,8,0,8)};
  var grid=new DataGridView{Dock=DockStyle.Fill,DataSource=table,ReadOnly=true,AllowUserToAddRows=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,RowHeadersVisible=false,BackgroundColor=Color.White,BorderStyle=BorderStyle.None};
- StyleGrid(grid);
+ FormatGrid(grid);
  Action refresh=()=>{string selected=Convert.ToString(status.SelectedItem);table.RowFilter=status.SelectedIndex<=0?"":"[Fatura Durumu] = '"+selected.Replace("'","''")+"'";decimal waiting=db.Tables["İşler"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Fatura Durumu"])=="Fatura bekliyor").Sum(r=>Convert.ToDecimal(r["Gelir"]));decimal billed=db.Tables["İşler"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Fatura Durumu"])=="Faturalandı").Sum(r=>Convert.ToDecimal(r["Gelir"]));summary.Text="Bekleyen: "+Theme.Money(waiting)+"   •   Faturalanan: "+Theme.Money(billed);};
  status.SelectedIndexChanged+=(s,e)=>refresh();
  grid.DataBindingComplete+=(s,e)=>{foreach(string x in new[]{"Kimlik","CariKimlik","Gorsel","Kayıt Zamanı","Güncelleme Zamanı","Fiyat Otomatik","Fatura Notu"})if(grid.Columns.Contains(x))grid.Columns[x].Visible=false;foreach(DataGridViewColumn c in grid.Columns){if(c.ValueType==typeof(decimal))c.DefaultCellStyle.Format="N2";if(c.ValueType==typeof(DateTime))c.DefaultCellStyle.Format="dd.MM.yyyy";}};
@@ -94,7 +94,7 @@ using System.Windows.Forms;
         void CustomerInvoicesDialog(string customerId){
  using(var f=Modal("Cari Faturaları")){
  var grid=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,RowHeadersVisible=false,BackgroundColor=Color.White,BorderStyle=BorderStyle.None};
- StyleGrid(grid);
+ FormatGrid(grid);
  Action refresh=()=>{grid.DataSource=CustomerInvoices(customerId);if(grid.Columns.Contains("Kimlik"))grid.Columns["Kimlik"].Visible=false;foreach(DataGridViewColumn c in grid.Columns)if(c.ValueType==typeof(decimal))c.DefaultCellStyle.Format="N2";};
  Func<DataRow> selected=()=>grid.CurrentRow==null?null:db.Tables["Faturalar"].Rows.Find(Convert.ToString(grid.CurrentRow.Cells["Kimlik"].Value));
  Button create=Button("Fatura Oluştur",()=>{CreateCustomerInvoice(customerId,f);refresh();});

@@ -24,8 +24,8 @@ internal partial class MainForm : Form {
                 dialog.Controls.Add(fields[i]);
             }
             Button saveButton = Button("Parolayı güncelle", () => {
-                new Authentication().ChangePassword(fields[0].Text, fields[1].Text, fields[2].Text);
-                dialog.DialogResult = DialogResult.OK;
+                Preferences.Change(fields[0].Text, fields[1].Text, fields[2].Text);
+                dialog.DialogResult = DialogResult.OK; dialog.Close();
             });
             saveButton.Location = new Point(24, 295);
             dialog.Controls.Add(saveButton);
@@ -151,6 +151,15 @@ internal partial class MainForm : Form {
             Padding = new Padding(3, 4, 0, 0)
         };
         customers = Grid();
+        customers.DataBindingComplete += delegate {
+            // Mono regenerates the columns when the grid is first shown: style them after every binding.
+            if (!customers.Columns.Contains("Kimlik")) return;
+            AddCustomerReminderColumn();
+            customers.Columns[ReminderColumn].DisplayIndex = customers.Columns["Müşteri"].DisplayIndex + 1;
+            customers.Columns["Kimlik"].Visible = false;
+            foreach (DataGridViewColumn c in customers.Columns)
+                if (c.ValueType == typeof(decimal)) c.DefaultCellStyle.Format = "N2";
+        };
         WireCustomerReminders();
         AddCustomerContextMenu();
         customers.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e) {
@@ -225,7 +234,7 @@ internal partial class MainForm : Form {
             overdue += b.Overdue; if (b.Net > 0) debtors++;
             if (!showArchived.Checked && !(bool)row["Aktif"]) continue;
             if (onlyDebtors.Checked && b.Net <= 0) continue;
-            if (customerSearch.Text.Length > 0 && Convert.ToString(row["Müşteri"]).IndexOf(customerSearch.Text, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
+            if (customerSearch.Text.Length > 0 && BusinessText.Upper(Convert.ToString(row["Müşteri"])).IndexOf(BusinessText.Upper(customerSearch.Text), StringComparison.Ordinal) < 0) continue;
             result.Rows.Add(row["Kimlik"], row["Müşteri"], row["Şirket Adı"], row["Telefon"],
                 Math.Max(0m, b.Net), Math.Max(0m, -b.Net), b.Recent, b.Overdue,
                 b.Net > 0 ? b.Oldest + " Gün" : "—", b.Status, (bool)row["Aktif"] ? "Aktif" : "Arşiv");
@@ -240,10 +249,6 @@ internal partial class MainForm : Form {
         result.DefaultView.Sort = sort;
         result = result.DefaultView.ToTable();
         customers.DataSource = result;
-        AddCustomerReminderColumn();
-        customers.Columns["Kimlik"].Visible = false;
-        foreach (DataGridViewColumn c in customers.Columns)
-            if (c.ValueType == typeof(decimal)) c.DefaultCellStyle.Format = "N2";
         foreach (DataGridViewRow r in customers.Rows) {
             if (Convert.ToString(r.Cells["Kimlik"].Value) != selectedId) continue;
             customers.CurrentCell = r.Cells["Müşteri"]; break;
@@ -253,7 +258,7 @@ internal partial class MainForm : Form {
     void EditCustomer(DataRow c) {
         OfflineLicense.RequireWrite();
         string customerId = c == null ? null : Convert.ToString(c["Kimlik"]);
-        Form dialog = new Form {
+        Form dialog = new AccountForm {
             Text = c == null ? "Müşteri Ekle" : "Müşteri Düzenle",
             ClientSize = new Size(510, 390), StartPosition = FormStartPosition.CenterParent, Font = Font
         };
@@ -281,7 +286,8 @@ internal partial class MainForm : Form {
             BusinessText.Attach(name); BusinessText.Attach(company);
             Button button = Button("Kaydet", () => {
                 DataSet before = db.Copy();
-                Commit(li => Customers.Record(db, customerId, name.Text, company.Text, phone.Text, active.Checked, (string)li.Tag("Kimlik")), "Cariler");
+                Customers.Record(db, customerId, name.Text, company.Text, phone.Text, active.Checked, Guid.NewGuid().ToString());
+                Commit(before);
                 dialog.DialogResult = DialogResult.OK;
             });
             button.Location = new Point(24, 318);
@@ -346,7 +352,7 @@ internal partial class MainForm : Form {
                 });
                 Button restore = Button("Aktife Al", () => {
                     DataSet before = db.Copy();
-                    c["Aktif"] = true; c["PasifTarihi"] = DBNull.Value;
+                    c["Aktif"] = true; c["PasifTarihi"] = DateTime.MinValue;
                     Commit(before);
                     dialog.DialogResult = DialogResult.OK;
                 });

@@ -10,6 +10,11 @@ internal static class Theme
     public static void Use(int argb) { Teal=Color.FromArgb(argb); Bg=Blend(Teal,Color.White,.965); Line=Blend(Teal,Color.White,.82); Hover=Blend(Teal,Color.White,.94); Selection=Blend(Teal,Color.White,.82); }
     static Color Blend(Color a,Color b,double amount){return Color.FromArgb((int)(a.R*(1-amount)+b.R*amount),(int)(a.G*(1-amount)+b.G*amount),(int)(a.B*(1-amount)+b.B*amount));}
     public static Color AccentText { get { return Teal; } }
+    public static Color Card { get { return Surface; } }
+    public static Color Panel { get { return Surface; } }
+    public static Color MutedInk { get { return Muted; } }
+    public static Button ButtonText(Button b) { b.Font=new Font("Segoe UI",9.5f,FontStyle.Bold); b.ForeColor=Ink; b.TextAlign=ContentAlignment.MiddleCenter; b.UseMnemonic=false; return b; }
+    public static void ApplyAnimated(Control root,bool on) { if(root is AnimatedSidebar) ((AnimatedSidebar)root).Animated=on; foreach(Control c in root.Controls) ApplyAnimated(c,on); }
     public static void Style(Control c)
     {
         bool brand = Convert.ToString(c.Tag)=="brand", secondary = Convert.ToString(c.Tag)=="secondary";
@@ -41,6 +46,7 @@ internal static class Theme
         foreach(Control ch in c.Controls) Style(ch); c.Invalidate();
     }
     public static string Money(decimal value) { return value.ToString("N2")+" TL"; }
+    public static string PortHours(double hours) { return hours.ToString("N1")+" saat"; }
     public static void Text(Graphics g,string text,Font font,Color color,Rectangle bounds) { DrawFitted(g,text,font,bounds,color,TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix|TextFormatFlags.VerticalCenter); }
     public static void DrawFitted(Graphics g,string text,Font font,Rectangle bounds,Color color,TextFormatFlags flags)
     {

@@ -44,7 +44,7 @@ partial class MainForm : Form
         actions.Controls.Add(OperatorAction("WhatsApp Formu", 15, WhatsAppSelectedSubmission, 165));
         actions.Controls.Add(OperatorAction("Bildirimi Reddet", 17, RejectSubmission, 165));
         actions.Controls.Add(OperatorAction("Gider Onayları", 4, ShowExpenseApprovals, 150));
-        actions.Controls.Add(OperatorAction("Duyuru Gönder", 16, ShowAnnouncementComposer, 150));
+        actions.Controls.Add(OperatorAction("Duyuru Gönder", 16, NewAnnouncement, 150));
         actions.Controls.Add(OperatorAction("Yenile", 18, RefreshSubmissions, 115));
 
         var table = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 12, 0, 0), BackColor = Theme.Bg };
@@ -222,8 +222,8 @@ partial class MainForm : Form
             var billedHours = new NumericUpDown { Minimum = 0.5M, Maximum = 24, DecimalPlaces = 1, Increment = 0.5M, Value = hours, Location = new Point(25, 265), Width = 445 };
             var vatTotal = new Label { Location = new Point(25, 305), Size = new Size(445, 42), ForeColor = Theme.Teal, Font = new Font("Segoe UI", 10, FontStyle.Bold) };
             var later = new CheckBox { Text = "Daha Sonra Fiyatlandır", AutoSize = true, Location = new Point(25, 357), Font = new Font("Segoe UI", 10, FontStyle.Bold) };
-            Func<decimal> grossIncome = () => (vat.Value == 0 ? Math.Round(gross.Value - paid.Value, 2) : Math.Round((gross.Value - paid.Value) / (1 + vat.Value / 100), 2));
-            Action updateVat = () => vatTotal.Text = "KDV Dahil Toplam: " + (later.Checked ? "0.00" : (grossIncome() * (1 + vat.Value / 100)).ToString("N2")) + " TL";
+            Func<decimal> grossIncome = () => Math.Round(gross.Value * (1 + vat.Value / 100), 2);
+            Action updateVat = () => vatTotal.Text = "KDV Dahil Toplam: " + (later.Checked ? "0.00" : grossIncome().ToString("N2")) + " TL";
             Action state = () => { var enabled = !later.Checked; gross.Enabled = enabled; paid.Enabled = enabled; vat.Enabled = enabled; billedHours.Enabled = enabled; updateVat(); };
             later.CheckedChanged += (s, e) => state();
             gross.ValueChanged += (s, e) => updateVat(); vat.ValueChanged += (s, e) => updateVat();
@@ -231,29 +231,26 @@ partial class MainForm : Form
             form.Controls.AddRange(new Control[] { new Label { Text = "Gelir (KDV hariç) (TL)", Location = new Point(25,25), AutoSize=true }, gross, new Label { Text = "Tahsilat (TL)", Location = new Point(25,95), AutoSize=true }, paid, new Label { Text = "KDV Oranı (%)", Location = new Point(25,165), AutoSize=true }, vat, new Label { Text = "Fiyatlandırılacak Süre (yarım / tam saat)", Location = new Point(25,235), AutoSize=true }, billedHours, vatTotal, later, new Label { Text="Bu seçenek işaretlenirse kayıt Günlük İşler'e aktarılır ve fiyatlandırma bekleyen olarak görünür.", Location=new Point(25,390), Size=new Size(445,45) } });
             var save = Button("Onayla ve Aktar", () =>
             {
-                decimal income = later.Checked ? 0 : Math.Max(0, grossIncome());
+                try {
+                if (!later.Checked && OperatorWork.Billing(billedHours.Value) != billedHours.Value) { billedHours.Value = OperatorWork.Billing(billedHours.Value); MessageBox.Show(this, "Fiyatlandırılacak süre " + billedHours.Value + " saat olarak düzeltildi. Yarım-tam saat kuralı uygulandı.", "Operatör Çalışma Süresi Düzeltildi", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+                TransferNotification(notificationId, form, gross, paid, vat, billedHours, later, grossIncome);
                 decimal paidAmount = later.Checked ? 0 : paid.Value;
-                int serviceId = row["IsKimlik"] == DBNull.Value ? 0 : Convert.ToInt32(row["IsKimlik"]);
-                string inconsistency; decimal adjustedHours = OperatorWork.AdjustBilledHours(db, notificationId, serviceId, billedHours.Value, billedHours.Minimum, out inconsistency);
-                if (!string.IsNullOrEmpty(inconsistency)) MessageBox.Show(this, inconsistency + " Yarım-tam saat kuralı uygulandı.", "Operatör Çalışma Süresi Düzeltildi", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                DataTable accept = db.Tables["OperatorBildirimleri"].Clone(); accept.ImportRow(row);
-                foreach (var item in OperatorWork.Accept(db, accept, income, paidAmount, vat.Value, adjustedHours)) Audit.Event("Operatör Çalışması Aktarıldı", "İş: " + item.Key + " · Bildirim: " + notificationId);
-                var service = db.Tables["GunlukIsler"].Rows.Find(serviceId);
+                var service = db.Tables["İşler"].Rows.Find(row["IsKimlik"]);
                 if (service == null) throw new Exception("Oluşturulan günlük iş kaydı okunamadı.");
-                string summary = Convert.ToDateTime(service["Tarih"]).ToString("dd.MM.yyyy") + " tarihinde " + OperatorWork.TimeText(service["Baslangic"]) + "-" + OperatorWork.TimeText(service["Bitis"]) + " arasında " + Convert.ToString(service["YapilanIs"]);
+                string summary = Convert.ToDateTime(service["Tarih"]).ToString("dd.MM.yyyy") + " tarihinde " + OperatorWork.TimeText(row["Baslangic"]) + "-" + OperatorWork.TimeText(row["Bitis"]) + " arasında " + Convert.ToString(service["İş"]);
                 string body = "İş özeti: " + summary
-                    + "\nTahmini Operatör Maliyeti: " + Convert.ToDecimal(service["TahminiMaliyet"]).ToString("N2") + " TL"
                     + "\nKDV Oranı: %" + vat.Value
                     + (later.Checked ? "\nFiyat: Daha sonra fiyatlandırılacak" : "\nGelir: " + grossIncome().ToString("N2") + " TL\nTahsilat: " + paidAmount.ToString("N2") + " TL");
-                MessageBox.Show(this, "İş günlük çalışmalara aktarıldı.\n\n" + summary + "\nTahmini Operatör Maliyeti: " + Convert.ToDecimal(service["TahminiMaliyet"]).ToString("N2") + " TL" + (later.Checked ? "\nFiyat: Daha sonra fiyatlandırılacak" : "\nGelir: " + grossIncome().ToString("N2") + " TL"), "Aktarım Tamamlandı", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, "İş günlük çalışmalara aktarıldı.\n\n" + summary + (later.Checked ? "\nFiyat: Daha sonra fiyatlandırılacak" : "\nGelir: " + grossIncome().ToString("N2") + " TL"), "Aktarım Tamamlandı", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 form.Close();
                 if (MessageBox.Show(this, "Müşteriye paylaşmak için WhatsApp açılsın mı?", "WhatsApp Paylaş", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                    WhatsAppSubmission.Open(Convert.ToString(row["Telefon"]), "Yapılan İş Bilgisi", body, UserImages.Decode(Convert.ToString(row["Gorsel"])) != null ? row : null);
+                    WhatsAppSubmission(row, body);
+                } catch (Exception x) { MessageBox.Show(this, x.Message, "Aktarım Yapılamadı"); }
             });
             save.SetBounds(25, 465, 200, 43);
             var share = Button("WhatsApp Paylaş", () =>
             {
-                try { WhatsAppSubmission.Open(Convert.ToString(row["Telefon"]), Convert.ToString(row["Plaka"]) + " Yapılan İş", WhatsAppSubmission.Report(this, row), UserImages.Decode(Convert.ToString(row["Gorsel"])) != null ? row : null); }
+                try { WhatsAppSubmission(row); }
                 catch (Exception x) { MessageBox.Show(this, x.Message, "WhatsApp Açılamadı"); }
             });
             share.SetBounds(240, 465, 230, 43); share.BackColor = Color.FromArgb(21,128,61);
@@ -278,21 +275,9 @@ partial class MainForm : Form
 
     void BuildOperatorUsers()
     {
-        var page = new TabPage("Operatör Kullanıcıları") { BackColor = Theme.Bg };
+        var page = new TabPage("Operatör Kullanıcıları") { BackColor = Theme.Bg, Padding = new Padding(18) };
         tabs.TabPages.Add(page);
-        var grid = Grid();
-        Action refreshHere = () =>
-        {
-            if (!db.Tables.Contains("OperatorHesaplari")) db.Tables.Add(OperatorAccounts.Create());
-            DataTable view = db.Tables["OperatorHesaplari"].Copy();
-            view.Columns.Add("Operatör", typeof(string));
-            foreach (DataRow row in view.Rows) row["Operatör"] = db.Tables["Operatorler"].Rows.Find(row["OperatorKimlik"])?["Ad"] ?? "-";
-            grid.DataSource = view;
-            grid.Columns["OperatorKimlik"].Visible = false; grid.Columns["Operatör"].DisplayIndex = 0;
-        };
-        var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 70, Padding = new Padding(10) };
-        actions.Controls.Add(Button("+ Operatör Kullanıcısı", () => { RunChange("Operatör Kullanıcısı Eklendi", "", a => { if (!db.Tables.Contains("OperatorHesaplari")) { db.Tables.Add(OperatorAccounts.Create()); a.NewRows("OperatorHesaplari"); } OperatorUserEditor.Open(this, db, -1); if (a.NewRows("OperatorHesaplari").Count == 0) throw new Exception("Kullanıcı kaydı oluşturulamadı."); }); refreshHere(); }));
-        actions.Controls.Add(Button("Düzenle / Parola Yenile", () => { if (grid.CurrentRow == null) return; int id = (int)grid.CurrentRow.Cells["OperatorKimlik"].Value; RunChange("Operatör Kullanıcısı Güncellendi", "Kimlik: " + id, a => { if (!db.Tables.Contains("OperatorHesaplari")) db.Tables.Add(OperatorAccounts.Create()); OperatorUserEditor.Open(this, db, id); }); refreshHere(); }));
-        page.Controls.Add(grid); page.Controls.Add(actions); refreshHere();
+        page.Controls.Add(OperatorUsersGrid());
+        page.Controls.Add(new Label { Text = "Operatör Kullanıcıları", Dock = DockStyle.Top, Height = 58, Font = new Font("Segoe UI", 22, FontStyle.Bold), ForeColor = Theme.Ink });
     }
 }

@@ -58,10 +58,7 @@ internal partial class MainForm : Form
                 });
                 Button activate = Button("Aktife Al", delegate
                 {
-                    DataRowView active = (DataRowView)machinesGrid.CurrentRow.DataBoundItem;
-                    active.EndEdit();
-                    machine["Aktif"] = true;
-                    RefreshMachines();
+                    new MachineRestoreScope { dialog = new ArchivedMachineDialogScope { f = f }, machine = machine, owner = this }.Restore();
                 });
                 activate.Location = new Point(535, 8);
                 activate.Size = new Size(130, 36);
@@ -147,38 +144,7 @@ internal partial class MainForm : Form
             });
             Button combine = Button("Geçmişi Taşı ve Birleştir", delegate
             {
-                if (source.SelectedIndex == target.SelectedIndex)
-                {
-                    MessageBox.Show("Farklı iki makine seçmelisiniz.", "Makine Birleştirme");
-                    return;
-                }
-                DataRow old = active[source.SelectedIndex];
-                DataRow current = active[target.SelectedIndex];
-                if (MessageBox.Show(
-                    "Bütün kayıtlar “" + current["Plaka"] + "” makinesine taşınacak ve “" + old["Plaka"] + "” kaldırılacak. Devam edilsin mi?",
-                    "Makine Birleştirme",
-                    MessageBoxButtons.YesNo,
-                    MessageBoxIcon.Warning,
-                    MessageBoxDefaultButton.Button2) != DialogResult.Yes)
-                    return;
-                string oldId = Convert.ToString(old["Kimlik"]), newId = Convert.ToString(current["Kimlik"]);
-                Action<string, string> move = delegate(string table, string column)
-                {
-                    if (!db.Tables.Contains(table) || !db.Tables[table].Columns.Contains(column)) return;
-                    foreach (DataRow row in db.Tables[table].Rows)
-                        if (Convert.ToString(row[column]) == oldId) row[column] = newId;
-                };
-                move("İşler", "Makine Kimliği");
-                move("Giderler", "Makine Kimliği");
-                move("BakımBildirimleri", "Makine Kimliği");
-                old.Delete();
-                RefreshMachines();
-                RefreshJobs();
-                RefreshExpenses();
-                RefreshMaintenance();
-                tabs.SelectedIndex = 3;
-                MessageBox.Show("Makine kayıtları tek karta birleştirildi.", "Makine Birleştirme");
-                f.Close();
+                new MachineMergeScope { dialog = new MachineMergeDialogScope { f = f }, data = new MachineMergeData { active = active, owner = this }, source = source, target = target }.Merge();
             });
             combine.SetBounds(28, 282, 250, 46);
             f.Controls.Add(combine);
@@ -249,7 +215,7 @@ internal partial class MainForm : Form
                 row["Birim"] = "Adet";
         foreach (DataRow offer in db.Tables["Teklifler"].Rows)
         {
-            bool has = items.Rows.Cast<DataRow>().Any(r => Convert.ToString(r["TeklifKimliği"]) == Convert.ToString(offer["Kimlik"]));
+            bool has = items.Rows.Cast<DataRow>().Any(r => Convert.ToString(r["TeklifKimlik"]) == Convert.ToString(offer["Kimlik"]));
             if (!has && !string.IsNullOrWhiteSpace(Convert.ToString(offer["Açıklama"])))
                 items.Rows.Add(Guid.NewGuid().ToString(), offer["Kimlik"], 1,
                     offer["Açıklama"], offer["Miktar"], "Adet", offer["Birim Fiyat"]);
@@ -261,7 +227,7 @@ internal partial class MainForm : Form
         DataTable result = db.Tables["TeklifKalemleri"].Clone();
         if (offer != null)
             foreach (DataRow row in db.Tables["TeklifKalemleri"].Rows.Cast<DataRow>()
-                .Where(x => Convert.ToString(x["TeklifKimliği"]) == Convert.ToString(offer["Kimlik"]))
+                .Where(x => Convert.ToString(x["TeklifKimlik"]) == Convert.ToString(offer["Kimlik"]))
                 .OrderBy(x => Convert.ToInt32(x["Sıra"]))) result.ImportRow(row);
         foreach (DataRow row in result.Rows)
             if (row.IsNull("Birim") || string.IsNullOrWhiteSpace(Convert.ToString(row["Birim"]))) row["Birim"] = "Adet";

@@ -201,8 +201,8 @@ internal partial class MainForm : Form
         accountTotals.Text = t.Rows.Count + " müşteri listeleniyor  ·  Bakiyeler " +
                              (displayAll ? "bugün" : displayTo.ToString("dd.MM.yyyy")) +
                              " itibarıyla  ·  “Dönemde tahsil edilen” seçili tarih aralığına göre";
-        accountAging.Recent = Math.Max(0, openTotal - overdueTotal);
-        accountAging.Overdue = overdueTotal;
+        accountAging.Recent = Program.Sum(t, "0–7 Gün");
+        accountAging.Overdue = Program.Sum(t, "7+ Gün");
         accountAging.Invalidate();
         var ranked = t.Rows.Cast<DataRow>()
             .Where(r => (decimal)r["Alacağımız"] > 0m)
@@ -307,7 +307,7 @@ internal partial class MainForm : Form
             timer.Tick += delegate
             {
                 timer.Stop();
-                var dialog = System.Windows.Forms.Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "Toplu WhatsApp Hatırlatması");
+                var dialog = System.Windows.Forms.Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "WhatsApp Ödeme Hatırlatması");
                 if (dialog == null) return;
                 dialog.Close();
             };

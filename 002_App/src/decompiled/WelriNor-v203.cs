@@ -21,6 +21,14 @@ internal partial class MainForm : Form
         }));
 	}
 
+	private sealed class ba
+	{
+		public string xml;
+		public long generation;
+		public MainForm agf;
+		public void agg() { if (OnlineLiveSync.CanApplyIncoming(generation)) agf.ApplyOnlineXml(xml, generation); }
+	}
+
 	private void OnFormClosedStopSync(object o, FormClosedEventArgs e)
 	{
 		onlineSyncTimer.Stop();

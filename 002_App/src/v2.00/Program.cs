@@ -79,7 +79,7 @@ internal partial class MainForm : Form
             for (int i = 0; i < fields.Length; i++) {
                 Panel cell = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 16, 0), BackColor = Color.White };
                 fields[i] = new TextBox { Text = values[i], Dock = DockStyle.Top, MaxLength = limits[i],
-                    UseSystemPasswordChar = i == 4, Font = new Font("Segoe UI", 10) };
+                    UseSystemPasswordChar = i == 4, Font = new Font("Segoe UI", 10), Name = i == 0 ? "gfield4" : i == 4 ? "pass" : "profile" + i };
                 cell.Controls.Add(fields[i]);
                 cell.Controls.Add(new Label { Text = labels[i], Dock = DockStyle.Top, Height = 24,
                     Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Theme.Ink, TextAlign = ContentAlignment.BottomLeft });
@@ -103,12 +103,13 @@ internal partial class MainForm : Form
             };
             advancedFleet.Visible = false;
             profileStatus = new Label {
-                AutoSize = false, Size = new Size(420, 26), ForeColor = Color.FromArgb(21, 128, 61),
+                AutoSize = false, Location = new Point(606, 305), Size = new Size(420, 26), ForeColor = Color.FromArgb(21, 128, 61),
                 Font = new Font("Segoe UI", 9f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft
             };
             profileCard.Controls.Add(profileStatus);
             Action profileSaveRun = delegate { SaveProfile(new[] { fields[0], fields[1], fields[2], fields[3], fields[4] }, image, monthlyView, advancedFleet, profileStatus); };
             Button profileSave = makeMenuItem("Profili Kaydet", profileSaveRun, 5);
+            profileSave.Name = "save"; profileSave.Location = new Point(378, 296);
             profileCard.Controls.Add(profileSave);
 
             securityGroup = new SettingsGroup("Güvenlik ve giriş");
@@ -139,14 +140,13 @@ internal partial class MainForm : Form
             SettingRow jobFieldsRow = null;
             monthlyRow = viewGroup.Add(3, "Aylık Görünüm", "Özet ve raporlarda yalnızca içinde bulunulan ayı göster", delegate { ToggleMonthlyOverview(); });
             monthlyRow.IsToggle = true; monthlyRow.Checked = Preferences.MonthlyView;
-            advancedRow = viewGroup.Add(0, "Gelişmiş Filo Modu", "Araç türü, fiyat birimi ve miktara göre otomatik fiyatlandırma", delegate { ToggleAdvancedFleetFeatures(); });
+            advancedRow = viewGroup.Add(0, "Gelişmiş Filo Modu", "Araç türü, fiyat birimi ve miktara göre otomatik fiyatlandırma", delegate { ToggleAdvancedFleetFeatures(); jobFieldsRow.Visible = Preferences.AdvancedFleet; viewGroup.Relayout(); });
             advancedRow.IsToggle = true; advancedRow.Checked = Preferences.AdvancedFleet;
             SettingRow motionRow = null;
             motionRow = viewGroup.Add(10, "Hareketli Menü Arka Planı", "Sol menüde yavaşça süzülen ışık efekti", delegate {
-                Preferences.AnimatedSidebar = !Preferences.AnimatedSidebar;
-                Theme.ApplyAnimated(tabs, Preferences.AnimatedSidebar);
+                Preferences.SaveAnimatedSidebar(!Preferences.AnimatedSidebar);
+                Theme.ApplyAnimated(this, Preferences.AnimatedSidebar);
                 Theme.ApplyAnimated(f, Preferences.AnimatedSidebar);
-                Preferences.Save();
                 if (motionRow != null) motionRow.Checked = Preferences.AnimatedSidebar;
             });
             motionRow.IsToggle = true; motionRow.Checked = Preferences.AnimatedSidebar;
@@ -190,7 +190,7 @@ internal partial class MainForm : Form
             backupGroup.Add(6, "Tam Yedek Al", "Tüm kayıtları, ayarları ve operatör hesaplarını tek bir yedek dosyasına kaydedin", () => Backup());
             backupGroup.Add(18, "Yedeği Geri Yükle", "Daha önce aldığınız bir yedek dosyasını geri yükleyin", () => Restore());
             SettingsGroup dangerGroup = new SettingsGroup("Tehlikeli işlem");
-            SettingRow resetRow = dangerGroup.Add(17, "Tüm Verileri Sıfırla", "Makine, iş, gider, cari ve operatör kayıtlarını kalıcı olarak siler; geri alınamaz", ResetAllData);
+            SettingRow resetRow = dangerGroup.Add(17, "Tüm Verileri Sıfırla", "Makine, iş, gider, cari ve operatör kayıtlarını kalıcı olarak siler; geri alınamaz", () => ResetAllData(f));
             resetRow.Danger = true;
             Label backupInfo = new Label {
                 Text = "Öneri: Her hafta sonu bir tam yedek alın ve yedek dosyasını bilgisayar dışında (USB bellek, bulut) saklayın.",
@@ -233,13 +233,9 @@ internal partial class MainForm : Form
             machineLabel.SelectedItem = Preferences.JobMachineLabel;
             if (machineLabel.SelectedIndex < 0) machineLabel.SelectedItem = "Makine / Plaka";
             Button save = Button("Kaydet", delegate {
-                Preferences.JobFieldWork = work.Checked;
-                Preferences.JobFieldOperator = op.Checked;
-                Preferences.JobFieldSite = site.Checked;
-                Preferences.JobFieldVat = vat.Checked;
-                Preferences.JobMachineLabel = machineLabel.SelectedItem == null ? "Makine / Plaka" : machineLabel.SelectedItem.ToString();
-                Preferences.Save();
-                if (tab == "Yeni İş Kaydı" || tab == "İşler") Refresh();
+                Preferences.SaveJobFields(work.Checked, op.Checked, site.Checked, vat.Checked,
+                    machineLabel.SelectedItem == null ? "Makine / Plaka" : machineLabel.SelectedItem.ToString());
+                if (tabs.SelectedIndex == 3) Refresh();
                 f.Close();
             }); save.Location = new Point(28, 340);
             f.Controls.AddRange(new Control[] { title, sub, work, op, site, vat, why, machineLabel, save });

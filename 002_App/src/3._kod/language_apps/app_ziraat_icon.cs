@@ -37,14 +37,12 @@ internal partial class MainForm : Form {
         fleet.Controls.Clear();
         string query = search.Text.Trim();
         var rows = db.Tables["Makineler"].Rows.Cast<DataRow>()
-            .Where(r => query == "" || Text(r, "Plaka").IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0
-                     || Text(r, "Model").IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0
-                     || Text(r, "Operatör").IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0)
+            .Where(r => IsActiveMatch(r, query))
             .OrderBy(r => Convert.ToInt32(r["Sıra"])).ThenBy(r => (string)r["Plaka"]).ToArray();
         fleetCount.Text = rows.Length + " makine  ·  Sıralamanıza göre";
         foreach (var r in rows) {
             string p = (string)r["Plaka"];
-            var jobs = db.Tables["İşler"].Rows.Cast<DataRow>().Where(x => x["Makine"].Equals(p)).ToArray();
+            var jobs = db.Tables["İşler"].Rows.Cast<DataRow>().Where(x => x["Plaka"].Equals(p)).ToArray();
             var card = new MachineCard {
                 Sequence = Convert.ToInt32(r["Sıra"]),
                 ModelImage = UserImages.Decode(Convert.ToString(r["Gorsel"])),
@@ -52,7 +50,7 @@ internal partial class MainForm : Form {
                 Model = (Preferences.AdvancedFleet && !string.IsNullOrWhiteSpace(Convert.ToString(r["Araç Türü"])) ? Convert.ToString(r["Araç Türü"]) + " · " : "") + (string)r["Model"],
                 Operator = (string)r["Operatör"],
                 Income = jobs.Sum(x => (decimal)x["Gelir"]), Paid = jobs.Sum(x => Accounts.Paid(db, x)),
-                Cost = db.Tables["Giderler"].Rows.Cast<DataRow>().Where(x => x["Makine"].Equals(p)).Sum(x => (decimal)x["Tutar"]),
+                Cost = db.Tables["Giderler"].Rows.Cast<DataRow>().Where(x => x["Plaka"].Equals(p)).Sum(x => (decimal)x["Tutar"]),
                 Jobs = jobs.Length,
                 Recent = jobs.Length == 0 ? "" : jobs.Max(x => (DateTime)x["Tarih"]).ToString("dd.MM.yyyy"),
                 AccessibleName = p + " makine detayını aç"
@@ -128,13 +126,14 @@ internal partial class MainForm : Form {
             rangeTo.ValueChanged += (s, e) => refreshRange();
             Action refresh = () => {
                 heading.Text = TitleBox(db.Tables["Makineler"].Rows.Find(p), p);
-                var jobRows = db.Tables["İşler"].Rows.Cast<DataRow>().Where(r => r["Makine"].Equals(p)).ToArray();
+                var jobRows = db.Tables["İşler"].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p)).ToArray();
                 stats.Text = "  " + jobRows.Length + " iş  ·  Gelir " + Theme.Money(jobRows.Sum(r => (decimal)r["Gelir"])) + "  ·  Tahsil "
-                    + Theme.Money(jobRows.Sum(r => Accounts.Paid(db, r))) + "  ·  Gider " + Theme.Money(db.Tables["Giderler"].Rows.Cast<DataRow>().Where(r => r["Makine"].Equals(p)).Sum(r => (decimal)r["Tutar"])) + "  ·  ";
-                MachinePanelData(p);
+                    + Theme.Money(jobRows.Sum(r => Accounts.Paid(db, r))) + "  ·  Gider " + Theme.Money(db.Tables["Giderler"].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p)).Sum(r => (decimal)r["Tutar"])) + "  ·  ";
+                stats.Text += MachinePanelData(p);
                 jobs.DataSource = MachineRows("İşler", p);
                 costs.DataSource = MachineRows("Giderler", p);
-                hoursChart.SetLabels(new[] { jobsPage.Text, costsPage.Text }, new[] { jobs.Rows.Count, costs.Rows.Count });
+                FormatGrid(jobs); FormatGrid(costs);
+                hoursChart.SetLabels(new[] { "Bu ay", "Tüm kayıtlar" }, new[] { MachineWorkHours(p, new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.MaxValue), MachineWorkHours(p, null, DateTime.MaxValue) });
                 refreshRange();
             };
             Action export = () => {
@@ -142,12 +141,13 @@ internal partial class MainForm : Form {
                     new MachinePrint(db, picker.Request, p);
             };
             tools.Controls.Add(Button("Yazdır", export));
-            tools.Controls.Add(Button("Excel / CSV", () => ExportCurrent(tabs.SelectedTab == costsPage ? "Giderler" : tabs.SelectedTab == reportPage ? "Makineler" : "İşler", "")));
-            var jobButton = Button("+  İş ekle", () => Edit("İşler", null, p)); jobButton.BackColor = Theme.Teal; jobButton.ForeColor = Color.White;
+            tools.Controls.Add(Button("Excel / CSV", () => ExportCurrent(tabs.SelectedTab == costsPage ? "Giderler" : tabs.SelectedTab == reportPage ? "Makineler" : "İşler", p)));
+            Action editMachine = () => { DataRow edited = db.Tables["Makineler"].Rows.Find(p); if (edited != null) Edit("Makineler", edited); DataRow machine = db.Tables["Makineler"].Rows.Find(p); if (machine == null || !Convert.ToBoolean(machine["Aktif"])) f.Close(); else refresh(); };
+            var jobButton = Button("+  İş ekle", () => { Edit("İşler", null, p); refresh(); }); jobButton.BackColor = Theme.Teal; jobButton.ForeColor = Color.White;
             tools.Controls.Add(jobButton);
-            tools.Controls.Add(Button("+  Gider ekle", () => Edit("Giderler", null, p)));
-            tools.Controls.Add(Button("Makineyi düzenle", () => Edit("Makineler", db.Tables["Makineler"].Rows.Find(p), null, f)));
-            tools.Controls.Add(Button("Seçili kaydı düzenle", () => { if (tabs.SelectedTab == jobsPage) Edit("İşler", SelectedRow(jobs)); else if (tabs.SelectedTab == costsPage) Edit("Giderler", SelectedRow(costs)); else Edit("Makineler", db.Tables["Makineler"].Rows.Find(p), null, f); }));
+            tools.Controls.Add(Button("+  Gider ekle", () => { Edit("Giderler", null, p); refresh(); }));
+            tools.Controls.Add(Button("Makineyi düzenle", editMachine));
+            tools.Controls.Add(Button("Seçili kaydı düzenle", () => { if (tabs.SelectedTab == jobsPage) Edit("İşler", SelectedRow(jobs)); else if (tabs.SelectedTab == costsPage) Edit("Giderler", SelectedRow(costs)); else { editMachine(); return; } refresh(); }));
             f.Controls.Add(tabs); f.Controls.Add(tools); f.Controls.Add(machineHeader);
             f.Shown += (s, e) => refresh();
             Theme.Style(f);
@@ -157,7 +157,7 @@ internal partial class MainForm : Form {
     DataTable MachineRows(string name, string p) {
         var t = db.Tables[name].Clone();
         t.ExtendedProperties["ReportTitle"] = name + " · " + p + (displayAll ? "" : " · " + DisplayPeriodText());
-        foreach (DataRow r in db.Tables[name].Rows.Cast<DataRow>().Where(r => r["Makine"].Equals(p)).OrderByDescending(r => (DateTime)r["Tarih"]))
+        foreach (DataRow r in db.Tables[name].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p)).OrderByDescending(r => (DateTime)r["Tarih"]))
             t.ImportRow(r);
         return t;
     }
@@ -169,7 +169,7 @@ internal partial class MainForm : Form {
         bool opened = false;
         using (var timer = new Timer { Interval = 300 }) {
             timer.Tick += (s, e) => {
-                foreach (Form f in Application.OpenForms)
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
                     if (f != this) { opened = true; f.Close(); }
                 timer.Stop();
             };
@@ -185,7 +185,7 @@ internal partial class MainForm : Form {
         bool opened = false;
         using (var timer = new Timer { Interval = 250 }) {
             timer.Tick += (sender, eventArgs) => {
-                foreach (Form form in Application.OpenForms)
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
                     if (form != this) { opened = true; form.Close(); }
                 timer.Stop();
             };
@@ -289,6 +289,7 @@ public void RunLaptopPreview() { RunLayoutPreview(1366, 768, 3, "laptop-layout-p
         b.HeaderNow = new Font(b.Header.FontFamily, Math.Max(7f, b.Header.SizeInPoints * scale), b.Header.Style, GraphicsUnit.Point);
         grid.SuspendLayout();
         grid.DefaultCellStyle = new DataGridViewCellStyle(grid.DefaultCellStyle) { Font = b.CellNow };
+        foreach (DataGridViewColumn c in grid.Columns) if (c.DefaultCellStyle.Font != null) c.DefaultCellStyle.Font = new Font(b.CellNow, c.DefaultCellStyle.Font.Style);
         grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle(grid.ColumnHeadersDefaultCellStyle) { Font = b.HeaderNow };
         int rowHeight = Math.Max(22, (int)Math.Round(b.RowHeight * scale));
         grid.RowTemplate.Height = rowHeight;

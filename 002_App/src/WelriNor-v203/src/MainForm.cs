@@ -35,13 +35,13 @@ internal partial class MainForm:Form{
     var company=new TextBox{Text=Convert.ToString(r["Firma"])};
     var place=new TextBox{Text=Convert.ToString(r["Yer"])};
     var work=new TextBox{Text=Convert.ToString(r["YapilanIs"]),Multiline=true,Height=65};
-    var startBox=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="HH:mm",ShowUpDown=true,Value=DateTime.Today.Add(TimeSpan.Parse(Convert.ToString(r["Baslangic"])))};
-    var endBox=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="HH:mm",ShowUpDown=true,Value=DateTime.Today.Add(TimeSpan.Parse(Convert.ToString(r["Bitis"])))};
+    var startBox=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="HH:mm",ShowUpDown=true,Value=DateTime.Today.Add(OperatorWork.Time(r["Baslangic"]))};
+    var endBox=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="HH:mm",ShowUpDown=true,Value=DateTime.Today.Add(OperatorWork.Time(r["Bitis"]))};
     var panel=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,Padding=new Padding(22),AutoScroll=true};
     panel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,160));panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
     Action<string,Control> add=(l,c)=>{panel.Controls.Add(new Label{Text=l,AutoSize=true});panel.Controls.Add(c);};
     add("Tarih",date);add("Plaka",plateBox);add("Müşteri / Firma",company);add("Şantiye / Yer",place);add("Yapılan İş",work);add("Başlangıç",startBox);add("Bitiş",endBox);
-    var b=Button("Değişiklikleri Kaydet",()=>{SubmissionRules.Update(r,date.Value,plateBox.Text,company.Text,place.Text,work.Text,startBox.Value,endBox.Value);Save("Operatör bildirimi düzenlendi",(string)r["OperatorAd"]+" · "+plateBox.Text+" · "+company.Text);f.Close();});
+    var b=Button("Değişiklikleri Kaydet",()=>{var before=db.Copy();try{SubmissionRules.Update(r,date.Value,plateBox.Text,company.Text,place.Text,work.Text,startBox.Value,endBox.Value);Commit(before);}catch(Exception x){MessageBox.Show(x.Message,"Düzenleme Yapılamadı");return;}Audit.Event("Operatör bildirimi düzenlendi",(string)r["OperatorAd"]+" · "+plateBox.Text+" · "+company.Text);f.Close();RefreshSubmissions();});
     panel.Controls.Add(new Label());panel.Controls.Add(b);f.Controls.Add(panel);Theme.Style(f);f.ShowDialog(this);
     }
   }
@@ -54,7 +54,7 @@ internal partial class MainForm:Form{
     }
   }
   private void WhatsAppSelectedSubmission(){var r=SelectedSubmission();if(r!=null)WhatsAppSubmission(r);}
-  private void WhatsAppSubmission(DataRow r){
+  private void WhatsAppSubmission(DataRow r,string extra=null){
     using(var image=UserImages.Decode(Convert.ToString(r["Gorsel"]))){
       if(image!=null)Clipboard.SetImage(new Bitmap(image));
     }
@@ -65,7 +65,7 @@ internal partial class MainForm:Form{
       "Müşteri: "+r["Firma"]+"\n"+
       "Yer: "+r["Yer"]+"\n"+
       "Yapılan iş: "+r["YapilanIs"]+"\n"+
-      "Çalışma: "+r["Baslangic"]+" - "+r["Bitis"]+" ("+Convert.ToDecimal(r["Saat"]).ToString("N2")+" saat)";
+      "Çalışma: "+r["Baslangic"]+" - "+r["Bitis"]+" ("+Convert.ToDecimal(r["Saat"]).ToString("N2")+" saat)"+(extra==null?"":"\n"+extra);
     var info=new ProcessStartInfo("https://wa.me/?text="+Uri.EscapeDataString(body)){UseShellExecute=true};
     Process.Start(info);
     if(!string.IsNullOrWhiteSpace(Convert.ToString(r["Gorsel"])))
@@ -83,36 +83,7 @@ internal partial class MainForm:Form{
     }
   }
   private void ShowExpenseApprovals(){
-    var f=new Form{Text="Operatör Gider Onayları",Size=new Size(1120,720),StartPosition=FormStartPosition.CenterParent,Font=Font,BackColor=Theme.Bg};
-    using(f){
-    var grid=Grid();
-    Action refresh=delegate{
-      var pending=new DataView(db.Tables["GiderOnaylari"],"Durum='Onay Bekliyor'","KayitZamani",DataViewRowState.CurrentRows);
-      grid.DataSource=pending;foreach(DataGridViewColumn c in grid.Columns)c.Visible=c.Name=="Tarih"||c.Name=="Saat"||c.Name=="Plaka"||c.Name=="Firma"||c.Name=="Yer"||c.Name=="Tur"||c.Name=="Tutar"||c.Name=="Odeme"||c.Name=="OperatorAd"||c.Name=="Aciklama";
-      if(grid.Columns["Tarih"]!=null)grid.Columns["Tarih"].DefaultCellStyle.Format="dd.MM.yyyy";if(grid.Columns["Tutar"]!=null)grid.Columns["Tutar"].DefaultCellStyle.Format="N2";
-    };
-    Func<DataRow> selected=delegate{if(grid.CurrentRow==null||grid.CurrentRow.DataBoundItem==null)return null;var row=grid.CurrentRow.DataBoundItem as DataRowView;return row==null?null:row.Row;};
-    var panel=new FlowLayoutPanel{Dock=DockStyle.Top,Height=70,Padding=new Padding(10)};
-    panel.Controls.Add(Button("Fişi Gör",()=>ShowExpenseImage(selected())));
-    panel.Controls.Add(Button("Onayla ve Giderlere Aktar",()=>{
-      var r=selected();if(r==null)throw new Exception("Bir operatör harcama kaydı seçin.");
-      if(Convert.ToString(r["Durum"])!="Onay Bekliyor")throw new Exception("Bu kayıt artık işlem bekliyor değil.");
-      var p=Plates(db).FirstOrDefault(x=>string.Equals(x.Plate,Convert.ToString(r["Plaka"]),StringComparison.OrdinalIgnoreCase));
-      if(p==null)throw new Exception("Harcama plakası makine listesinde bulunamadı.");
-      Edit("Giderler",null,new Dictionary<string,object>{{"Tarih",r["Tarih"]},{"Saat",r["Saat"]},{"Plaka",p.Plate},{"MakineAd",p.Name},{"Tur",r["Tur"]},{"Aciklama",r["Aciklama"]},{"Firma",r["Firma"]},{"Yer",r["Yer"]},{"Tutar",r["Tutar"]},{"Odeme",r["Odeme"]},{"Gorsel",r["Gorsel"]},{"KaynakOperator",r["Operator"]}});
-      r["Durum"]="Onaylandı";Save("Operatör gideri onaylandı",Convert.ToString(r["Plaka"])+" · "+Convert.ToString(r["Tur"])+" · "+Convert.ToString(r["Tutar"]));refresh();
-    }));
-    panel.Controls.Add(Button("Reddet",()=>{
-      var r=selected();if(r==null)throw new Exception("Reddedilecek kaydı seçin.");
-      if(Convert.ToString(r["Durum"])!="Onay Bekliyor")throw new Exception("Yalnızca bekleyen kayıt reddedilebilir.");
-      using(var d=new Form{Text="Harcamayı Reddet",ClientSize=new Size(620,230),StartPosition=FormStartPosition.CenterParent,Font=Font,BackColor=Theme.Bg}){
-        var reason=new TextBox{Location=new Point(24,60),Width=570,Height=70,Multiline=true};
-        var save=Button("Reddet",()=>{r.BeginEdit();r["Durum"]="Reddedildi";r["RedNedeni"]=reason.Text;r.EndEdit();Save("Operatör gideri reddedildi",Convert.ToString(r["Plaka"])+" · "+reason.Text);refresh();d.Close();});
-        save.SetBounds(24,155,200,45);d.Controls.Add(reason);d.Controls.Add(new Label{Text="Red nedeni",Location=new Point(24,24),AutoSize=true});d.Controls.Add(save);Theme.Style(d);d.ShowDialog(this);
-      }
-    }));
-    f.Controls.Add(grid);f.Controls.Add(panel);refresh();Theme.Style(f);f.ShowDialog(this);
-    }
+    using(var f=Modal("Operatör Gider Onayları")){f.Controls.Add(ExpenseNotifications());f.ShowDialog(this);}
   }
   private bool ConfirmMachinePassword(IWin32Window owner,string plate){
     bool approved=false;
@@ -120,7 +91,7 @@ internal partial class MainForm:Form{
       f.Controls.Add(new Label{Text=plate+" plakalı makineyi silmek için ana kullanıcı parolasını girin.",Location=new Point(24,24),Size=new Size(420,48),Font=new Font("Segoe UI",10,FontStyle.Bold)});
       var password=new TextBox{Location=new Point(24,91),Width=420,UseSystemPasswordChar=true,MaxLength=128};
       var error=new Label{Location=new Point(24,128),Size=new Size(420,28),ForeColor=Color.Firebrick};
-      var confirm=Button("Parolayı Doğrula",()=>{if(password.Text!=ConfirmationPassword){error.ForeColor=Color.Firebrick;error.Text="Parola hatalı.";return;}approved=true;f.Close();});
+      var confirm=Button("Parolayı Doğrula",()=>{if(!Preferences.Verify(Preferences.Username,password.Text)){error.ForeColor=Color.Firebrick;error.Text="Parola hatalı.";return;}approved=true;f.Close();});
       confirm.SetBounds(24,170,190,43);
       f.Controls.AddRange(new Control[]{password,error,confirm});
       f.AcceptButton=confirm;Theme.Style(f);error.ForeColor=Color.Firebrick;
@@ -147,7 +118,7 @@ internal partial class MainForm:Form{
     bool found=false;
     using(var timer=new Timer{Interval=220}){
       timer.Tick+=(s,e)=>{
-      var editor=Application.OpenForms.OfType<Form>().FirstOrDefault(f=>f.Text=="Makine Kartını Düzenle");if(editor==null)return;timer.Stop();var button=AllControls(editor).OfType<Button>().FirstOrDefault(b=>b.Text=="Makineyi Sil");found=button!=null;editor.Close();
+      var editor=Application.OpenForms.OfType<Form>().FirstOrDefault(f=>f.Text=="Düzenle • Makineler");if(editor==null)return;timer.Stop();var button=AllControls(editor).OfType<Button>().FirstOrDefault(b=>b.Text=="Makineyi Sil");found=button!=null;editor.Close();
     };
       timer.Start();
       Edit("Makineler",target,null,null);
@@ -183,18 +154,18 @@ internal partial class MainForm:Form{
   private void RefreshMessageView(bool markRead){
     if(messageList==null || messageOperator.SelectedItem==null)return;
     string user=((AdminOperator)messageOperator.SelectedItem).Username;
-    bool changed=false;
+    bool changed=false;var before=markRead?db.Copy():null;
     if(markRead){
       foreach(DataRow row in db.Tables["Mesajlar"].Rows)
         if(Convert.ToString(row["OperatorKullanici"])==user && Convert.ToString(row["Gonderen"])=="Operatör" && !(bool)row["Okundu"]){row["Okundu"]=true;changed=true;}
     }
-    if(changed)Save("Operatör mesajları okundu · "+user);
+    if(changed)Commit(before);
     messageList.Items.Clear();
     foreach(var row in db.Tables["Mesajlar"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["OperatorKullanici"])==user).OrderBy(r=>(DateTime)r["Zaman"]))
       messageList.Items.Add(Messages.Line(row));
     messageLink.Items.Clear();
     messageLink.Items.Add(new AdminLink("Bağlantısız",""));
-    foreach(var row in db.Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Operator"])==user).OrderByDescending(r=>(DateTime)r["KayitZamani"]).Take(20))
+    foreach(var row in db.Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["OperatorKullanici"])==user).OrderByDescending(r=>(DateTime)r["KayitZamani"]).Take(20))
       messageLink.Items.Add(new AdminLink(Convert.ToDateTime(row["Tarih"]).ToString("dd.MM.yyyy")+" · "+row["Firma"]+" · "+row["YapilanIs"],Convert.ToString(row["Kimlik"])));
     messageLink.SelectedIndex=0;
     if(messageList.Items.Count>0)messageList.TopIndex=messageList.Items.Count-1;
@@ -220,6 +191,12 @@ internal partial class MainForm:Form{
   }
 
   private void AlertTick(){
+    if(tabs==null||!db.Tables.Contains("OperatorBildirimleri"))return;
+    if(!db.Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().Any(r=>Convert.ToString(r["Durum"])=="Bekliyor"&&!true.Equals(r["Okundu"])))return;
+    if(tabs.SelectedIndex==7&&OfflineLicense.CanWrite){try{MarkOperatorNotificationsRead();}catch(Exception x){CrashLog.Write(x);}return;}
+    if((DateTime.Now-lastAlertSound).TotalSeconds<30)return;
+    lastAlertSound=DateTime.Now;
+    try{PlayTwoSecondAlert();}catch(Exception x){CrashLog.Write(x);}
   }
 
   private void PlayTwoSecondAlert(){
@@ -231,10 +208,11 @@ internal partial class MainForm:Form{
   }
 
   private void MarkOperatorNotificationsRead(){
-    var rows=db.Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Durum"])=="Bekliyor" && !Convert.ToBoolean(r["Okundu"])).ToArray();
+    var rows=db.Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Durum"])=="Bekliyor" && !true.Equals(r["Okundu"])).ToArray();
     if(rows.Length==0)return;
+    var before=db.Copy();
     foreach(var row in rows)row["Okundu"]=true;
-    Save("Operatör bildirimleri okundu · "+rows.Length+" kayıt");
+    Commit(before);Audit.Event("Operatör Bildirimi","Operatör bildirimleri okundu · "+rows.Length+" kayıt");
     lastAlertSound=DateTime.Now;AlertTick();
   }
 }

@@ -154,7 +154,7 @@ partial class MainForm:Form{
         }
       }
       using(CropDialog dialog=new CropDialog(source))using(Timer timer=new Timer{Interval=250}){
-        timer.Tick+=delegate{foreach(Button b in AllControls(dialog).OfType<Button>())if(b.Text=="Uygula")b.PerformClick();};
+        timer.Tick+=delegate{foreach(Button b in AllControls(dialog).OfType<Button>())if(b.Text=="Kırpmayı Uygula")b.PerformClick();};
         timer.Start();
         if(dialog.ShowDialog(this)!=DialogResult.OK || string.IsNullOrEmpty(dialog.Result))throw new Exception("Kırpma uygulama penceresi");
       }
@@ -197,9 +197,9 @@ partial class MainForm:Form{
       TextBox body=new TextBox{Multiline=true,ScrollBars=ScrollBars.Vertical,
         Text=Preferences.ReminderTemplate,MaxLength=4000,Location=new Point(24,96),Size=new Size(662,370)};
       dialog.Controls.Add(body);
-      Button reset=Button("Varsayılana Dön",()=>body.Text=Preferences.DefaultReminderTemplate);
+      Button reset=Button("Varsayılana Dön",()=>body.Text=PaymentReminder.DefaultMessageTemplate);
       reset.Location=new Point(24,495);dialog.Controls.Add(reset);
-      Button save=Button("Mesajı Kaydet",()=>{Preferences.SaveReminderTemplate(body.Text);dialog.DialogResult=DialogResult.OK;});
+      Button save=Button("Mesajı Kaydet",()=>{Preferences.SaveReminderTemplate(body.Text);dialog.DialogResult=DialogResult.OK;dialog.Close();});
       save.Location=new Point(192,495);dialog.Controls.Add(save);
       Theme.Style(dialog);ShowWorkspace(dialog);
     }
@@ -229,8 +229,8 @@ partial class MainForm:Form{
       dialog.Controls.Add(personalIban);
       BusinessText.Attach(officialHolder);BusinessText.Attach(personalHolder);
       Button save=Button("Hesapları Kaydet",()=>{
-        Preferences.SavePaymentAccounts(officialHolder.Text,officialIban.Text,personalHolder.Text,personalIban.Text);
-        dialog.DialogResult=DialogResult.OK;});
+        Preferences.SavePayments(officialIban.Text,officialHolder.Text,personalIban.Text,personalHolder.Text);
+        dialog.DialogResult=DialogResult.OK;dialog.Close();});
       save.Location=new Point(24,455);dialog.Controls.Add(save);Theme.Style(dialog);ShowWorkspace(dialog);
     }
   }
@@ -251,7 +251,7 @@ partial class MainForm:Form{
         accounts.Add(new PaymentAccount{Title="Şahsi Hesap",Iban=Preferences.PersonalPaymentIban,
           Holder=Preferences.PersonalPaymentHolder});
     }
-    if(accounts.Count==0)return null;
+    if(accounts.Count<2)return accounts.FirstOrDefault();
     PaymentAccount chosen=null;
     using(Form picker=new Form{Text="Ödeme Hesabı Seç",ClientSize=new Size(500,245),StartPosition=FormStartPosition.CenterParent,Font=Font,BackColor=Theme.Bg,MinimizeBox=false,MaximizeBox=false}){
       picker.Controls.Add(new Label{Text="Hangi IBAN gönderilsin?",Location=new Point(24,22),AutoSize=true,Font=new Font("Segoe UI",16,FontStyle.Bold)});

@@ -28,13 +28,14 @@ partial class MainForm : Form {
     }
     void ShowWorkspace(Form form) {
         if (!workspacePages) { form.ShowDialog(this); return; }
+        foreach (Control c in AllControls(this)) if (c.Capture) c.Capture = false;
         Panel host = new Panel { Bounds = mainContent.ClientRectangle, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, BackColor = Theme.Bg, Padding = new Padding(0) };
         Panel bar = new Panel { Height = 52, BackColor = Color.White, Padding = new Padding(10, 7, 10, 7) };
         Button back = Button("← Geri", delegate { Control focused = bar.Parent; form.Close(); Application.DoEvents(); if (focused != null && !focused.IsDisposed) focused.Focus(); }); back.Dock = DockStyle.Left; back.Width = 118;
         Label title = new Label { Text = form.Text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(14, 0, 0, 0), Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Theme.Ink };
         bar.Controls.Add(title); bar.Controls.Add(back); host.Controls.Add(bar);
         form.TopLevel = false; form.FormBorderStyle = FormBorderStyle.None; form.AutoScaleMode = AutoScaleMode.Dpi; form.Padding = new Padding(0); host.Controls.Add(form);
-        Action layout = delegate { form.Bounds = new Rectangle(0, bar.Height, host.ClientSize.Width, Math.Max(0, host.ClientSize.Height - bar.Height)); };
+        Action layout = delegate { bar.SetBounds(0, 0, host.ClientSize.Width, 52); form.Bounds = new Rectangle(0, bar.Height, host.ClientSize.Width, Math.Max(0, host.ClientSize.Height - bar.Height)); };
         EventHandler hostResize = delegate { layout(); };
         host.Resize += hostResize;
         layout();
@@ -51,13 +52,15 @@ partial class MainForm : Form {
         bar.BringToFront();
         FormClosedEventHandler closed = delegate {
             if (host.IsDisposed) return;
-            Control target = host.FindForm(); if (workspaceHosts.Count <= 1) RestoreWorkspace(); host.BeginInvoke((MethodInvoker)delegate {
-                if (workspaceHosts.Count > 0 && workspaceHosts.Peek() == host) workspaceHosts.Pop();
-                host.Parent.Controls.Remove(host); host.Dispose(); if (target != null && !target.IsDisposed) target.Focus();
+            Control target = host.FindForm();
+            if (workspaceHosts.Count > 0 && workspaceHosts.Peek() == host) workspaceHosts.Pop();
+            if (workspaceHosts.Count > 0 && !workspaceHosts.Peek().IsDisposed) { workspaceHosts.Peek().Visible = true; workspaceHosts.Peek().BringToFront(); }
+            RestoreWorkspace(); host.BeginInvoke((MethodInvoker)delegate {
+                if (host.Parent != null) host.Parent.Controls.Remove(host); host.Dispose(); if (target != null && !target.IsDisposed) target.Focus();
             });
         };
         form.FormClosed += closed;
-        while (!form.IsDisposed && form.Visible) { Application.DoEvents(); System.Threading.Thread.Sleep(8); }
+        while (!form.IsDisposed && form.Visible) { Application.DoEvents(); if (!form.IsDisposed && form.DialogResult != DialogResult.None) form.Close(); System.Threading.Thread.Sleep(8); }
     }
     static T FindWorkspaceControl<T>(Control root) where T : Control {
         foreach (Control c in root.Controls) { T found = c as T; if (found != null) return found; found = FindWorkspaceControl<T>(c); if (found != null) return found; }
@@ -70,7 +73,11 @@ partial class MainForm : Form {
         StartPosition = FormStartPosition.Manual; Location = new Point(0, 0); Show();
         Timer t = new Timer { Interval = 900 };
         t.Tick += delegate {
-            t.Dispose();
+            t.Stop();
+            if (workspaceHosts.Count > 0) { TabControl pages = FindWorkspaceControl<TabControl>(workspaceHosts.Peek()); if (pages != null) pages.SelectedIndex = int.Parse(System.Environment.GetEnvironmentVariable("FO_SETTINGS_TAB") ?? "1"); }
+            Application.DoEvents();
+            using (Bitmap bitmap = new Bitmap(Width, Height)) { DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height)); bitmap.Save("workspace-layout-preview.png"); }
+            CloseWorkspace(); Close();
         };
         t.Start();
         if (System.Environment.GetEnvironmentVariable("FO_PREVIEW_FORM") == "offer") EditOffer("Fiyat Teklifi", null);
@@ -147,7 +154,7 @@ partial class MainForm : Form {
         return displayAll ? "Tüm tarihler" : displayFrom.ToString("dd.MM.yyyy") + " – " + displayTo.ToString("dd.MM.yyyy");
     }
     DataGridView offerGrid;
-    DataSet db; string folder;
+    DataSet db; string folder = AppMode.DataFolder;
     bool workspacePages;
     Timer onlineSyncTimer; bool applyingOnline;
     TextBox jobCustomerSearch;
@@ -156,15 +163,15 @@ partial class MainForm : Form {
     bool displayAll, periodReady, periodSyncing;
     readonly List<Tuple<DateTimePicker, DateTimePicker, CheckBox>> periodSelectors = new List<Tuple<DateTimePicker, DateTimePicker, CheckBox>>();
     string path;
-    TabControl tabs;
-    Label totals; ComboBox plate; DateTimePicker start, end; CheckBox all;
-    DataGridView report; List<DataGridView> responsiveGrids;
+    TabControl tabs = new TabControl();
+    Label totals = new Label(); ComboBox plate = new ComboBox(); DateTimePicker start = new DateTimePicker(), end = new DateTimePicker(); CheckBox all = new CheckBox();
+    DataGridView report; List<DataGridView> responsiveGrids = new List<DataGridView>();
     FlowLayoutPanel fleet; TextBox search;
     Label fleetCount, fleetTitleLabel;
     Button fleetAddButton;
     FinancialMetric[] metrics;
     TabPage fleetPage;
-    List<Button> navButtons;
+    List<Button> navButtons = new List<Button>();
     Panel navigationSide;
     Button onlineStatus;
     readonly Dictionary<DataGridView, Dictionary<string, ColumnNeed>> gridWidthCache = new Dictionary<DataGridView, Dictionary<string, ColumnNeed>>();
@@ -183,7 +190,7 @@ partial class MainForm : Form {
     ReportAmount[] accountCards;
     AccountChart accountAging, accountRanking;
     ContextMenuStrip customerMenu; string customerContextId;
-    List<SectionUi> sectionUis;
+    List<SectionUi> sectionUis = new List<SectionUi>();
     DataGridView operatorGrid;
     bool operatorArchive;
     Button pendingButton, archiveButton;

@@ -59,7 +59,7 @@ internal partial class MainForm : Form
         MessageBox.Show(owner, "Tüm işletme verileri sıfırlandı. Lisans ve ana kullanıcı hesabı korundu.", "Sıfırlama Tamamlandı");
     }
 
-    private void ShowOnlineSync()
+    private void SetupOnlineSynchronization()
     {
         using (OnlineSyncDialog dialog = new OnlineSyncDialog(path))
         {
@@ -67,7 +67,7 @@ internal partial class MainForm : Form
         }
     }
 
-    private void ShowPrintPreview(string title, PrintDocument doc, Func<int> pageCount, Action print, IList<Tuple<string, Action>> extras, bool asWorkspace)
+    private void ShowPrintPreview(string title, PrintDocument doc, Func<int> pageCount, Action print, IList<Tuple<string, Action>> extras = null, bool asWorkspace = false)
     {
         using (Form f = new Form
         {
@@ -277,9 +277,9 @@ internal partial class MainForm : Form
                 string selected = Convert.ToString(status.SelectedItem);
                 if (selected.StartsWith("Tüm")) table.RowFilter = "";
                 else if (selected == "Faturalanmadı") table.RowFilter = "[Fatura Durumu] = 'Faturalanmadı'";
-                else table.RowFilter = "[Fatura Durumu] = 'Faturalandı' AND [Fatura Ödeme Durumu] = '" + selected.Replace("'", "''") + "'";
+                else table.RowFilter = "[Fatura Durumu] = '" + selected.Replace("'", "''") + "'";
                 decimal amount = 0;
-                foreach (DataRowView view in table) amount += Accounts.Number(view, "Fatura Toplamı");
+                foreach (DataRowView view in table) amount += Accounts.Number(view, "Gelir");
                 summary.Text = table.Count + " iş · " + Theme.Money(amount);
             };
             status.SelectedIndexChanged += delegate { refresh(); };
@@ -302,8 +302,8 @@ internal partial class MainForm : Form
                     MessageBox.Show(f, "Bu işin faturası tanımlanmamıştır. Faturalama doğru yapılması için işi düzenlemeyebilirsiniz.", "İş Düzenlenemez", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
                 {
-                    f.DialogResult = DialogResult.OK;
-                    f.Close();
+                    Edit("İşler", view.Row);
+                    refresh();
                 }
             }));
             actions.Controls.Add(Button("Excel / CSV", delegate { SaveCsv("İş Fatura Takibi", grid); }));
@@ -318,8 +318,8 @@ internal partial class MainForm : Form
     {
         string id = Convert.ToString(invoice["Kimlik"]);
         return db.Tables["CariHareketler"].Rows.Cast<DataRow>()
-            .Where(x => Convert.ToString(x["Belge Kimliği"]) == id &&
-                        Convert.ToString(x["İşlem Türü"]) == Accounts.TransactionType.Collection)
+            .Where(x => Convert.ToString(x["FaturaKimlik"]) == id &&
+                        Convert.ToString(x["Tür"]) == Accounts.TransactionType.Collection)
             .Sum(x => Accounts.Number(x, "Tutar"));
     }
 
@@ -335,8 +335,8 @@ internal partial class MainForm : Form
         jobs.Columns.Add("Açık Tutar", typeof(decimal));
         IEnumerable<DataRow> rows = db.Tables["İşler"].Rows.Cast<DataRow>()
             .Where(x => Convert.ToString(x["Fatura Durumu"]) != "Faturalandı" &&
-                        Convert.ToString(x["Cari Kimliği"]) == customerId &&
-                        string.IsNullOrWhiteSpace(Convert.ToString(x["Hata Nedeni"])) &&
+                        Convert.ToString(x["CariKimlik"]) == customerId &&
+                        string.IsNullOrWhiteSpace(Convert.ToString(x["FaturaKimlik"])) &&
                         Convert.ToDateTime(x["Tarih"]).Date >= from.Date &&
                         Convert.ToDateTime(x["Tarih"]).Date <= to.Date);
         foreach (DataRow job in rows.OrderBy(x => Convert.ToDateTime(x["Tarih"])))
@@ -387,6 +387,7 @@ internal partial class MainForm : Form
         {
             Label header = new Label { Dock = DockStyle.Top, Height = 68, Padding = new Padding(14, 12, 0, 0), Text = "Faturalar\nSeçilen işler kapanır; KDV dâhil fatura toplamı tek alacak olarak cariye eklenir.", Font = new Font("Segoe UI", 12, FontStyle.Bold) };
             DataGridView invoices = Grid();
+            invoices.DataBindingComplete += delegate { if (invoices.Columns.Contains("Kimlik")) invoices.Columns["Kimlik"].Visible = false; };
             Action refreshInvoices = delegate
             {
                 invoices.DataSource = null;
@@ -396,7 +397,7 @@ internal partial class MainForm : Form
             {
                 DataGridViewSelectedRowCollection rows = invoices.SelectedRows;
                 DataRowView view = rows.Count > 0 ? rows[0].DataBoundItem as DataRowView : null;
-                return view == null ? null : view.Row;
+                return view == null ? null : db.Tables["Faturalar"].Rows.Find(view.Row["Kimlik"]);
             };
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 66, Padding = new Padding(10) };
             actions.Controls.Add(Button("+ Yeni Fatura", delegate
@@ -454,7 +455,7 @@ internal partial class MainForm : Form
                 foreach (DataRow job in jobs.Rows.Cast<DataGridViewRow>().Select(r => r.DataBoundItem as DataRowView).Where(v => v != null).Select(v => v.Row))
                     if (Convert.ToBoolean(job["Seç"])) net += Accounts.Number(job, "Açık Tutar");
                 var rates = AppPolicy.Current.VatRates ?? new[] { 0, 1, 10, 20 };
-                string rawRate = (vat.Text ?? "").Trim().TrimEnd('%').Trim();
+                string rawRate = (vat.Text ?? "").Trim().Trim('%').Trim();
                 if (!decimal.TryParse(rawRate.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out rate) || Array.IndexOf(rates, (int)decimal.Round(rate)) < 0)
                     throw new Exception("KDV oranı 0, 1, 10 veya 20 olmalıdır. Yaygın oranlardan biri yazılarak da seçilebilir.");
                 decimal tax = Math.Round(net * rate / 100m, 2, MidpointRounding.AwayFromZero);
@@ -464,18 +465,21 @@ internal partial class MainForm : Form
             Action load = delegate
             {
                 AccountingService.Migrate(db);
-                source = AccountingService.CreateSource(from.Value, to.Value);
                 jobs.DataSource = null;
                 jobs.DataSource = InvoiceableJobs(customerId, from.Value.Date, to.Value.Date);
-                if (jobs.Columns.Contains("Tarih")) jobs.Columns["Tarih"].DefaultCellStyle.Format = "dd.MM.yyyy";
-                if (jobs.Columns.Contains("Açık Tutar")) jobs.Columns["Açık Tutar"].DefaultCellStyle.Format = "C2";
-                if (jobs.Columns.Contains("Kimlik")) jobs.Columns["Kimlik"].Visible = false;
-                jobs.ReadOnly = false;
                 calculate();
                 if (string.IsNullOrWhiteSpace(number.Text)) number.Text = "FTR-" + DateTime.Today.ToString("yyyyMMdd");
                 invoiceDate.Value = to.Value.Date;
             };
             jobs.CurrentCellDirtyStateChanged += delegate { if (jobs.IsCurrentCellDirty) jobs.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+            jobs.DataBindingComplete += delegate
+            {
+                if (jobs.Columns.Contains("Tarih")) jobs.Columns["Tarih"].DefaultCellStyle.Format = "dd.MM.yyyy";
+                if (jobs.Columns.Contains("Açık Tutar")) jobs.Columns["Açık Tutar"].DefaultCellStyle.Format = "C2";
+                if (jobs.Columns.Contains("Kimlik")) jobs.Columns["Kimlik"].Visible = false;
+                jobs.ReadOnly = false;
+                foreach (DataGridViewColumn column in jobs.Columns) column.ReadOnly = column.Name != "Seç";
+            };
             jobs.CellValueChanged += delegate(object s, DataGridViewCellEventArgs e) { if (e.ColumnIndex == 0) calculate(); };
             from.ValueChanged += delegate { load(); };
             to.ValueChanged += delegate { load(); };
@@ -492,7 +496,7 @@ internal partial class MainForm : Form
             {
                 UISound.Confirm();
                 AccountingService.Migrate(db);
-                source = AccountingService.CreateSource(from.Value, to.Value);
+                source = AccountingService.CreateSource(from.Value, to.Value, (DataTable)jobs.DataSource);
                 AccountingService.CreateInvoice(number.Text, invoiceDate.Value, customerId, source, vat.Text, note.Text, GetSale());
                 UISound.Success();
                 f.Close();

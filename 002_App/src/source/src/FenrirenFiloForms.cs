@@ -90,7 +90,7 @@ internal class LoginForm : Form
     }
     public static void ValidateLogin(){
         if(!Authenticate("fenriren","1234")||Authenticate("fenriren","wrong")||Authenticate("other","1234")||Authenticate("fenriren",""))throw new Exception("Giriş kontrolü başarısız");
-        if(!Support.Url(true).StartsWith("https://wa.me/900000000000?text="))throw new Exception("Destek bağlantısı başarısız");
+        if(!Support.Url(true).StartsWith("https://wa.me/905550000000?text="))throw new Exception("Destek bağlantısı başarısız");
         using(var form=new LoginForm()){form.Show();Application.DoEvents();form.username.Text="fenriren";form.password.Text="wrong";form.enter.PerformClick();
             if(form.DialogResult==DialogResult.OK||form.error.Text.Length==0||form.password.Text.Length!=0)throw new Exception("Hatalı giriş engellenmedi");
             form.error.Text="";form.username.Text="";using(var bmp=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height));bmp.Save("login-preview.png");}

@@ -88,18 +88,9 @@ internal partial class MainForm
             }
             var tints = new System.Collections.Generic.List<Tuple<Control, Color>>();
             var cards = new System.Collections.Generic.List<SettingsCard>();
-            Func<string, string, int, SettingsCard> section = (title2, sub, height2) =>
-            {
-                var card = new SettingsCard
-                {
-                    Title = title2,
-                    Subtitle = sub,
-                    Height = height2,
-                    Margin = new Padding(0, 12, 0, 0)
-                };
-                cards.Add(card);
-                return card;
-            };
+            var editor = new OfferEditorScope { editingId = editingId, owner = this, type = type };
+            var form = new OfferFormScope { dialog = new OfferDialogScope { editor = editor, f = f }, editor = editor, no = no, date = date, valid = valid, vat = vat, customer = customer, phone = phone, email = email, payment = payment, address = address, notes = notes, body = body, page = page, tints = tints, cards = cards };
+            Func<string, string, int, SettingsCard> section = form.AddCard;
             Func<string, Control, int, Control> cardField = (text, c, min) =>
             {
                 var outer = field(text, c, min);
@@ -131,9 +122,9 @@ internal partial class MainForm
             customerGrid.Controls.Add(addressControl, 0, 1);
             customerGrid.SetColumnSpan(addressControl, 3); customerGrid.Controls.Add(cardField("Ödeme Koşulu", payment, 0), 3, 1);
             customerCard.Controls.Add(customerGrid); customerGrid.BringToFront();
-            var items = OfferItems(existing);
+            var items = form.items = OfferItems(existing);
             if (items.Rows.Count == 0) items.Rows.Add(Guid.NewGuid().ToString(), editingId, 1, "", 1M, "Adet", 0M);
-            var grid = new DataGridView
+            var grid = form.grid = new DataGridView
             {
                 Dock = DockStyle.Fill,
                 DataSource = items,
@@ -155,8 +146,9 @@ internal partial class MainForm
             grid.BindingContext = new BindingContext();
             grid.DataSource = null;
             grid.DataSource = items;
+            grid.CreateControl(); // Mono rebinds (and drops the column setup below) when the handle is created later.
             grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.HeaderBg, ForeColor = Color.White, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), Padding = new Padding(8) };
-            grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.White, ForeColor = Theme.Ink, SelectionBackColor = Color.FromArgb(252, 226, 230), SelectionForeColor = Theme.Ink, Padding = new Padding(8) };
+            grid.DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10F), BackColor = Color.White, ForeColor = Theme.Ink, SelectionBackColor = Color.FromArgb(252, 226, 230), SelectionForeColor = Theme.Ink, Padding = new Padding(8) };
             grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(253, 249, 250);
             foreach (string hidden in new[] { "Kimlik", "TeklifKimlik", "Sıra", "Güncelleme Zamanı" })
                 if (grid.Columns.Contains(hidden)) grid.Columns[hidden].Visible = false;
@@ -226,7 +218,7 @@ internal partial class MainForm
                         decimal.TryParse(Convert.ToString(row.Row["Birim Fiyat"]), out fiyat);
                     }
                     e.Value = Math.Round(miktar * fiyat, 2);
-                    e.FormattingApplied = true;
+                    e.FormattingApplied = false;
                 }
             };
             var itemsCard = section("Kalemler", "", 260);
@@ -318,12 +310,14 @@ internal partial class MainForm
             grid.CellEndEdit += delegate { total(); grid.Invalidate(); };
             vat.ValueChanged += delegate { total(); grid.Invalidate(); };
             Button add = Button("+  Yeni Kalem", delegate { items.Rows.Add(Guid.NewGuid().ToString(), editingId, items.Rows.Count + 1, "", 1M, "Adet", 0M); sizeItems(); total(); });
-            Button remove = Button("Seçili Kalemi Sil", delegate { if (grid.CurrentRow != null) items.Rows.RemoveAt(grid.CurrentRow.Index); sizeItems(); total(); });
+            form.total = total;
+            Button remove = Button("Seçili Kalemi Sil", delegate { form.RemoveItem(); sizeItems(); });
             add.Tag = "secondary"; remove.Tag = "secondary";
             tools.Controls.Add(add); tools.Controls.Add(remove);
             foreach (Button b in new[] { add, remove }) { b.Margin = new Padding(8, 0, 0, 0); b.Height = 34; }
             Button save = Button(existing == null ? "Belgeyi Kaydet" : "Değişiklikleri Kaydet", delegate
             {
+                grid.EndEdit(); grid.BindingContext[items].EndCurrentEdit(); // the row being typed in is still an open edit
                 if (string.IsNullOrWhiteSpace(customer.Text)) { MessageBox.Show("Müşteri adını girin."); return; }
                 if (string.IsNullOrWhiteSpace(no.Text)) { MessageBox.Show("Teklif veya proforma numarasını girin."); return; }
                 if (valid.Value < date.Value) { MessageBox.Show("Geçerlilik tarihi teklif tarihinden önce olamaz."); return; }
@@ -346,37 +340,14 @@ internal partial class MainForm
                         MessageBox.Show("Her kalem için geçerli bir birim fiyat girin.");
                         return;
                     }
-                    foreach (string required in new[] { "Birim", "Kalem KDV" })
+                    foreach (string required in new[] { "Birim" })
                         if (Convert.ToString(row[required]).Trim() == "")
                         {
                             MessageBox.Show("Her kalem için " + required.ToLower() + " bilgisini girin.");
                             return;
                         }
                 }
-                var d = db.Copy();
-                DataRow r;
-                if (existing == null) { r = d.Tables["Teklifler"].NewRow(); editingId = Guid.NewGuid().ToString(); r["Kimlik"] = editingId; d.Tables["Teklifler"].Rows.Add(r); }
-                else r = d.Tables["Teklifler"].Select("Kimlik = '" + Esc(editingId) + "'")[0];
-                r["Tür"] = type; r["Numara"] = no.Text.Trim(); r["Tarih"] = date.Value.ToString("yyyy-MM-dd");
-                r["Geçerlilik Tarihi"] = valid.Value.ToString("yyyy-MM-dd"); r["Müşteri"] = customer.Text.Trim();
-                r["Telefon"] = phone.Text.Trim(); r["Müşteri E-posta"] = email.Text.Trim(); r["Müşteri Adresi"] = address.Text.Trim();
-                r["Ödeme Koşulu"] = payment.Text.Trim(); r["KDV Oranı"] = vat.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                r["Notlar"] = notes.Text.Trim(); r["Güncelleme Zamanı"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                foreach (DataRow old in d.Tables["TeklifKalemleri"].Select("TeklifKimlik = '" + Esc(editingId) + "'")) old.Delete();
-                foreach (DataRow row in items.Select("", "Sıra")) if (Convert.ToString(row["Açıklama"]).Trim() != "")
-                    {
-                        decimal miktar = OfferDecimal(row, "Miktar", 0);
-                        decimal fiyat = OfferDecimal(row, "Birim Fiyat", 0);
-                        DataRow k = d.Tables["TeklifKalemleri"].NewRow();
-                        k["Kimlik"] = string.IsNullOrWhiteSpace(Convert.ToString(row["Kimlik"])) ? Guid.NewGuid().ToString() : Convert.ToString(row["Kimlik"]);
-                        k["TeklifKimlik"] = editingId; k["Sıra"] = row["Sıra"];
-                        k["Açıklama"] = Convert.ToString(row["Açıklama"]).Trim(); k["Miktar"] = miktar.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        k["Birim"] = Convert.ToString(row["Birim"]).Trim(); k["Birim Fiyat"] = fiyat.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        k["Kalem KDV"] = Convert.ToString(row["Kalem KDV"]).Trim();
-                        k["Tutar"] = (Math.Round(miktar * fiyat, 2)).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        d.Tables["TeklifKalemleri"].Rows.Add(k);
-                    }
-                Commit(d); f.Close();
+                try { form.Save(); } catch (Exception x) { MessageBox.Show(x.Message, "Belge kaydedilemedi"); }
             });
             save.MinimumSize = new Size(210, 46);
             Button cancel = Button("Vazgeç", delegate { f.Close(); });
@@ -404,11 +375,7 @@ internal partial class MainForm
                     ? Color.White
                     : Color.FromArgb(255, 225, 229);
             Action<Control> whiten = null;
-            whiten = c =>
-            {
-                c.BackColor = Theme.Panel;
-                foreach (Control child in c.Controls) whiten(child);
-            };
+            whiten = form.whiten = form.WhitenChildren;
             foreach (SettingsCard outerCard in cards)
             {
                 outerCard.BackColor = Color.White;
@@ -418,6 +385,7 @@ internal partial class MainForm
             whiten(footer);
             foreach (var tint in tints) tint.Item1.ForeColor = tint.Item2;
             total();
+            sizeItems();
             sizePage();
             ShowWorkspace(f);
         }
@@ -427,8 +395,8 @@ internal partial class MainForm
         DataRow r = SelectedOffer(); if (r == null) return;
         if (MessageBox.Show("Seçili belge silinsin mi?", "Tekliflerim", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         var d = db.Copy(); string id = Convert.ToString(r["Kimlik"]);
-        foreach (DataRow k in db.Tables["TeklifKalemleri"].Rows.Cast<DataRow>().Where(x => Convert.ToString(x["TeklifKimlik"]) == id).ToArray()) k.Delete();
-        r.Delete(); Commit(d); RefreshOffers();
+        foreach (DataRow k in db.Tables["TeklifKalemleri"].Rows.Cast<DataRow>().Where(x => Convert.ToString(x["TeklifKimlik"]) == id).ToArray()) db.Tables["TeklifKalemleri"].Rows.Remove(k);
+        db.Tables["Teklifler"].Rows.Remove(r); Commit(d); RefreshOffers();
     }
     System.Collections.Generic.List<Bitmap> RenderOffer(DataRow r)
     {
@@ -570,26 +538,14 @@ internal partial class MainForm
     }
     void PrintOffer(DataRow r)
     {
-        DataTable items = OfferItems(r);
-        var settings = CompanyDocumentSettings.Load(CompanySettingsPath);
-        int page = 0;
-        var doc = new System.Drawing.Printing.PrintDocument();
+        var scope = new OfferPrintScope { owner = this, r = r, items = OfferItems(r), settings = CompanyDocumentSettings.Load(CompanySettingsPath) };
+        var doc = scope.doc = new System.Drawing.Printing.PrintDocument();
         doc.DocumentName = Convert.ToString(r["Tür"]) + " " + Convert.ToString(r["Numara"]);
         doc.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("A4", 827, 1169);
         doc.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(0, 0, 0, 0);
-        doc.BeginPrint += (s, e) => page = 0;
-        doc.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs e)
-        {
-            RectangleF a4 = e.PageBounds;
-            bool colour = e.PageSettings.Color;
-            e.Graphics.PageUnit = GraphicsUnit.Pixel;
-            e.Graphics.ScaleTransform(200F / 96F, 200F / 96F);
-            CorporateOfferPage.Render(e.Graphics, new RectangleF(0, 0, a4.Width * 96F / 200F, a4.Height * 96F / 200F),
-                r, items, settings, BrandLogoPath, page, colour);
-            page++;
-            e.HasMorePages = page < CorporateOfferPage.PageCount(items);
-        };
-        ShowPrintPreview("Belge Önizleme · " + doc.DocumentName, doc, () => page, () => page = 0,
+        doc.BeginPrint += scope.OnBeginPrint;
+        doc.PrintPage += scope.OnPrintPage;
+        ShowPrintPreview("Belge Önizleme · " + doc.DocumentName, doc, scope.GetPageCount, scope.ShowPrintDialog,
             new System.Collections.Generic.List<Tuple<string, Action>>
             {
                 Tuple.Create<string, Action>("PDF Kaydet", SaveSelectedOfferPdf),

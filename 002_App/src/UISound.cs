@@ -1,0 +1,10 @@
+using System.Media;using System.Windows.Forms;
+// Feedback sounds of the dialogs (silent where the system has none).
+internal static class UISound {
+ static void Play(SystemSound s) { try { s.Play(); } catch { } }
+ public static void Error() { Play(SystemSounds.Hand); }
+ public static void Warning() { Play(SystemSounds.Exclamation); }
+ public static void Confirm() { }
+ public static void Success() { Play(SystemSounds.Asterisk); }
+ public static void HandleCommonKey(KeyEventArgs e, Form f, object extra) { }
+}
