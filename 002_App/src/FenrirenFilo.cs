@@ -161,7 +161,7 @@ using System.Text.RegularExpressions;
             charts.Controls.Add(ui.Left); charts.Controls.Add(ui.Right);
             int chartRow = layout.RowCount; AddReportRow(layout, charts, 230);
             actions.Dock = DockStyle.Fill; int actionRow = layout.RowCount; AddReportRow(layout, actions, 64);
-            actions.Layout += delegate { double count = actions.Controls.OfType<Control>().Count(c => c.Visible); if (count > 0) actions.Height = (int)(64 * (1 + Math.Max(0, Math.Ceiling(count / Math.Max(1, (actions.Width + 10) / 136.0)) - 1))); layout.RowStyles[actionRow].Height = actions.Height; };
+            actions.Layout += delegate { double count = actions.Controls.OfType<Control>().Count(c => c.Visible); if (count == 0) return; int height = (int)(64 * (1 + Math.Max(0, Math.Ceiling(count / Math.Max(1, (actions.Width + 10) / 136.0)) - 1))); if (layout.RowStyles[actionRow].Height != height) layout.RowStyles[actionRow].Height = height; };
             int gridRow = layout.RowCount; AddReportRow(layout, grid, 330);
 
             Action adapt = delegate

@@ -62,6 +62,10 @@ partial class MainForm:Form{
     Label note=new Label{Text="Gelir, gider, kâr, tahsil edilen ve tahsil edilecek tutarlar tüm ekranlarda aynı tarih aralığı ve aynı hesaplama yöntemiyle gösterilir.",
       Dock=DockStyle.Fill,Font=new Font("Segoe UI",9),Padding=new Padding(2,8,0,0)};
     AddReportRow(layout,note,42);
+    report.DataBindingComplete+=delegate{
+      if(report.Columns.Contains("Tahsilat"))report.Columns["Tahsilat"].HeaderText="Tahsil Edilen";
+      foreach(DataGridViewColumn c in report.Columns)if(c.ValueType==typeof(decimal))c.DefaultCellStyle.Format="N2";
+    };
     report.CellFormatting+=delegate(object s,DataGridViewCellFormattingEventArgs e){
       if(e.RowIndex<0 || report.Columns[e.ColumnIndex].Name!="Kâr / zarar" || !(e.Value is decimal))return;
       e.CellStyle.ForeColor=MachineCard.ProfitColor((decimal)e.Value);

@@ -205,6 +205,7 @@ internal partial class MainForm
             amountColumn.DefaultCellStyle.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
             amountColumn.HeaderCell.Style.Alignment = DataGridViewContentAlignment.MiddleRight;
             grid.Columns.Add(amountColumn);
+            grid.CurrentCell = null; // else Mono opens the hidden Kimlik cell's editor over the first visible column
             grid.CellFormatting += delegate(object s, DataGridViewCellFormattingEventArgs e)
             {
                 if (e.RowIndex >= 0 && grid.Columns[e.ColumnIndex].Name == "TutarHesap")
