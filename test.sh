@@ -18,7 +18,7 @@ tests=("--test=test-result.txt" "--account-test=account-test-result.txt" "--poli
  "--revision-test=revision-test-result.txt" "--excel-test=excel-test-result.txt" "--final-test=final-test-result.txt"
  "--offer-template-test=offer-template-test-result.txt" "--v162-test=v162-test-result.txt" "--remote-license-test=."
  "--workspace-test=workspace-layout-preview.png" "--laptop-preview=laptop-layout-preview.png"
- "--layout-preview 1280 720 3 layout-1280.png=layout-1280.png" "--online-test=online-test-result.txt")
+ "--layout-preview 1280 720 3 layout-1280.png=layout-1280.png" "--cari-test=cari-test-result.txt" "--online-test=online-test-result.txt")
 # the online server stand-in (stubs/) for --online-test, on this machine only
 data=$(mktemp -d)
 python3 stubs/online_server.py --data "$data" --port 8765 --company "Test Vinç" --admin yonetici:Parola123 >"$data/server.log" 2>&1 & server=$!
@@ -27,7 +27,7 @@ export WELRINOR_ONLINE_URL=http://127.0.0.1:8765 WELRINOR_RELEASE_DIR="$data/rel
 for t in "${tests[@]}"; do
   result=${t##*=}; set -- ${t%=*}
   [ -z "${ONLY:-}" ] || [[ " $ONLY " == *" $1 "* ]] || continue
-  dir=$(mktemp -d)
+  dir=$(mktemp -d); cp 002_App/Resources/Logo.png "$dir/"   # ValidateProfiles encodes ./Logo.png
   (cd "$dir" && timeout -k 10 600 xvfb-run -a -s "-screen 0 1600x1000x24" mono "$app" "$@" >out.log 2>&1); rc=$?
   if [ $rc -eq 0 ] && [ -e "$dir/$result" ] && ! ls "$dir"/*failure*.txt >/dev/null 2>&1; then check "$*" ok
   else check "$*" no; echo "  exit $rc in $dir"; cat "$dir"/*failure*.txt 2>/dev/null | head -15; tail -5 "$dir/out.log"; fi

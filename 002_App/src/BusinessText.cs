@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 internal static class BusinessText {
   public static string Upper(string s){return s.ToUpper(CultureInfo.GetCultureInfo("tr-TR"));}
-  public static string Clean(string s,int max){s=string.Join(" ",(s??"").Split((char[])null,StringSplitOptions.RemoveEmptyEntries));return s.Length<=max?s:s.Substring(0,max);}
+  public static string Clean(string s,int max){s=(s??"").Trim();return s.Length<=max?s:s.Substring(0,max).TrimEnd();}
   public static decimal ParseVatRate(string s,decimal fallback){decimal r;return decimal.TryParse((s??"").Trim().Trim('%').Trim().Replace(".",","),NumberStyles.Number,CultureInfo.GetCultureInfo("tr-TR"),out r)&&r>=0&&r<=100?r:fallback;}
   public static void Attach(Control c){
     if(c is TextBox box && !box.UseSystemPasswordChar)box.TextChanged+=delegate{

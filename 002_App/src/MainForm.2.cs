@@ -29,7 +29,7 @@ partial class MainForm:Form{
  void ResumeOnlineSync(Action fetchOnline){UpdateNav();UpdateOnlineStatus(false);onlineSyncTimer.Start();fetchOnline();}
  static EventHandler Safe(Action action){return (s,e)=>{try{action();}catch(Exception x){MessageBox.Show(x.Message,"İşlem tamamlanamadı");}};}
  void FormatGrid(DataGridView g){
-  foreach(string hidden in new[]{"Kimlik","Gorsel","CariKimlik","Kayıt Zamanı","Güncelleme Zamanı","Fiyat Otomatik"})if(g.Columns.Contains(hidden))g.Columns[hidden].Visible=false;
+  foreach(string hidden in new[]{"Kimlik","Gorsel","CariKimlik","Kayıt Zamanı","Güncelleme Zamanı","Fiyat Otomatik","ArşivTarihi"})if(g.Columns.Contains(hidden))g.Columns[hidden].Visible=false;
   if(!Preferences.AdvancedFleet){foreach(string hidden in new[]{"Araç Türü","Saatlik Bedel","Fiyat Birimi","Birim Fiyat","Birim","Fatura Durumu","Fatura Numarası","Fatura Tarihi","Fatura Notu"})if(g.Columns.Contains(hidden))g.Columns[hidden].Visible=false;}
   foreach(DataGridViewColumn column in g.Columns){if(column.ValueType==typeof(decimal))column.DefaultCellStyle.Format="N2";if(column.ValueType==typeof(DateTime))column.DefaultCellStyle.Format="dd.MM.yyyy";}
  }

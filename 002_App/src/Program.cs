@@ -48,6 +48,12 @@ class Program
    catch(Exception ex){File.WriteAllText("settings-failure.txt",ex.ToString());Environment.Exit(1);}
    return;
   }
+  if(args.Length>0&&args[0]=="--fleet-test")
+  {
+   try{FleetTests.Run();}
+   catch(Exception ex){File.WriteAllText("fleet-failure.txt",ex.ToString());Environment.Exit(1);}
+   return;
+  }
   if(args.Length>0&&args[0]=="--excel-test")
   {
    try{ExcelTests.Run();}
@@ -112,6 +118,12 @@ class Program
    {
     string root=Path.Combine(Environment.CurrentDirectory,"test-data");Directory.CreateDirectory(root);Preferences.Folder=Path.Combine(Environment.CurrentDirectory,"laptop-layout-test","settings");Preferences.Load();Preferences.SaveAdvancedFleet(true);using(MainForm f=new MainForm(root))f.RunLayoutPreview(int.Parse(args[1]),int.Parse(args[2]),int.Parse(args[3]),args[4]);
    }catch(Exception ex){File.WriteAllText("layout-preview-failure.txt",ex.ToString());Environment.Exit(1);}
+   return;
+  }
+  if(args.Length>0&&args[0]=="--cari-test")
+  {
+   try{CariTests.Run();}
+   catch(Exception ex){File.WriteAllText("cari-failure.txt",ex.ToString());Environment.Exit(1);}
    return;
   }
   if(args.Length>0&&args[0]=="--remote-license-test")

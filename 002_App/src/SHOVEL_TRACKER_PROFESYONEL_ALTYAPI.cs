@@ -7,7 +7,7 @@ using System.Windows.Forms;
     {
         Control OperatorUsersGrid()
         {
-            var g=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,SelectionMode=DataGridViewSelectionMode.FullRowSelect,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=false,EnableHeadersVisualStyles=false,BackgroundColor=Color.White,BorderStyle=BorderStyle.None};
+            var g=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,SelectionMode=DataGridViewSelectionMode.FullRowSelect,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=false,EnableHeadersVisualStyles=false,BackgroundColor=Color.White,BorderStyle=BorderStyle.None};
             FormatGrid(g);
             Action refresh=()=>{var t=new DataTable("Operatör Kullanıcıları");foreach(string c in new[]{"Kullanıcı Adı","İsim Soyisim","Makine","Durum"})t.Columns.Add(c);foreach(var u in OperatorUsers.Load())t.Rows.Add(u.Username,u.Name,u.Plate,u.Active?"Aktif":"Pasif");g.DataSource=t;};
             refresh();
@@ -21,9 +21,9 @@ using System.Windows.Forms;
         }
 
  Control ExpenseNotifications() {
- var g = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, RowHeadersVisible = false, EnableHeadersVisualStyles = false, BackgroundColor = Color.White, BorderStyle = BorderStyle.None };
+ var g = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, RowHeadersVisible = false, EnableHeadersVisualStyles = false, BackgroundColor = Color.White, BorderStyle = BorderStyle.None };
  FormatGrid(g);
- Action refresh=()=>{var t=db.Tables["OperatorGiderBildirimleri"].Clone();foreach(DataRow row in db.Tables["OperatorGiderBildirimleri"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Durum"])=="Bekliyor").OrderByDescending(r=>Convert.ToDateTime(r["KayitZamani"])))t.ImportRow(row);g.DataSource=t;foreach(string x in new[]{"Kimlik","Gorsel","Güncelleme Zamanı"})if(g.Columns.Contains(x))g.Columns[x].Visible=false;};
+ Action refresh=()=>{var t=db.Tables["OperatorGiderBildirimleri"].Clone();foreach(DataRow row in db.Tables["OperatorGiderBildirimleri"].Rows.Cast<DataRow>().Where(r=>Convert.ToString(r["Durum"])=="Bekliyor").OrderByDescending(r=>Convert.ToDateTime(r["KayitZamani"])))t.ImportRow(row);g.DataSource=t;};g.DataBindingComplete+=(s,e)=>{foreach(string x in new[]{"Kimlik","Gorsel","Güncelleme Zamanı"})if(g.Columns.Contains(x))g.Columns[x].Visible=false;};
  Func<DataRow> selected=()=>g.CurrentRow==null?null:db.Tables["OperatorGiderBildirimleri"].Rows.Find(g.CurrentRow.Cells["Kimlik"].Value);
  Button image=Button("Fotoğrafa Bak",()=>{var item=selected();if(item!=null)ShowExpenseImage(item);});
  Button approve=Button("Gideri Oluştur",()=>{var item=selected();if(item==null)return;var machine=db.Tables["Makineler"].Rows.Find(item["Plaka"]);if(machine==null||false.Equals(machine["Aktif"])){MessageBox.Show("Harcama plakası makine listesinde bulunamadı. Önce plakayı Makineler bölümüne ekleyin.","Gider Oluşturulamadı");return;}var before=db.Copy();var r=db.Tables["Giderler"].NewRow();r["Kimlik"]=item["Kimlik"];r["Tarih"]=item["Tarih"];r["Plaka"]=machine["Plaka"];r["Tür"]=item["Tür"];r["Açıklama"]="OPERATÖR: "+item["OperatorAd"]+" · "+item["Açıklama"];r["Tutar"]=item["Tutar"];r["Gorsel"]=item["Gorsel"];db.Tables["Giderler"].Rows.Add(r);item["Durum"]="Onaylandı";Commit(before);refresh();});

@@ -854,6 +854,7 @@ internal partial class MainForm : Form
                 printDialog.UseEXDialog = true;
                 if (printDialog.ShowDialog(owner) == DialogResult.OK)
                 {
+                    doc.PrintController = new StandardPrintController(); // Mono's preview leaves its preview controller on the document
                     doc.Print();
                 }
             }

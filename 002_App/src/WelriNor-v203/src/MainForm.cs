@@ -39,7 +39,7 @@ internal partial class MainForm:Form{
     var endBox=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="HH:mm",ShowUpDown=true,Value=DateTime.Today.Add(OperatorWork.Time(r["Bitis"]))};
     var panel=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,Padding=new Padding(22),AutoScroll=true};
     panel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,160));panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
-    Action<string,Control> add=(l,c)=>{panel.Controls.Add(new Label{Text=l,AutoSize=true});panel.Controls.Add(c);};
+    Action<string,Control> add=(l,c)=>{panel.Controls.Add(new Label{Text=l,AutoSize=true});c.Dock=DockStyle.Top;panel.Controls.Add(c);};
     add("Tarih",date);add("Plaka",plateBox);add("Müşteri / Firma",company);add("Şantiye / Yer",place);add("Yapılan İş",work);add("Başlangıç",startBox);add("Bitiş",endBox);
     var b=Button("Değişiklikleri Kaydet",()=>{var before=db.Copy();try{SubmissionRules.Update(r,date.Value,plateBox.Text,company.Text,place.Text,work.Text,startBox.Value,endBox.Value);Commit(before);}catch(Exception x){MessageBox.Show(x.Message,"Düzenleme Yapılamadı");return;}Audit.Event("Operatör bildirimi düzenlendi",(string)r["OperatorAd"]+" · "+plateBox.Text+" · "+company.Text);f.Close();RefreshSubmissions();});
     panel.Controls.Add(new Label());panel.Controls.Add(b);f.Controls.Add(panel);Theme.Style(f);f.ShowDialog(this);
@@ -193,7 +193,7 @@ internal partial class MainForm:Form{
   private void AlertTick(){
     if(tabs==null||!db.Tables.Contains("OperatorBildirimleri"))return;
     if(!db.Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().Any(r=>Convert.ToString(r["Durum"])=="Bekliyor"&&!true.Equals(r["Okundu"])))return;
-    if(tabs.SelectedIndex==7&&OfflineLicense.CanWrite){try{MarkOperatorNotificationsRead();}catch(Exception x){CrashLog.Write(x);}return;}
+    if(tabs.SelectedIndex==7&&OfflineLicense.CanWrite){try{MarkOperatorNotificationsRead();RefreshSubmissions();}catch(Exception x){CrashLog.Write(x);}return;}
     if((DateTime.Now-lastAlertSound).TotalSeconds<30)return;
     lastAlertSound=DateTime.Now;
     try{PlayTwoSecondAlert();}catch(Exception x){CrashLog.Write(x);}

@@ -387,7 +387,11 @@ internal partial class MainForm : Form
         {
             Label header = new Label { Dock = DockStyle.Top, Height = 68, Padding = new Padding(14, 12, 0, 0), Text = "Faturalar\nSeçilen işler kapanır; KDV dâhil fatura toplamı tek alacak olarak cariye eklenir.", Font = new Font("Segoe UI", 12, FontStyle.Bold) };
             DataGridView invoices = Grid();
-            invoices.DataBindingComplete += delegate { if (invoices.Columns.Contains("Kimlik")) invoices.Columns["Kimlik"].Visible = false; };
+            invoices.DataBindingComplete += delegate
+            {
+                if (invoices.Columns.Contains("Kimlik")) invoices.Columns["Kimlik"].Visible = false;
+                foreach (DataGridViewColumn c in invoices.Columns) if (c.ValueType == typeof(decimal)) c.DefaultCellStyle.Format = "N2";
+            };
             Action refreshInvoices = delegate
             {
                 invoices.DataSource = null;
