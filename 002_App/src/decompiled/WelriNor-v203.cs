@@ -836,6 +836,8 @@ internal partial class MainForm : Form
 
         internal void OnPrintPage(object s, PrintPageEventArgs e)
         {
+            if (doc.PrintController is StandardPrintController && Type.GetType("Mono.Runtime") != null)
+                e.Graphics.ScaleTransform(0.72f, 0.72f); // Mono's printer graphics draws in points, not in 1/100 inch
             CorporateOfferPage.Render(e.Graphics, e.PageBounds, r, items, settings, owner.BrandLogoPath, pageIndex);
             pageIndex++;
             e.HasMorePages = pageIndex < CorporateOfferPage.PageCount(items);
