@@ -837,8 +837,11 @@ internal partial class MainForm : Form
         internal void OnPrintPage(object s, PrintPageEventArgs e)
         {
             if (doc.PrintController is StandardPrintController && Type.GetType("Mono.Runtime") != null)
-                e.Graphics.ScaleTransform(0.72f, 0.72f); // Mono's printer graphics draws in points, not in 1/100 inch
-            CorporateOfferPage.Render(e.Graphics, e.PageBounds, r, items, settings, owner.BrandLogoPath, pageIndex);
+            {   // libgdiplus places printer text in points, not in 1/100 inch: print the document's own page images
+                List<Bitmap> pages = owner.RenderOffer(r);
+                try { e.Graphics.DrawImage(pages[pageIndex], e.PageBounds); } finally { pages.ForEach(x => x.Dispose()); }
+            }
+            else CorporateOfferPage.Render(e.Graphics, e.PageBounds, r, items, settings, owner.BrandLogoPath, pageIndex);
             pageIndex++;
             e.HasMorePages = pageIndex < CorporateOfferPage.PageCount(items);
         }
