@@ -35,8 +35,7 @@ internal partial class MainForm
             timer.Start(); open();
         }
     }
-    static System.Collections.Generic.IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
-    static void Click(Control root, string text) { All(root).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick(); }
+    static void Click(Control root, string text) { AllControls(root).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick(); }
     static void Yes(Form box) { Click(box, box.Controls.OfType<Button>().Any(b => b.Text == "Evet") ? "Evet" : "Yes"); }
 
     public void ValidateCariJobs()
@@ -73,7 +72,7 @@ internal partial class MainForm
 
         // İş Fatura Takibi lists the invoiced jobs with their amount.
         string summary = null;
-        Drive("İş Fatura Takibi", f => { All(f).OfType<ComboBox>().First().SelectedItem = "Faturalandı"; summary = All(f).OfType<Label>().First(l => l.Text.Contains(" iş · ")).Text; f.Close(); }, ShowInvoiceTracking);
+        Drive("İş Fatura Takibi", f => { AllControls(f).OfType<ComboBox>().First().SelectedItem = "Faturalandı"; summary = AllControls(f).OfType<Label>().First(l => l.Text.Contains(" iş · ")).Text; f.Close(); }, ShowInvoiceTracking);
         Check(summary == "2 iş · " + Theme.Money(16000m), "İş fatura takibi filtresi: " + summary);
 
         // Editing a collection changes it in place.

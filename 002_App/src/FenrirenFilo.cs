@@ -233,7 +233,7 @@ using System.Text.RegularExpressions;
             {
                 if (!printer.Document.PrinterSettings.IsValid) throw new Exception("Yazdırma önizlemesi için Windows'a bir yazıcı veya Microsoft Print to PDF ekleyin.");
                 Audit.Event("Yazdırma Önizleme", title + " · " + table.Rows.Count + " kayıt");
-                ShowPrintPreview("Yazdırma Önizlemesi · " + title, printer.Document, () => Math.Max(0, printer.Range.RemainingCount), () => { printer.Range.Mode = PrintRangeMode.All; printer.Document.PrintPage -= printer.Range.PageHandler; printer.Document.PrintPage += printer.Range.PageHandler; using (var dialog = new PrintDialog { Document = printer.Document, UseEXDialog = true }) if (dialog.ShowDialog(this) == DialogResult.OK) { printer.Document.PrintController = new System.Drawing.Printing.StandardPrintController(); printer.Document.Print(); Audit.Event("Yazdırma", title + " · " + table.Rows.Count + " kayıt · " + printer.PagesRendered + " sayfa"); } });
+                ShowPrintPreview("Yazdırma Önizlemesi · " + title, printer.Document, () => Math.Max(0, printer.Range.RemainingCount), () => { printer.Range.Mode = PrintRangeMode.All; printer.Document.PrintPage -= printer.Range.PageHandler; printer.Document.PrintPage += printer.Range.PageHandler; using (var dialog = new PrintDialog { Document = printer.Document, UseEXDialog = true }) if (dialog.ShowDialog(this) == DialogResult.OK) { printer.Document.Print(); Audit.Event("Yazdırma", title + " · " + table.Rows.Count + " kayıt · " + printer.PagesRendered + " sayfa"); } });
             }
         }
 

@@ -9,7 +9,7 @@ static class FleetTests {
   public static void Run() {
     string folder=Path.Combine(Environment.CurrentDirectory,"fleet-test-"+Guid.NewGuid().ToString("N"));
     Preferences.Folder=Path.Combine(folder,"Ayarlar");OfflineLicense.Folder=Path.Combine(folder,"Lisans");Preferences.Load();OfflineLicense.Load();
-    using(new System.Threading.Timer(_=>{File.WriteAllText("fleet-failure.txt","Zaman aşımı: bir makine penceresi kapanmadı");Environment.Exit(1);},null,180000,System.Threading.Timeout.Infinite)) {
+    using(new System.Threading.Timer(_=>{File.WriteAllText("fleet-failure.txt","Zaman aşımı: bir makine penceresi kapanmadı");Environment.Exit(1);},null,120000,System.Threading.Timeout.Infinite)) {
       string data=Path.Combine(folder,"Veriler");Directory.CreateDirectory(data);
       using(var main=new MainForm(data)) { main.Show();Application.DoEvents();main.TestFleetJobs(Path.Combine(data,"kayitlar.xml"));main.Close(); }
     }
@@ -43,13 +43,13 @@ internal partial class MainForm : Form {
     if(MachineWorkHours("34 FLT 01",null,DateTime.MaxValue)!=7.5||MachineWorkHours("34 FLT 01",DateTime.Today.AddDays(1),DateTime.MaxValue)!=0)throw new Exception("Makine paneli çalışma süresi");
     When("Makineyi Sil · Parola Onayı",f=>{AllControls(f).OfType<TextBox>().First().Text="1234";When("Makineyi Arşivle",m=>Named<Button>(m,"Yes").PerformClick());Named<Button>(f,"Parolayı Doğrula").PerformClick();});
     if(!DeleteMachine(machine,this)||Convert.ToBoolean(machine["Aktif"])||fleet.Controls.OfType<MachineCard>().Any(c=>c.Plate=="34 FLT 01"))throw new Exception("Makine arşive alınmadı");
-    When("Makine Arşivi",f=>Named<Button>(f,"Aktife Al").PerformClick());
+    When("Makine Arşivi",f=>{Named<Button>(f,"Aktife Al").PerformClick();if(!f.IsDisposed)f.Close();});
     ShowMachineArchive();Check();
     if(!Convert.ToBoolean(machine["Aktif"])||!fleet.Controls.OfType<MachineCard>().Any(c=>c.Plate=="34 FLT 01"))throw new Exception("Aktife Al çalışmadı");
     When("Kopya Makineleri Birleştir",f=>{
       ComboBox[] boxes=AllControls(f).OfType<ComboBox>().ToArray();boxes[0].SelectedIndex=1;boxes[1].SelectedIndex=0;
       When("Makine Birleştirme",m=>{Named<Button>(m,"Yes").PerformClick();When("Birleştirme Tamamlandı",d=>d.Close());});
-      Named<Button>(f,"Geçmişi Taşı ve Birleştir").PerformClick();
+      Named<Button>(f,"Geçmişi Taşı ve Birleştir").PerformClick();if(!f.IsDisposed)f.Close();
     });
     ShowMachineMerge();Check();
     DataSet saved=Store.Schema();saved.ReadXml(file,XmlReadMode.IgnoreSchema);

@@ -22,9 +22,9 @@ internal class MachinePrint {
         doc.DefaultPageSettings.Landscape=true;doc.DefaultPageSettings.Margins=new Margins(35,35,35,35);
         int index=0,pages=0;
         doc.BeginPrint+=(s,e)=>{index=0;pages=0;foreach(TablePrinter p in printers)p.Reset();};
-        doc.PrintPage+=(s,e)=>{pages++;if(!printers[index].Draw(e.Graphics,e.MarginBounds))index++;e.HasMorePages=index<printers.Count;};
+        doc.PrintPage+=(s,e)=>{pages++;if(!printers[index].DrawPage(e,true))index++;e.HasMorePages=index<printers.Count;};
         using(var dialog=new PrintDialog{Document=doc,UseEXDialog=true})if(dialog.ShowDialog()!=DialogResult.OK)return;
-        doc.Print();
+        doc.PrintController=new StandardPrintController();doc.Print();
         Audit.Event("Yazdırma",plate+" · makine kayıtları · "+pages+" sayfa");
       }
     }finally{foreach(TablePrinter p in printers)p.Dispose();}

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.IO;
 
 internal static class Messages
 {
@@ -14,12 +13,5 @@ internal static class Messages
     public static string Line(DataRow r)
     {
         return Convert.ToDateTime(r["Zaman"]).ToString("dd.MM.yyyy HH:mm") + "  ·  " + r["Gonderen"] + "  ·  " + Convert.ToString(r["Mesaj"]).Replace("\r", " ").Replace("\n", " ");
-    }
-
-    public static string ConcreteSave(Exception ex)
-    {
-        if (ex is ConstraintException) return "Kayıt kaydedilemedi: aynı plaka veya kimlikle başka bir kayıt var.";
-        if (ex is IOException || ex is UnauthorizedAccessException) return "Kayıt dosyası yazılamadı. Diskte yer ve klasör izinlerini kontrol edin.\n" + ex.Message;
-        return "Kayıt kaydedilemedi: " + ex.Message;
     }
 }

@@ -10,8 +10,6 @@ internal static class Theme
     public static void Use(int argb) { Teal=Color.FromArgb(argb); Bg=Blend(Teal,Color.White,.965); Line=Blend(Teal,Color.White,.82); Hover=Blend(Teal,Color.White,.94); Selection=Blend(Teal,Color.White,.82); }
     static Color Blend(Color a,Color b,double amount){return Color.FromArgb((int)(a.R*(1-amount)+b.R*amount),(int)(a.G*(1-amount)+b.G*amount),(int)(a.B*(1-amount)+b.B*amount));}
     public static Color AccentText { get { return Teal; } }
-    public static Color Card { get { return Surface; } }
-    public static Color Panel { get { return Surface; } }
     public static Color MutedInk { get { return Muted; } }
     public static Button ButtonText(Button b) { b.Font=new Font("Segoe UI",9.5f,FontStyle.Bold); b.ForeColor=Ink; b.TextAlign=ContentAlignment.MiddleCenter; b.UseMnemonic=false; return b; }
     public static void ApplyAnimated(Control root,bool on) { if(root is AnimatedSidebar) ((AnimatedSidebar)root).Animated=on; foreach(Control c in root.Controls) ApplyAnimated(c,on); }

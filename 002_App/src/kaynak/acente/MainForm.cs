@@ -29,6 +29,7 @@ partial class MainForm : Form {
     void ShowWorkspace(Form form) {
         if (!workspacePages) { form.ShowDialog(this); return; }
         foreach (Control c in AllControls(this)) if (c.Capture) c.Capture = false;
+        Capture = true; Capture = false; // a clicked menu item's drop-down lies outside this form and still holds the mouse
         Panel host = new Panel { Bounds = mainContent.ClientRectangle, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, BackColor = Theme.Bg, Padding = new Padding(0) };
         Panel bar = new Panel { Height = 52, BackColor = Color.White, Padding = new Padding(10, 7, 10, 7) };
         Button back = Button("← Geri", delegate { Control focused = bar.Parent; form.Close(); Application.DoEvents(); if (focused != null && !focused.IsDisposed) focused.Focus(); }); back.Dock = DockStyle.Left; back.Width = 118;

@@ -164,7 +164,7 @@ internal partial class MainForm : Form
             left.Controls.Add(zoomLabel);
             left.Controls.Add(tool("+", delegate { zoomBy(0.15); }, 40));
             left.Controls.Add(tool("Sığdır", fitPage, 82));
-            Button printButton = Button("Yazdır", print);
+            Button printButton = Button("Yazdır", delegate { doc.PrintController = new StandardPrintController(); print(); });
             printButton.AutoSize = false;
             printButton.Size = new Size(130, 40);
             printButton.Margin = new Padding(8, 0, 0, 0);
@@ -500,8 +500,7 @@ internal partial class MainForm : Form
             {
                 UISound.Confirm();
                 AccountingService.Migrate(db);
-                source = AccountingService.CreateSource(from.Value, to.Value, (DataTable)jobs.DataSource);
-                AccountingService.CreateInvoice(number.Text, invoiceDate.Value, customerId, source, vat.Text, note.Text, GetSale());
+                new hi { azn = new hh { f = f }, azo = new hg { azm = this, customerId = customerId }, from = from, to = to, jobs = jobs, number = number, invoiceDate = invoiceDate, vat = vat, note = note, source = (DataTable)jobs.DataSource }.baa();
                 UISound.Success();
                 f.Close();
             });
@@ -537,7 +536,7 @@ internal partial class MainForm : Form
             Button save = Button("Tahsilatı Kaydet", delegate
             {
                 UISound.Confirm();
-                AccountingService.CreateCollection(date.Value, Convert.ToString(invoice["CariKimlik"]), Convert.ToString(invoice["Kimlik"]), value.Value, note.Text, GetSale());
+                new hl { bah = new hk { f = f }, bai = new hj { bag = this, invoice = invoice, maximum = maximum }, date = date, amount = value, note = note }.baj();
                 UISound.Success();
                 f.Close();
             });
