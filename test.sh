@@ -20,7 +20,7 @@ tests=("--test=test-result.txt" "--account-test=account-test-result.txt" "--poli
  "--workspace-test=workspace-layout-preview.png" "--laptop-preview=laptop-layout-preview.png"
  "--layout-preview 1280 720 3 layout-1280.png=layout-1280.png" "--cari-test=cari-test-result.txt"
  "--operator-test=operator-test-result.txt" "--settings-test=settings-ui-test-result.txt"
- "--offer-test=offer-test-result.txt" "--online-test=online-test-result.txt")
+ "--offer-test=offer-test-result.txt" "--fleet-test=fleet-test-result.txt" "--online-test=online-test-result.txt")
 # the online server stand-in (stubs/) for --online-test, on this machine only
 data=$(mktemp -d)
 python3 stubs/online_server.py --data "$data" --port 8765 --company "Test Vinç" --admin yonetici:Parola123 >"$data/server.log" 2>&1 & server=$!

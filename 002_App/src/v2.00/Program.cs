@@ -166,7 +166,7 @@ internal partial class MainForm : Form
 
             SettingsGroup system = new SettingsGroup("Sistem");
             SettingRow onlineRow = null;
-            onlineRow = system.Add(15, "Online Senkronizasyonu", "Masaüstü program ile online paneli eşitleyin", SetupOnlineSynchronization);
+            onlineRow = system.Add(15, "Online Senkronizasyonu", "Masaüstü program ile online paneli eşitleyin", delegate { SetupOnlineSynchronization(); onlineRow.Value = OnlineLiveSync.Ready() ? "Bağlı" : "Bağlı değil"; });
             onlineRow.Value = OnlineLiveSync.Ready() ? "Bağlı" : "Bağlı değil";
             system.Add(18, "Sürüm Güncelle", "Yeni sürüm olup olmadığını kontrol edin", () => CheckAppUpdate(true)).Value = "v2.03";
 

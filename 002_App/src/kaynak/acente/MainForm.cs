@@ -44,6 +44,7 @@ partial class MainForm : Form {
             foreach (Control c in mainContent.Controls.Cast<Control>().ToArray())
                 if (c.Visible) { workspaceHidden.Add(c); c.Visible = false; }
         }
+        else if (!workspaceHosts.Peek().IsDisposed) workspaceHosts.Peek().Visible = false; // the page below comes back when this one closes
         workspaceHosts.Push(host);
         mainContent.Controls.Add(host);
         host.Visible = true;
