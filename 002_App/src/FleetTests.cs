@@ -18,40 +18,34 @@ static class FleetTests {
 }
 
 internal partial class MainForm : Form {
-  static Control Field(Form f,string label){Label l=Named<Label>(f,label);return l.Parent.Controls[l.Parent.Controls.GetChildIndex(l)+1];}
   public void TestFleetJobs(string file){
     string image;ModelCatalog.TryImage("MT 1840",out image);
     foreach(string plate in new[]{"34 flt 01","06 flt 02"}){
-      When("Yeni kayıt • Makineler",f=>{Field(f,"Plaka").Text=plate;Field(f,"Model").Text="MT 1840";Field(f,"Operatör").Text="ALİ DEMİR";Named<Button>(f,"Kaydet").PerformClick();});
-      Edit("Makineler",null);Check();
+      Drive("Yeni kayıt • Makineler",()=>Edit("Makineler",null),f=>{Field(f,"Plaka").Text=plate;Field(f,"Model").Text="MT 1840";Field(f,"Operatör").Text="ALİ DEMİR";Click(f,"Kaydet");});
     }
     DataRow machine=db.Tables["Makineler"].Rows.Find("34 FLT 01");
     if(machine==null||Convert.ToInt32(machine["Sıra"])!=1||Convert.ToInt32(db.Tables["Makineler"].Rows.Find("06 FLT 02")["Sıra"])!=2||Convert.ToString(machine["Gorsel"])!=image)throw new Exception("Makine düzenleyicisi: plaka, sıra veya model görseli");
-    When("Yeni kayıt • İşler",f=>{
+    Drive("Yeni kayıt • İşler",()=>Edit("İşler",null,"34 FLT 01"),f=>{
       Field(f,"Müşteri").Text="YENİ MÜŞTERİ";Field(f,"İş").Text="YÜKLEME";((NumericUpDown)Field(f,"Saat")).Value=7.3m;((NumericUpDown)Field(f,"Gelir (KDV hariç) (TL)")).Value=1000m;
       Field(f,"KDV oranı").Text="%20";Field(f,"Tahsilat (TL)").Text="600";Field(f,"Müşteri telefonu").Text="0555 000 00 01";
-      When("İşlem tamamlanamadı",m=>m.Close());Named<Button>(f,"Kaydet").PerformClick();
+      Drive("İşlem tamamlanamadı",()=>Click(f,"Kaydet"),m=>{});
       if(f.IsDisposed||db.Tables["İşler"].Rows.Count!=0)throw new Exception("0,5 saatlik adım kuralı uygulanmadı");
-      ((NumericUpDown)Field(f,"Saat")).Value=7.5m;Named<Button>(f,"Kaydet").PerformClick();
+      ((NumericUpDown)Field(f,"Saat")).Value=7.5m;Click(f,"Kaydet");
     });
-    Edit("İşler",null,"34 FLT 01");Check();
     DataRow job=db.Tables["İşler"].Rows.Cast<DataRow>().Single();DataRow customer=db.Tables["Cariler"].Rows.Find(job["CariKimlik"]);
     if((decimal)job["Gelir"]!=1200m||(decimal)job["Tahsilat"]!=600m||(decimal)job["Saat"]!=7.5m||Convert.ToString(job["Operatör"])!="ALİ DEMİR"||customer==null||Convert.ToString(customer["Telefon"])!="0555 000 00 01")
       throw new Exception("İş düzenleyicisi: KDV dahil gelir, tahsilat, operatör veya yeni cari");
-    When("Yeni kayıt • Giderler",f=>{((NumericUpDown)Field(f,"Tutar (TL)")).Value=400m;Field(f,"Tür").Text="Bakım";Named<Button>(f,"Kaydet").PerformClick();});
-    Edit("Giderler",null,"06 FLT 02");Check();
+    Drive("Yeni kayıt • Giderler",()=>Edit("Giderler",null,"06 FLT 02"),f=>{((NumericUpDown)Field(f,"Tutar (TL)")).Value=400m;Field(f,"Tür").Text="Bakım";Click(f,"Kaydet");});
     if(MachineWorkHours("34 FLT 01",null,DateTime.MaxValue)!=7.5||MachineWorkHours("34 FLT 01",DateTime.Today.AddDays(1),DateTime.MaxValue)!=0)throw new Exception("Makine paneli çalışma süresi");
-    When("Makineyi Sil · Parola Onayı",f=>{AllControls(f).OfType<TextBox>().First().Text="1234";When("Makineyi Arşivle",m=>Named<Button>(m,"Yes").PerformClick());Named<Button>(f,"Parolayı Doğrula").PerformClick();});
-    if(!DeleteMachine(machine,this)||Convert.ToBoolean(machine["Aktif"])||fleet.Controls.OfType<MachineCard>().Any(c=>c.Plate=="34 FLT 01"))throw new Exception("Makine arşive alınmadı");
-    When("Makine Arşivi",f=>{Named<Button>(f,"Aktife Al").PerformClick();if(!f.IsDisposed)f.Close();});
-    ShowMachineArchive();Check();
+    bool deleted=false;
+    Drive("Makineyi Sil · Parola Onayı",()=>deleted=DeleteMachine(machine,this),f=>{AllControls(f).OfType<TextBox>().First().Text="1234";When("Makineyi Arşivle",m=>Click(m,"Yes"));Click(f,"Parolayı Doğrula");});
+    if(!deleted||Convert.ToBoolean(machine["Aktif"])||fleet.Controls.OfType<MachineCard>().Any(c=>c.Plate=="34 FLT 01"))throw new Exception("Makine arşive alınmadı");
+    Drive("Makine Arşivi",ShowMachineArchive,f=>Click(f,"Aktife Al"));
     if(!Convert.ToBoolean(machine["Aktif"])||!fleet.Controls.OfType<MachineCard>().Any(c=>c.Plate=="34 FLT 01"))throw new Exception("Aktife Al çalışmadı");
-    When("Kopya Makineleri Birleştir",f=>{
+    Drive("Kopya Makineleri Birleştir",ShowMachineMerge,f=>{
       ComboBox[] boxes=AllControls(f).OfType<ComboBox>().ToArray();boxes[0].SelectedIndex=1;boxes[1].SelectedIndex=0;
-      When("Makine Birleştirme",m=>{Named<Button>(m,"Yes").PerformClick();When("Birleştirme Tamamlandı",d=>d.Close());});
-      Named<Button>(f,"Geçmişi Taşı ve Birleştir").PerformClick();if(!f.IsDisposed)f.Close();
+      When("Makine Birleştirme",m=>Click(m,"Yes"));When("Birleştirme Tamamlandı",d=>{});Click(f,"Geçmişi Taşı ve Birleştir");
     });
-    ShowMachineMerge();Check();
     DataSet saved=Store.Schema();saved.ReadXml(file,XmlReadMode.IgnoreSchema);
     if(saved.Tables["Makineler"].Rows.Count!=1||saved.Tables["Giderler"].Rows.Cast<DataRow>().Any(r=>Convert.ToString(r["Plaka"])!="34 FLT 01")||!Convert.ToBoolean(saved.Tables["Makineler"].Rows[0]["Aktif"]))
       throw new Exception("Birleştirme veya Aktife Al kayıt dosyasına yazılmadı");

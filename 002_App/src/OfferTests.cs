@@ -12,19 +12,9 @@ using System.Windows.Forms;
 // --offer-test: Şirket Bilgilerim, Tekliflerim (yeni/düzelt/sil, liste toplamı), baskı önizleme, PDF ve PNG; bir kullanıcı gibi formlar üzerinden.
 partial class MainForm{
  internal static class OfferTests{
-  static void Assert(bool ok,string message){if(!ok)throw new Exception(message);}
-  static string file;static readonly List<string> answered=new List<string>();
-  // Mesaj kutularına "Evet/Tamam", dosya pencerelerine `file` ile cevap verir (Mono'nun küçük resim iş parçacığı bitsin diye 1,5 sn sonra).
-  static int waited;
-  static void Answer(){foreach(Form d in Application.OpenForms.Cast<Form>().ToArray()){
-   if(d.GetType().Name=="MessageBoxForm"){answered.Add(d.Text);d.DialogResult=DialogResult.Yes;}
-   else if(d.GetType().Name=="DialogForm"&&file!=null&&d.AcceptButton!=null&&++waited>15){waited=0;AllControls(d).OfType<ComboBox>().First(c=>c.GetType()==typeof(ComboBox)&&c.DropDownStyle==ComboBoxStyle.DropDown).Text=file;file=null;((Button)d.AcceptButton).PerformClick();}}}
-  static void Drive(string title,Action open,Action<Form> act){bool seen=false;using(var t=new Timer{Interval=200}){t.Tick+=delegate{Form d=Application.OpenForms.Cast<Form>().FirstOrDefault(x=>x.Text==title&&x.Visible);if(d==null)return;t.Stop();seen=true;try{act(d);}finally{if(!d.IsDisposed&&d.Visible)d.Close();}};t.Start();open();}Assert(seen,title+" açılmadı");}
-  static TextBox Box(Control d,string label){Label l=AllControls(d).OfType<Label>().First(x=>x.Text==label);Control p=l.Parent;return p is TableLayoutPanel?(TextBox)p.Controls[p.Controls.GetChildIndex(l)+1]:p.Controls.OfType<TextBox>().First();}
-  static void Click(Control d,string text){AllControls(d).OfType<Button>().First(b=>b.Text==text).PerformClick();}
   static DataTable Lines(Form d){DataGridView g=AllControls(d).OfType<DataGridView>().First();g.CurrentCell=null;return (DataTable)g.DataSource;}
   static void Line(DataRow r,string text,decimal qty,string unit,decimal price){r["Açıklama"]=text;r["Miktar"]=qty;r["Birim"]=unit;r["Birim Fiyat"]=price;}
-  static void Pick(MainForm f,string type){DataGridView g=f.offerGrid;DataGridViewRow row=g.Rows.Cast<DataGridViewRow>().First(x=>Convert.ToString(x.Cells["Tür"].Value)==type);g.CurrentCell=row.Cells.Cast<DataGridViewCell>().First(c=>c.Visible);}
+  static void Pick(MainForm f,string type){Choose(f.offerGrid,x=>Convert.ToString(x.Cells["Tür"].Value)==type);}
   static void Menu(MainForm f,string type,string item){Pick(f,type);f.offerGrid.ContextMenuStrip.Items.Cast<ToolStripItem>().First(x=>x.Text==item).PerformClick();}
   static byte[] LastPage(MainForm f,DataRow r){var pages=f.RenderOffer(r);try{using(var ms=new MemoryStream()){pages.Last().Save(ms,ImageFormat.Bmp);return ms.ToArray();}}finally{pages.ForEach(x=>x.Dispose());}}
   static DataRow[] Items(MainForm f,string type){string id=Convert.ToString(f.db.Tables["Teklifler"].Select("Tür='"+type+"'")[0]["Kimlik"]);return f.db.Tables["TeklifKalemleri"].Rows.Cast<DataRow>().Where(x=>Convert.ToString(x["TeklifKimlik"])==id).OrderBy(x=>(int)x["Sıra"]).ToArray();}
@@ -34,25 +24,25 @@ partial class MainForm{
    string root=Path.Combine(Environment.CurrentDirectory,"offer-test-"+Guid.NewGuid().ToString("N")),data=Path.Combine(root,"data"),logo=Path.Combine(root,"logo.jpg");Directory.CreateDirectory(root);
    OfflineLicense.Folder=Path.Combine(root,"license");OfflineLicense.Load();Preferences.Folder=Path.Combine(root,"settings");Preferences.Load();
    using(var bmp=new Bitmap(120,60)){using(var g=Graphics.FromImage(bmp))g.Clear(Color.SteelBlue);bmp.Save(logo,ImageFormat.Jpeg);}
-   using(var answers=new Timer{Interval=100}){answers.Tick+=delegate{Answer();};answers.Start();
+   using(Answering()){
    using(MainForm f=new MainForm(data)){f.Show();f.tabs.SelectedTab=f.tabs.TabPages.Cast<TabPage>().First(x=>x.Text=="Tekliflerim");Application.DoEvents();
     // Şirket Bilgilerim: aralık dışı süre reddedilir; firma, banka, süre ve logo belgelere kaydedilir.
-    Drive("Şirket Bilgilerim",f.EditCompanyInformation,d=>{Box(d,"Belge geçerlilik süresi (gün)").Text="400";Click(d,"Şirket Bilgilerini Kaydet");
+    Drive("Şirket Bilgilerim",f.EditCompanyInformation,d=>{Field(d,"Belge geçerlilik süresi (gün)").Text="400";Click(d,"Şirket Bilgilerini Kaydet");
      Assert(answered.Contains("Şirket bilgileri kaydedilemedi")&&!File.Exists(f.CompanySettingsPath),"Geçersiz geçerlilik süresi kaydedildi");
-     Box(d,"Belge geçerlilik süresi (gün)").Text="30";Box(d,"Firma adı").Text="TEST MAKİNE A.Ş.";Box(d,"Banka").Text="Ziraat Bankası";file=logo;Click(d,"Firma Logosu Seç");Click(d,"Şirket Bilgilerini Kaydet");});
+     Field(d,"Belge geçerlilik süresi (gün)").Text="30";Field(d,"Firma adı").Text="TEST MAKİNE A.Ş.";Field(d,"Banka").Text="Ziraat Bankası";file=logo;Click(d,"Firma Logosu Seç");Click(d,"Şirket Bilgilerini Kaydet");});
     CompanyDocumentSettings s=CompanyDocumentSettings.Load(f.CompanySettingsPath);
     Assert(s.Name=="TEST MAKİNE A.Ş."&&s.Bank=="Ziraat Bankası"&&s.ValidityDays==30,"Şirket bilgileri kaydedilmedi");
     using(var img=Image.FromFile(f.BrandLogoPath))Assert(img.RawFormat.Equals(ImageFormat.Png)&&img.Width==120,"Firma logosu belgelerin okuduğu yere PNG olarak kaydedilmedi");
     // Yeni proforma (5 kalem, tr-TR kuruşlu değerler) ve tek kalemli fiyat teklifi.
-    Drive("Proforma Hazırla",()=>Click(f,"+ Proforma Hazırla"),d=>{Box(d,"Müşteri / Firma *").Text="ÖRNEK İNŞAAT";Box(d,"Ödeme Koşulu").Text="Peşin ödeme";for(int i=0;i<4;i++)Click(d,"+  Yeni Kalem");DataTable t=Lines(d);
+    Drive("Proforma Hazırla",()=>Click(f,"+ Proforma Hazırla"),d=>{Field(d,"Müşteri / Firma *").Text="ÖRNEK İNŞAAT";Field(d,"Ödeme Koşulu").Text="Peşin ödeme";for(int i=0;i<4;i++)Click(d,"+  Yeni Kalem");DataTable t=Lines(d);
      Line(t.Rows[0],"Ekskavatör kiralama",8m,"Saat",1250.50m);Line(t.Rows[1],"Nakliye",1m,"Adet",3000m);Line(t.Rows[2],"Operatör",2.5m,"Gün",1800m);Line(t.Rows[3],"Yakıt",120m,"Litre",42.75m);Line(t.Rows[4],"Mobilizasyon",1m,"Takım",5000m);Click(d,"Belgeyi Kaydet");});
-    Drive("Fiyat Teklifi Hazırla",()=>Click(f,"+ Fiyat Teklifi"),d=>{Box(d,"Müşteri / Firma *").Text="DENİZ YAPI";AllControls(d).OfType<NumericUpDown>().First().Value=10m;Line(Lines(d).Rows[0],"Vinç hizmeti",3m,"Gün",7500m);Click(d,"Belgeyi Kaydet");});
+    Drive("Fiyat Teklifi Hazırla",()=>Click(f,"+ Fiyat Teklifi"),d=>{Field(d,"Müşteri / Firma *").Text="DENİZ YAPI";AllControls(d).OfType<NumericUpDown>().First().Value=10m;Line(Lines(d).Rows[0],"Vinç hizmeti",3m,"Gün",7500m);Click(d,"Belgeyi Kaydet");});
     DataRow p=f.db.Tables["Teklifler"].Select("Tür='Proforma'")[0];
     Assert(f.db.Tables["Teklifler"].Rows.Count==2&&Items(f,"Proforma").Length==5&&Sum(Items(f,"Proforma"))==27634m&&(decimal)p["KDV Oranı"]==20m,"Proforma kalemleri doğru kaydedilmedi");
     Assert((DateTime)p["Geçerlilik Tarihi"]==((DateTime)p["Tarih"]).AddDays(30)&&(string)p["Ödeme Koşulu"]=="Peşin ödeme","Belge geçerliliği/ödeme koşulu şirket ayarından gelmedi");
     Assert(Listed(f,"Proforma")==33160.80m&&Listed(f,"Fiyat Teklifi")==24750m,"Tekliflerim listesindeki toplamlar hatalı");
     // Düzelt: aynı değerlerle açılır; sıralı tabloda seçili kalem silinir, yeni kalem eklenir, kayıt güncellenir.
-    Drive("Proforma Düzelt",()=>Menu(f,"Proforma","Düzelt"),d=>{Assert(Box(d,"Müşteri / Firma *").Text=="ÖRNEK İNŞAAT"&&Box(d,"Ödeme Koşulu").Text=="Peşin ödeme"&&Lines(d).Rows.Count==5,"Proforma aynı değerlerle açılmadı");
+    Drive("Proforma Düzelt",()=>Menu(f,"Proforma","Düzelt"),d=>{Assert(Field(d,"Müşteri / Firma *").Text=="ÖRNEK İNŞAAT"&&Field(d,"Ödeme Koşulu").Text=="Peşin ödeme"&&Lines(d).Rows.Count==5,"Proforma aynı değerlerle açılmadı");
      DataGridView g=AllControls(d).OfType<DataGridView>().First();g.Sort(g.Columns["Açıklama"],ListSortDirection.Ascending);
      g.CurrentCell=g.Rows.Cast<DataGridViewRow>().First(x=>Convert.ToString(((DataRowView)x.DataBoundItem)["Açıklama"])=="Nakliye").Cells["Açıklama"];Click(d,"Seçili Kalemi Sil");
      Click(d,"+  Yeni Kalem");DataTable t=Lines(d);Line(t.Rows[t.Rows.Count-1],"Beton pompası",1m,"Gün",6500m);Click(d,"Değişiklikleri Kaydet");});

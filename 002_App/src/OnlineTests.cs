@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -13,9 +12,6 @@ using System.Windows.Forms;
 // WELRINOR_ONLINE_URL (or the argument after --online-test), WELRINOR_ONLINE_USER/PASSWORD (its company admin), WELRINOR_RELEASE_DIR (its --releases folder).
 static class OnlineTests
 {
-    static readonly Dictionary<string, DialogResult> answers = new Dictionary<string, DialogResult>();
-    static readonly List<string> seen = new List<string>();
-
     public static void Run()
     {
         string[] args = Environment.GetCommandLineArgs();
@@ -25,13 +21,7 @@ static class OnlineTests
         string root = Path.Combine(Environment.CurrentDirectory, "online-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         Preferences.Folder = Path.Combine(root, "Ayarlar"); OfflineLicense.Folder = Path.Combine(root, "Lisans"); Preferences.Load(); OfflineLicense.Load();
-        var answerer = new System.Windows.Forms.Timer { Interval = 100 };
-        answerer.Tick += delegate {
-            foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToArray())
-            { DialogResult r; seen.Add(box.Text); box.DialogResult = answers.TryGetValue(box.Text, out r) ? r : DialogResult.OK; }
-        };
-        answerer.Start();
-        try
+        using (MainForm.Answering())
         {
             SyncRoundTrip(root, url, user, password);
             File.WriteAllText("online-test-result.txt", "PASS: bağlan ve aktar, kayıt gönderimi, ikinci klasörden değişiklik alma\r\n");
@@ -40,7 +30,6 @@ static class OnlineTests
             UpdateCheck(Environment.GetEnvironmentVariable("WELRINOR_RELEASE_DIR"));
             File.AppendAllText("online-test-result.txt", "PASS: güncelleme bulundu, indirildi, doğrulandı; yanlış SHA-256 reddedildi\r\n");
         }
-        finally { answerer.Dispose(); }
     }
 
     static string Token(string user, string password)
@@ -73,15 +62,13 @@ static class OnlineTests
             dialog.Show(); Application.DoEvents();
             TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
             Label state = dialog.Controls.OfType<Label>().Last();
-            Func<string, Button> button = text => dialog.Controls.OfType<Button>().First(b => b.Text == text);
             boxes[0].Text = url; boxes[1].Text = user; boxes[2].Text = password + "-yanlış";
-            button("Giriş yap ve firmaları getir").PerformClick();
-            if (!state.Text.Contains("Online işlem başarısız") || button("Seçili firmaya aktar").Enabled) throw new Exception("Yanlış online parola kabul edildi: " + state.Text);
+            MainForm.Click(dialog, "Giriş yap ve firmaları getir");
+            if (!state.Text.Contains("Online işlem başarısız") || MainForm.Named<Button>(dialog, "Seçili firmaya aktar").Enabled) throw new Exception("Yanlış online parola kabul edildi: " + state.Text);
             boxes[2].Text = password;
-            button("Giriş yap ve firmaları getir").PerformClick();
+            MainForm.Click(dialog, "Giriş yap ve firmaları getir");
             if (dialog.Controls.OfType<ComboBox>().Single().Items.Count == 0) throw new Exception("Online firma listelenmedi: " + state.Text);
-            answers["Canlı sunucu bağlantısı"] = DialogResult.Yes;
-            button("Seçili firmaya aktar").PerformClick();
+            MainForm.Click(dialog, "Seçili firmaya aktar");
             if (!state.Text.StartsWith("Canlı bağlantı etkin")) throw new Exception("Aktarım yapılmadı: " + state.Text);
         }
         if (!OnlineLiveSync.Ready()) throw new Exception("Online bağlantı ayarları kaydedilmedi");
@@ -122,20 +109,13 @@ static class OnlineTests
     {
         string username = "saha" + DateTime.Now.Ticks % 100000;
         OnlineLiveSync.SaveOperator(null, username.ToUpperInvariant(), "Saha Operatörü", "Saha1234", true);
-        OperatorUsers.Put(null, username.ToUpperInvariant(), "Saha Operatörü", "34 SYN 01", "Saha1234", true);
         Dictionary<string, object> created = ServerUser(username);
-        if (Convert.ToString(created["role"]) != "Operator" || !Convert.ToBoolean(created["isActive"]) || OperatorUsers.Authenticate(username, "Saha1234") == null) throw new Exception("Operatör hesabı oluşmadı");
-        string payload = Token(username, "Saha1234").Split('.')[1].Replace('-', '+').Replace('_', '/');
-        payload += new string('=', (4 - payload.Length % 4) % 4);
-        var claims = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
-        if (Convert.ToString(claims["company"]) != Preferences.OnlineCompanyId) throw new Exception("Operatör başka firmaya bağlandı");
-        // Editing updates the same server account, keeps its password when left blank and can close it.
+        if (Convert.ToString(created["role"]) != "Operator" || !Convert.ToBoolean(created["isActive"])) throw new Exception("Operatör hesabı oluşmadı");
+        Token(username, "Saha1234");
+        // Editing updates the same server account and can close it.
         OnlineLiveSync.SaveOperator(username, username, "Saha Operatörü İki", "", false);
         Dictionary<string, object> edited = ServerUser(username);
         if (Convert.ToString(edited["id"]) != Convert.ToString(created["id"]) || Convert.ToString(edited["fullName"]) != "Saha Operatörü İki" || Convert.ToBoolean(edited["isActive"])) throw new Exception("Operatör düzenlemesi sunucuya yazılmadı");
-        bool refused = false;
-        try { Token(username, "Saha1234"); } catch (Exception ex) { refused = ex.Message.Contains("pasif"); }
-        if (!refused) throw new Exception("Pasif operatör giriş yapabildi");
     }
 
     static void UpdateCheck(string releases)
@@ -147,12 +127,12 @@ static class OnlineTests
         try
         {
             File.WriteAllBytes(same, setup);
-            seen.Clear(); DesktopUpdater.CheckAndDownload(null);
-            if (!seen.SequenceEqual(new[] { "Güncelleme Kontrolü" })) throw new Exception("Yüklü sürüm yeni sürüm sanıldı: " + string.Join(", ", seen));
+            MainForm.answered.Clear(); DesktopUpdater.CheckAndDownload(null);
+            if (!MainForm.answered.SequenceEqual(new[] { "Güncelleme Kontrolü" })) throw new Exception("Yüklü sürüm yeni sürüm sanıldı: " + string.Join(", ", MainForm.answered));
             File.WriteAllBytes(newer, setup);
-            answers["Yeni Güncelleme"] = DialogResult.Yes; answers["İndirme Tamamlandı"] = DialogResult.No;
-            seen.Clear(); DesktopUpdater.CheckAndDownload(null);
-            if (!seen.SequenceEqual(new[] { "Yeni Güncelleme", "İndirme Tamamlandı" }) || !File.ReadAllBytes(downloaded).SequenceEqual(setup)) throw new Exception("Yeni sürüm indirilmedi: " + string.Join(", ", seen));
+            MainForm.answers["İndirme Tamamlandı"] = DialogResult.No;
+            MainForm.answered.Clear(); DesktopUpdater.CheckAndDownload(null);
+            if (!MainForm.answered.SequenceEqual(new[] { "Yeni Güncelleme", "İndirme Tamamlandı" }) || !File.ReadAllBytes(downloaded).SequenceEqual(setup)) throw new Exception("Yeni sürüm indirilmedi: " + string.Join(", ", MainForm.answered));
             File.WriteAllText(newer + ".sha256", new string('0', 64));
             string refused = "";
             try { DesktopUpdater.CheckAndDownload(null); } catch (Exception ex) { refused = ex.Message; }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -11,20 +10,16 @@ using System.Windows.Forms;
 // --operator-test: operatörün çalışma formu ve gider bildirimi, yöneticinin bildirim kutusu (uyarı, aktarım, düzenleme, red, gider onayı) ve operatör hesabı; formlar üzerinden.
 partial class MainForm{
  internal static class OperatorTests{
-  static void Assert(bool ok,string message){if(!ok)throw new Exception(message);}
-  static readonly List<string> answered=new List<string>();
-  static void Answer(){foreach(Form d in Application.OpenForms.Cast<Form>().ToArray())if(d.GetType().Name=="MessageBoxForm"&&d.Visible){answered.Add(d.Text);d.DialogResult=d.Text=="WhatsApp Paylaş"?DialogResult.No:DialogResult.Yes;}}
-  static void Drive(string title,Action open,Action<Form> act){bool seen=false;using(var t=new Timer{Interval=200}){t.Tick+=delegate{Form d=Application.OpenForms.Cast<Form>().FirstOrDefault(x=>x.Text==title&&x.Visible);if(d==null)return;t.Stop();seen=true;try{act(d);}finally{if(!d.IsDisposed&&d.Visible)d.Close();}};t.Start();open();}Assert(seen,title+" açılmadı");}
-  static void Click(Control d,string text){AllControls(d).OfType<Button>().First(b=>b.Text==text).PerformClick();Application.DoEvents();}
   static bool Said(string caption){bool r=answered.Contains(caption);answered.Clear();return r;}
-  static void Pick(MainForm f,Func<DataRow,bool> which){f.operatorArchive=false;f.RefreshSubmissions();DataGridViewRow row=f.operatorGrid.Rows.Cast<DataGridViewRow>().First(x=>which(f.db.Tables["OperatorBildirimleri"].Rows.Find(x.Cells["Kimlik"].Value)));f.operatorGrid.CurrentCell=row.Cells.Cast<DataGridViewCell>().First(c=>c.Visible);}
+  static void Pick(MainForm f,Func<DataRow,bool> which){f.operatorArchive=false;f.RefreshSubmissions();Choose(f.operatorGrid,x=>which(f.db.Tables["OperatorBildirimleri"].Rows.Find(x.Cells["Kimlik"].Value)));}
   static void Transfer(MainForm f,string work,Action<NumericUpDown[],CheckBox,Form> act){Pick(f,r=>(string)r["YapilanIs"]==work);Drive("Günlük İşlere Aktar",f.TransferSubmission,d=>act(AllControls(d).OfType<NumericUpDown>().ToArray(),AllControls(d).OfType<CheckBox>().First(),d));}
   public static void Run(){
    string root=Path.Combine(Environment.CurrentDirectory,"operator-test-"+Guid.NewGuid().ToString("N")),data=Path.Combine(root,"data");Directory.CreateDirectory(data);
    OfflineLicense.Folder=Path.Combine(root,"license");OfflineLicense.Load();Preferences.Folder=Path.Combine(root,"settings");Preferences.Load();OperatorData.Folder=data;
    DataSet seed=Store.Schema();seed.Tables["Makineler"].Rows.Add("34 OPR 01","Manitou MT 1840","ALİ YILMAZ");seed.WriteXml(Path.Combine(data,"kayitlar.xml"),XmlWriteMode.WriteSchema);
    string photo;using(var bmp=new Bitmap(64,64))using(var ms=new MemoryStream()){using(var g=Graphics.FromImage(bmp))g.Clear(Color.SteelBlue);bmp.Save(ms,ImageFormat.Png);photo=Convert.ToBase64String(ms.ToArray());}
-   using(var answers=new Timer{Interval=100}){answers.Tick+=delegate{Answer();};answers.Start();
+   answers["WhatsApp Paylaş"]=DialogResult.No;
+   using(Answering()){
    // Operatör: fotoğrafsız form reddedilir; iki form ve iki gider (biri bilinmeyen plakayla) gönderilir.
    Session.IsOperator=true;Session.Username="operator1";Session.OperatorName="ALİ YILMAZ";Session.Plate="34 OPR 01";
    using(var o=new OperatorForm()){o.Show();Application.DoEvents();
