@@ -267,7 +267,7 @@ static class AppMode
  public static string SettingsFolder{get{return Path.Combine(Root,"Ayarlar");}}
  public static string LicenseFolder{get{return Path.Combine(Root,"Lisans");}}
  public static string ProductName{get{return Demo?"FiloOne Demo":"WelriNor";}}
- public static bool IsTractor=false,IsGrader=false,IsEarthworks=false;
+ public static bool IsTractor=false,IsGrader=true,IsEarthworks=false; // IsGrader: WelriNor keeps invoice state in "Fatura Durumu"; no "Fatura Kesildi" column exists to bind
  public static string AmountHeader{get{return "Gelir";}}
 }
 

@@ -99,7 +99,7 @@ internal partial class MainForm : Form
             BackColor = Theme.Bg
         })
         {
-            ComboBox source = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(28, 105), Width = 540 };
+            ComboBox source = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(28, 125), Width = 540 };
             ComboBox target = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(28, 205), Width = 540 };
             foreach (DataRow row in active)
             {
@@ -128,7 +128,7 @@ internal partial class MainForm : Form
                 new Label
                 {
                     Text = "Kaldırılacak eski makine",
-                    Location = new Point(28, 84),
+                    Location = new Point(28, 104),
                     AutoSize = true,
                     Font = new Font("Segoe UI", 10, FontStyle.Bold)
                 },

@@ -62,7 +62,9 @@ partial class MainForm : Form {
             });
         };
         form.FormClosed += closed;
+        bool closeMain = false; FormClosingEventHandler mainClosing = delegate(object s, FormClosingEventArgs e) { e.Cancel = closeMain = true; form.Close(); }; FormClosing += mainClosing; // closed inside the DoEvents below, the main window's quit message is lost on Mono: close the page, then the window from the outer loop
         while (!form.IsDisposed && form.Visible) { Application.DoEvents(); if (!form.IsDisposed && form.DialogResult != DialogResult.None) form.Close(); System.Threading.Thread.Sleep(8); }
+        FormClosing -= mainClosing; if (closeMain && !IsDisposed) BeginInvoke((MethodInvoker)Close);
     }
     static T FindWorkspaceControl<T>(Control root) where T : Control {
         foreach (Control c in root.Controls) { T found = c as T; if (found != null) return found; found = FindWorkspaceControl<T>(c); if (found != null) return found; }
