@@ -106,7 +106,6 @@ internal partial class MainForm : Form
             Label note = new Label { Text = "Cari Hesap bölümünde girilen tahsilatları burada tekrar eklemeyin.", AutoSize = true, Margin = new Padding(3, 8, 3, 8) };
             p.Controls.Add(note); p.SetColumnSpan(note, 2);
         }
-        if (editPreset != null) machineImage = ApplyEditPreset(inputs) ?? machineImage;
         Button save = Button("Kaydet", delegate { SaveRecord(name, rowKey, row, f, inputs, automaticPricing, machineImage, (ComboBox)customerPhone); });
         save.Name = "save"; p.Controls.Add(new Label()); p.Controls.Add(save); Button delete = null;
         if (name == "Makineler" && row != null) { string text = "Makineyi Sil"; deleteRow = delegate { DeleteMachineAndClose(row, f); }; delete = Button(text, deleteRow); p.Controls.Add(new Label()); p.Controls.Add(delete); }

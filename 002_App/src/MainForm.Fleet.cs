@@ -1,32 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-// Makineler, günlük işler ve giderler: makine paneli, kayıt düzenleyici ön değerleri ve aylık görünüm testi.
+// Makineler, günlük işler ve giderler: makine paneli ve aylık görünüm testi.
 partial class MainForm:Form{
- Dictionary<string,object> editPreset;
- void Edit(string name,DataRow row,Dictionary<string,object> preset){
-  editPreset=preset;
-  try{Edit(name,row,preset!=null&&preset.ContainsKey("Plaka")?Convert.ToString(preset["Plaka"]):null,(string)null);}
-  finally{editPreset=null;}
- }
- ImagePicker ApplyEditPreset(Dictionary<string,Control> inputs){
-  ImagePicker receipt=null;
-  foreach(KeyValuePair<string,object> value in editPreset){
-   if(value.Value==null||value.Value==DBNull.Value)continue;
-   string key=value.Key=="Tur"?"Tür":value.Key=="Aciklama"?"Açıklama":value.Key;
-   if(key=="Gorsel"){receipt=new ImagePicker{Data=Convert.ToString(value.Value)};continue;}
-   Control c;if(!inputs.TryGetValue(key,out c))continue;
-   if(c is DateTimePicker)((DateTimePicker)c).Value=Convert.ToDateTime(value.Value);
-   else if(c is NumericUpDown){var n=(NumericUpDown)c;n.Value=Math.Max(n.Minimum,Math.Min(n.Maximum,Convert.ToDecimal(value.Value)));}
-   else c.Text=Convert.ToString(value.Value);
-  }
-  return receipt;
- }
  bool IsBilled(DataRow r){return !r.Table.Columns.Contains("FiyatDurumu")||Convert.ToString(r["FiyatDurumu"])!="Fiyatlandırma Bekliyor";}
  bool MatchesQuery(DataRow r,string column,string query){return Convert.ToString(r[column]).IndexOf(query,StringComparison.CurrentCultureIgnoreCase)>=0;}
  double MachineWorkHours(string plate,DateTime? from,DateTime to){

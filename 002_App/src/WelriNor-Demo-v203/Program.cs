@@ -144,6 +144,7 @@ internal partial class MainForm : Form
             });
             Button combine = Button("Geçmişi Taşı ve Birleştir", delegate
             {
+                OfflineLicense.RequireWrite(); // the merge rewrites operator accounts before its Commit
                 new MachineMergeScope { dialog = new MachineMergeDialogScope { f = f }, data = new MachineMergeData { active = active, owner = this }, source = source, target = target }.Merge();
             });
             combine.SetBounds(28, 282, 250, 46);

@@ -36,7 +36,7 @@ partial class MainForm : Form {
         Label title = new Label { Text = form.Text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(14, 0, 0, 0), Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Theme.Ink };
         bar.Controls.Add(title); bar.Controls.Add(back); host.Controls.Add(bar);
         form.TopLevel = false; form.FormBorderStyle = FormBorderStyle.None; form.AutoScaleMode = AutoScaleMode.Dpi; form.Padding = new Padding(0); host.Controls.Add(form);
-        Action layout = delegate { bar.SetBounds(0, 0, host.ClientSize.Width, 52); form.Bounds = new Rectangle(0, bar.Height, host.ClientSize.Width, Math.Max(0, host.ClientSize.Height - bar.Height)); };
+        Action layout = new WorkspaceHostScope { host = host, bar = bar, form = form }.LayoutHost;
         EventHandler hostResize = delegate { layout(); };
         host.Resize += hostResize;
         layout();
@@ -77,11 +77,7 @@ partial class MainForm : Form {
         StartPosition = FormStartPosition.Manual; Location = new Point(0, 0); Show();
         Timer t = new Timer { Interval = 900 };
         t.Tick += delegate {
-            t.Stop();
-            if (workspaceHosts.Count > 0) { TabControl pages = FindWorkspaceControl<TabControl>(workspaceHosts.Peek()); if (pages != null) pages.SelectedIndex = int.Parse(System.Environment.GetEnvironmentVariable("FO_SETTINGS_TAB") ?? "1"); }
-            Application.DoEvents();
-            using (Bitmap bitmap = new Bitmap(Width, Height)) { DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height)); bitmap.Save("workspace-layout-preview.png"); }
-            CloseWorkspace(); Close();
+            new LayoutPreviewScope { timer = t, owner = this }.OnTimerTick(t, EventArgs.Empty);
         };
         t.Start();
         if (System.Environment.GetEnvironmentVariable("FO_PREVIEW_FORM") == "offer") EditOffer("Fiyat Teklifi", null);
