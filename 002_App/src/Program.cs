@@ -156,6 +156,7 @@ class Program
     using(LoginForm login=new LoginForm()){if(login.ShowDialog()!=DialogResult.OK)return;}
     if(!Session.IsOperator&&Preferences.UsesDefaultPassword)
     using(InitialPasswordForm setup=new InitialPasswordForm()){if(setup.ShowDialog()!=DialogResult.OK)return;}
+    OnlineLiveSync.PullLatest(Path.Combine(AppMode.DataFolder,"kayitlar.xml"));
     if(Session.IsOperator)Application.Run(new OperatorForm());else Application.Run(new MainForm(null));
    }catch(Exception ex){MessageBox.Show("Program açılamadı. Verilerinizi silmeyin.\n"+ex.Message,"WelriNor");}
   }
