@@ -19,7 +19,7 @@ internal class MachinePrint {
       if(printers.Count==0)return;
       using(var doc=new PrintDocument{DocumentName="Fenriren - "+plate}){
         if(!doc.PrinterSettings.IsValid)throw new Exception("Yazdırmak için Windows'a bir yazıcı veya Microsoft Print to PDF ekleyin.");
-        doc.DefaultPageSettings.Landscape=true;doc.DefaultPageSettings.Margins=new Margins(35,35,35,35);
+        doc.DefaultPageSettings.Landscape=true;doc.DefaultPageSettings.Margins=new Margins(35,35,35,35);TablePrinter.KeepUpright(doc);
         int index=0,pages=0;
         doc.BeginPrint+=(s,e)=>{index=0;pages=0;foreach(TablePrinter p in printers)p.Reset();};
         doc.PrintPage+=(s,e)=>{pages++;if(!printers[index].DrawPage(e,true))index++;e.HasMorePages=index<printers.Count;};
