@@ -7,22 +7,26 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
-// Full backup (*.maayyedek): a zip with the records (kayitlar.xml), the settings, the operator accounts and the
-// change history, plus a manifest of SHA-256 hashes. The licence file is never included.
+// Full backup (*.maayyedek): a zip with the records (kayitlar.xml), the settings, the operator accounts, the
+// change history and the company's document settings and logo, plus a manifest of SHA-256 hashes. The licence file is never included.
 internal static class FullBackup
 {
     const string Data = "kayitlar.xml", Manifest = "manifest.json";
     static readonly string[] Auxiliary = { "ayarlar.xml", "operator-kullanicilari.xml", "IslemKayitlari/gecmis.log", "IslemKayitlari/gecmis.log.started" };
+    static readonly string[] Company = { "sirket-bilgileri.xml", "sirket-logo.png" };
+
+    // Company files live beside the records, the others in the settings folder.
+    static string PathOf(string name, string dataFolder) { return Company.Contains(name) ? Path.Combine(dataFolder ?? AppMode.DataFolder, name) : Path.Combine(Preferences.Folder, name.Replace('/', Path.DirectorySeparatorChar)); }
 
     static string Sha(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(bytes)); }
 
-    public static void Create(string file, DataSet db)
+    public static void Create(string file, DataSet db, string dataFolder = null)
     {
         var files = new Dictionary<string, byte[]>();
         using (var data = new MemoryStream()) { db.WriteXml(data, XmlWriteMode.WriteSchema); files[Data] = data.ToArray(); }
-        foreach (string name in Auxiliary)
+        foreach (string name in Auxiliary.Concat(Company))
         {
-            string source = Path.Combine(Preferences.Folder, name.Replace('/', Path.DirectorySeparatorChar));
+            string source = PathOf(name, dataFolder);
             if (File.Exists(source)) using (var s = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) using (var m = new MemoryStream()) { s.CopyTo(m); files[name] = m.ToArray(); }
         }
         var manifest = new Dictionary<string, object> { { "format", "fenriren-tam-yedek" }, { "version", 1 }, { "created", DateTime.Now.ToString("o") }, { "files", files.ToDictionary(f => f.Key, f => (object)Sha(f.Value)) } };
@@ -48,7 +52,7 @@ internal static class FullBackup
             object listed; if (!manifest.TryGetValue("files", out listed) || !(listed is Dictionary<string, object>)) throw new Exception("Yedek içeriği okunamadı.");
             foreach (var f in (Dictionary<string, object>)listed)
             {
-                if (f.Key != Data && !Auxiliary.Contains(f.Key)) throw new Exception("Yedekte beklenmeyen dosya var: " + f.Key);
+                if (f.Key != Data && !Auxiliary.Contains(f.Key) && !Company.Contains(f.Key)) throw new Exception("Yedekte beklenmeyen dosya var: " + f.Key);
                 ZipArchiveEntry entry = zip.GetEntry(f.Key);
                 if (entry == null) throw new Exception("Yedekte eksik dosya var: " + f.Key);
                 byte[] bytes; using (Stream s = entry.Open()) using (var m = new MemoryStream()) { s.CopyTo(m); bytes = m.ToArray(); }
@@ -64,13 +68,13 @@ internal static class FullBackup
         return restored;
     }
 
-    public static void RestoreAuxiliary(string directory)
+    public static void RestoreAuxiliary(string directory, string dataFolder = null)
     {
-        foreach (string name in Auxiliary)
+        foreach (string name in Auxiliary.Concat(Company))
         {
             string source = Path.Combine(directory, name.Replace('/', Path.DirectorySeparatorChar));
             if (!File.Exists(source)) continue;
-            string target = Path.Combine(Preferences.Folder, name.Replace('/', Path.DirectorySeparatorChar));
+            string target = PathOf(name, dataFolder);
             // The history here already continues the backup's chain (same installation): keep the longer record.
             if (name.StartsWith("IslemKayitlari/") && File.Exists(target) && File.ReadAllText(target).StartsWith(File.ReadAllText(source))) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(target));

@@ -76,7 +76,7 @@ internal partial class MainForm : Form {
 
     Preferences.SaveProfile(Preferences.Username,"YEDEK SAHİBİ","","","","");
     string backup=Path.Combine(folder,"ayar-testi.maayyedek"),extracted=Path.Combine(folder,"geri-yukleme");
-    FullBackup.Create(backup,db);
+    new CompanyDocumentSettings{Name="YEDEK FİRMA"}.Save(CompanySettingsPath);FullBackup.Create(backup,db,this.folder);
     using(var zip=ZipFile.OpenRead(backup))if(zip.Entries.Any(e=>e.Name=="offline.dat")||zip.GetEntry("operator-kullanicilari.xml")==null||zip.GetEntry("IslemKayitlari/gecmis.log")==null)throw new Exception("Tam yedek içeriği");
     string tampered=Path.Combine(folder,"bozuk.maayyedek");File.Copy(backup,tampered);
     using(var zip=ZipFile.Open(tampered,ZipArchiveMode.Update)){zip.GetEntry("kayitlar.xml").Delete();using(var w=new StreamWriter(zip.CreateEntry("kayitlar.xml").Open()))w.Write("<MakineDefteri/>");}
@@ -86,8 +86,9 @@ internal partial class MainForm : Form {
     Drive("Tüm Verileri Sıfırla · Parola Onayı",()=>ResetAllData(this),f=>{AllControls(f).OfType<TextBox>().First().Text="yeni7788";When("Son Sıfırlama Onayı",m=>Click(m,"Yes"));When("Sıfırlama Tamamlandı",m=>{});Click(f,"Parolayı Doğrula");});
     if(db.Tables["Makineler"].Rows.Count!=0||db.Tables["İşler"].Rows.Count!=0||OperatorUsers.Load().Length!=0)throw new Exception("Tüm veriler sıfırlanmadı");
     Preferences.SaveProfile(Preferences.Username,"BAŞKA AD","","","","");
-    DataSet restored=FullBackup.ValidateAndExtract(backup,extracted);FullBackup.RestoreAuxiliary(extracted);Preferences.Load();
-    if(restored.Tables["İşler"].Rows.Find("ayar-is-1")==null||restored.Tables["Cariler"].Rows.Count!=1||Preferences.FullName!="YEDEK SAHİBİ"||OperatorUsers.Authenticate("operator1","Op5678!x")==null)throw new Exception("Tam yedek geri yüklenemedi");
+    File.Delete(CompanySettingsPath);
+    DataSet restored=FullBackup.ValidateAndExtract(backup,extracted);FullBackup.RestoreAuxiliary(extracted,this.folder);Preferences.Load();
+    if(restored.Tables["İşler"].Rows.Find("ayar-is-1")==null||CompanyDocumentSettings.Load(CompanySettingsPath).Name!="YEDEK FİRMA"||restored.Tables["Cariler"].Rows.Count!=1||Preferences.FullName!="YEDEK SAHİBİ"||OperatorUsers.Authenticate("operator1","Op5678!x")==null)throw new Exception("Tam yedek geri yüklenemedi");
 
     OpenTab(6);Audit.Event("Ayar Testi","aranacak-ozel-kayit");
     TabPage history=tabs.TabPages[6];DataGridView grid=AllControls(history).OfType<DataGridView>().First();TextBox query=AllControls(history).OfType<TextBox>().First();
