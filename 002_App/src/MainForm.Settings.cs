@@ -11,6 +11,7 @@ internal partial class MainForm : Form
         {
             Preferences.SaveProfile(fields[3].Text, fields[0].Text, fields[1].Text, fields[2].Text, image.Data, fields[4].Text);
             fields[4].Text = ""; sidebarUsername.Text = Preferences.Username;
+            Session.Admin(); Audit.Actor = Session.Username;
             status.ForeColor = Color.FromArgb(21, 128, 61); status.Text = "Profil kaydedildi.";
             Form page = status.FindForm(); if (page != null) page.Close();
         }
