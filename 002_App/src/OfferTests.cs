@@ -50,7 +50,11 @@ partial class MainForm{
     // Baskı önizleme: iki sayfa, sayfa sayısı belgeninki; yazdırma iki A4 sayfa üretir.
     Pick(f,"Proforma");
     Drive("Belge Önizleme · Proforma "+p["Numara"],()=>Click(f,"Baskı Önizleme"),d=>{PrintDocument doc=AllControls(d).OfType<PrintPreviewControl>().First().Document;var pc=new PreviewPrintController();doc.PrintController=pc;doc.Print();
-     Assert(pc.GetPreviewPageInfo().Length==2&&AllControls(d).OfType<Label>().Any(x=>x.Text=="Sayfa 1 / 2"),"Önizleme sayfa sayısı hatalı");});
+     Assert(pc.GetPreviewPageInfo().Length==2&&AllControls(d).OfType<Label>().Any(x=>x.Text=="Sayfa 1 / 2"),"Önizleme sayfa sayısı hatalı");
+     // Sağ ok sonraki sayfayı açar, Esc (UISound.HandleCommonKey) önizlemeyi kapatır.
+     Action<Keys> key=k=>typeof(Control).GetMethod("OnKeyDown",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Invoke(d,new object[]{new KeyEventArgs(k)});
+     key(Keys.Right);Assert(AllControls(d).OfType<Label>().Any(x=>x.Text=="Sayfa 2 / 2"),"Önizleme ok tuşuyla sayfa değiştirmedi");
+     key(Keys.Escape);Assert(!d.Visible||d.DialogResult==DialogResult.Cancel,"Esc önizlemeyi kapatmadı");});
     // PDF ve PNG: iki sayfa; belgeye teklifin kendi ödeme koşulu basılır.
     string pdf=Path.Combine(root,"proforma.pdf"),png=Path.Combine(root,"proforma.png");
     file=pdf;Menu(f,"Proforma","PDF olarak kaydet");Application.DoEvents();
