@@ -164,7 +164,7 @@ internal partial class MainForm : Form
             left.Controls.Add(zoomLabel);
             left.Controls.Add(tool("+", delegate { zoomBy(0.15); }, 40));
             left.Controls.Add(tool("Sığdır", fitPage, 82));
-            Button printButton = Button("Yazdır", delegate { doc.PrintController = new StandardPrintController(); print(); });
+            Button printButton = Button("Yazdır", delegate { PrintController shown = doc.PrintController; doc.PrintController = new StandardPrintController(); try { print(); } finally { doc.PrintController = shown; } });
             printButton.AutoSize = false;
             printButton.Size = new Size(130, 40);
             printButton.Margin = new Padding(8, 0, 0, 0);
