@@ -68,7 +68,7 @@ internal static class FullBackup
         return restored;
     }
 
-    public static void RestoreAuxiliary(string directory, string dataFolder = null)
+    public static void RestoreAuxiliary(string directory, string dataFolder)
     {
         foreach (string name in Auxiliary.Concat(Company))
         {
@@ -80,6 +80,6 @@ internal static class FullBackup
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(source, target, true);
         }
-        Audit.Event("Tam Yedek Geri Yükleme", "Ayarlar, operatör hesapları ve işlem geçmişi yedekten geri yüklendi.");
+        Audit.Event("Tam Yedek Geri Yükleme", "Ayarlar, şirket bilgileri, operatör hesapları ve işlem geçmişi yedekten geri yüklendi.");
     }
 }
