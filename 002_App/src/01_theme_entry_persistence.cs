@@ -24,7 +24,8 @@ partial class MainForm : Form
  {vatPercent=BusinessText.ParseVatRate(vatRate==null?"":vatRate.Text,0m);if(vatPercent<=0){vatRate.Focus();MessageBox.Show("KDV dahil tahsilat seçildi; KDV oranını 1, 10 veya 20 girin.","Cari Tahsilat",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}}
  Accounts.SaveCollectionFromNet(db,id,date.Value,(decimal)amount.Value,note.Text,vatPercent);}
  else if(row==null)Accounts.Add(db,id,type,date.Value,(decimal)amount.Value,note.Text);
- else {row["Tarih"]=date.Value.Date;row["Tutar"]=amount.Value;row["Açıklama"]=BusinessText.Clean(note.Text,250);if(collection){decimal vatPercent=includeVat.Checked?BusinessText.ParseVatRate(vatRate.Text,0m):0m;row["KDV Oranı"]=vatPercent;row["KDV Tutarı"]=decimal.Round(amount.Value*vatPercent/100m,2,MidpointRounding.AwayFromZero);}}
+ else {if(collection&&includeVat.Checked&&BusinessText.ParseVatRate(vatRate.Text,0m)<=0){vatRate.Focus();MessageBox.Show("KDV dahil tahsilat seçildi; KDV oranını 1, 10 veya 20 girin.","Cari Tahsilat",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
+ row["Tarih"]=date.Value.Date;row["Tutar"]=amount.Value;row["Açıklama"]=BusinessText.Clean(note.Text,250);if(collection){decimal vatPercent=includeVat.Checked?BusinessText.ParseVatRate(vatRate.Text,0m):0m;row["KDV Oranı"]=vatPercent;row["KDV Tutarı"]=decimal.Round(amount.Value*vatPercent/100m,2,MidpointRounding.AwayFromZero);}}
  Commit(before);f.DialogResult=DialogResult.OK;});ok.Location=new Point(24,collection?365:276);f.Controls.Add(ok);Theme.Style(f);ShowWorkspace(f);}}
  static void SendCueBanner(TextBox box,string text){try{CueBannerNative(box.Handle,0x1501,new IntPtr(1),text);}catch{}}
  static Font CariBold(Font f)

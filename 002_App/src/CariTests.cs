@@ -31,6 +31,18 @@ internal partial class MainForm
         string atlas = (string)Accounts.FindName(db, "Atlas Yapı")["Kimlik"], deniz = (string)Accounts.FindName(db, "DENİZ İNŞAAT")["Kimlik"];
         Assert(Accounts.Calculate(db, atlas, DateTime.Today).Net == 18000m, "Açılış bakiyesi");
 
+        // A job invoiced meanwhile: the invoice is refused and nothing of it is kept.
+        Drive("Yeni Fatura", () => CreateCustomerInvoice(atlas, this), f =>
+        {
+            f.Controls.OfType<DateTimePicker>().First().Value = DateTime.Today.AddDays(-60);
+            DataTable jobs = (DataTable)f.Controls.OfType<DataGridView>().First().DataSource;
+            string taken = (string)jobs.Rows[jobs.Rows.Count - 1]["Kimlik"];
+            db.Tables["İşler"].Rows.Find(taken)["FaturaKimlik"] = "başka";
+            Drive("İşlem tamamlanamadı", () => Click(f, "Faturayı Kaydet"), m => { });
+            Assert(db.Tables["Faturalar"].Rows.Count == 0 && db.Tables["İşler"].Rows.Cast<DataRow>().Count(r => (string)r["FaturaKimlik"] != "") == 1, "Yarım kalan fatura geri alınmadı");
+            db.Tables["İşler"].Rows.Find(taken)["FaturaKimlik"] = "";
+        });
+
         // Invoice from two ticked jobs: a3 stays open, the invoice adds only its VAT to the account.
         Drive("Yeni Fatura", () => CreateCustomerInvoice(atlas, this), f =>
         {
@@ -92,5 +104,10 @@ internal partial class MainForm
         string note = null;
         Drive("Toplu WhatsApp Hatırlatması", ShowBulkReminders, f => note = f.Controls.OfType<Label>().First(l => l.Text.Contains("mesaj hazır")).Text);
         Assert(note.Contains("1 müşteri için") && note.Contains("1 müşteri listelenmedi"), "Toplu hatırlatma listesi: " + note);
+
+        // Oldest debt first: 30 days before 20 before 5, not in text order.
+        Accounts.Add(db, kuzey, "Alacak Kaydı", DateTime.Today.AddDays(-5), 1000m, "Açılış");
+        customerSort.SelectedIndex = 4;
+        Assert(customers.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Kimlik"].Value).SequenceEqual(new[] { deniz, atlas, kuzey }), "En eski borç önce sıralaması");
     }
 }

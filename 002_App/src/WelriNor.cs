@@ -226,7 +226,7 @@ internal partial class MainForm : Form {
         DataTable result = new DataTable("Cari Hesap");
         foreach (string c in new[] { "Kimlik", "Müşteri", "Şirket Adı", "Telefon" }) result.Columns.Add(c);
         foreach (string c in new[] { "Alacağımız", "Borcumuz", "0–7 Gün", "7+ Gün" }) result.Columns.Add(c, typeof(decimal));
-        result.Columns.Add("En Eski Borç"); result.Columns.Add("Durum"); result.Columns.Add("Liste");
+        result.Columns.Add("En Eski Borç"); result.Columns.Add("Durum"); result.Columns.Add("Liste"); result.Columns.Add("Borç Günü", typeof(int));
         decimal receivable = 0, payable = 0, overdue = 0; int debtors = 0;
         foreach (DataRow row in db.Tables["Cariler"].Rows) {
             AccountBalance b = DisplayBalance((string)row["Kimlik"]);
@@ -237,17 +237,17 @@ internal partial class MainForm : Form {
             if (customerSearch.Text.Length > 0 && BusinessText.Upper(Convert.ToString(row["Müşteri"])).IndexOf(BusinessText.Upper(customerSearch.Text), StringComparison.Ordinal) < 0) continue;
             result.Rows.Add(row["Kimlik"], row["Müşteri"], row["Şirket Adı"], row["Telefon"],
                 Math.Max(0m, b.Net), Math.Max(0m, -b.Net), b.Recent, b.Overdue,
-                b.Net > 0 ? b.Oldest + " Gün" : "—", b.Status, (bool)row["Aktif"] ? "Aktif" : "Arşiv");
+                b.Net > 0 ? b.Oldest + " Gün" : "—", b.Status, (bool)row["Aktif"] ? "Aktif" : "Arşiv", b.Net > 0 ? b.Oldest : -1);
         }
         string sort = customerSort != null && customerSort.SelectedIndex != 0
             ? (customerSort.SelectedIndex == 1 ? "[Müşteri] ASC"
                 : customerSort.SelectedIndex == 2 ? "[Alacağımız] DESC, [Müşteri] ASC"
                 : customerSort.SelectedIndex == 3 ? "[Alacağımız] ASC, [Müşteri] ASC"
-                : customerSort.SelectedIndex == 4 ? "[En Eski Borç] DESC, [Alacağımız] DESC"
+                : customerSort.SelectedIndex == 4 ? "[Borç Günü] DESC, [Alacağımız] DESC"
                 : "[Liste] ASC, [Müşteri] ASC")
             : "[7+ Gün] DESC, [Alacağımız] DESC, [Müşteri] ASC";
         result.DefaultView.Sort = sort;
-        result = result.DefaultView.ToTable();
+        result = result.DefaultView.ToTable(); result.Columns.Remove("Borç Günü");
         customers.DataSource = result;
         foreach (DataGridViewRow r in customers.Rows) {
             if (Convert.ToString(r.Cells["Kimlik"].Value) != selectedId) continue;

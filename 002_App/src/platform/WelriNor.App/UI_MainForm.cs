@@ -246,9 +246,12 @@ internal partial class MainForm : Form
         {
             if (!grid.Columns.Contains("İş Faturası")) return;
             grid.Columns["İş Faturası"].DisplayIndex = 1;
-            for (int i = 0; i < grid.Rows.Count; i++)
-                grid.Rows[i].Cells["İş Faturası"].Value = Convert.ToString(grid.Rows[i].Cells["İş Faturası"].Value) == "İnvoice" ? "Invoice" : "Uninvoice";
             for (int i = 0; i < grid.Columns.Count; i++) grid.Columns[i].SortMode = DataGridViewColumnSortMode.Automatic;
+        };
+        // The label is shown, not written: the bound value stays as it is.
+        grid.CellFormatting += delegate(object s, DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.ColumnIndex >= 0 && grid.Columns[e.ColumnIndex].Name == "İş Faturası") { e.Value = Convert.ToString(e.Value) == "İnvoice" ? "Invoice" : "Uninvoice"; e.FormattingApplied = true; }
         };
         if (Preferences.AdvancedFleet)
             bar.Controls.Add(Button("Fatura Takibi", ShowInvoiceTracking));
@@ -460,7 +463,7 @@ internal partial class MainForm : Form
                     if (Convert.ToBoolean(job["Seç"])) net += Accounts.Number(job, "Açık Tutar");
                 var rates = AppPolicy.Current.VatRates ?? new[] { 0, 1, 10, 20 };
                 string rawRate = (vat.Text ?? "").Trim().Trim('%').Trim();
-                if (!decimal.TryParse(rawRate.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out rate) || Array.IndexOf(rates, (int)decimal.Round(rate)) < 0)
+                if (!decimal.TryParse(rawRate.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), out rate) || rate != decimal.Round(rate) || Array.IndexOf(rates, (int)rate) < 0)
                     throw new Exception("KDV oranı 0, 1, 10 veya 20 olmalıdır. Yaygın oranlardan biri yazılarak da seçilebilir.");
                 decimal tax = Math.Round(net * rate / 100m, 2, MidpointRounding.AwayFromZero);
                 selectedTotal.Text = "Seçili iş tutarı: " + Theme.Money(net);
@@ -499,6 +502,7 @@ internal partial class MainForm : Form
             Button save = Button("Faturayı Kaydet", delegate
             {
                 UISound.Confirm();
+                calculate();
                 AccountingService.Migrate(db);
                 new hi { azn = new hh { f = f }, azo = new hg { azm = this, customerId = customerId }, from = from, to = to, jobs = jobs, number = number, invoiceDate = invoiceDate, vat = vat, note = note, source = (DataTable)jobs.DataSource }.baa();
                 UISound.Success();
