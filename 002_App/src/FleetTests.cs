@@ -37,6 +37,8 @@ internal partial class MainForm : Form {
       throw new Exception("İş düzenleyicisi: KDV dahil gelir, tahsilat, operatör veya yeni cari");
     Drive("Yeni kayıt • Giderler",()=>Edit("Giderler",null,"06 FLT 02"),f=>{((NumericUpDown)Field(f,"Tutar (TL)")).Value=400m;Field(f,"Tür").Text="Bakım";Click(f,"Kaydet");});
     if(MachineWorkHours("34 FLT 01",null,DateTime.MaxValue)!=7.5||MachineWorkHours("34 FLT 01",DateTime.Today.AddDays(1),DateTime.MaxValue)!=0)throw new Exception("Makine paneli çalışma süresi");
+    ApplyPeriodPreset("Geçen ay");DataTable exported=MachineRows("İşler","34 FLT 01");
+    if(exported.Rows.Count!=0||!Convert.ToString(exported.ExtendedProperties["ReportTitle"]).EndsWith(DisplayPeriodText()))throw new Exception("Makine dışa aktarımı seçili dönemin dışındaki işleri içeriyor");
     bool deleted=false;
     Drive("Makineyi Sil · Parola Onayı",()=>deleted=DeleteMachine(machine,this),f=>{AllControls(f).OfType<TextBox>().First().Text="1234";When("Makineyi Arşivle",m=>Click(m,"Yes"));Click(f,"Parolayı Doğrula");});
     if(!deleted||Convert.ToBoolean(machine["Aktif"])||fleet.Controls.OfType<MachineCard>().Any(c=>c.Plate=="34 FLT 01"))throw new Exception("Makine arşive alınmadı");

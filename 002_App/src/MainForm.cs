@@ -300,7 +300,7 @@ internal partial class MainForm : Form
    if (grid == null) return;
    if (grid.DataSource != null) ApplyResponsiveGrid(grid); else gridWidthCache.Remove(grid);
    RefreshResponsiveGrid(grid);
-   grid.Columns.OfType<DataGridViewColumn>().Where(c=>c.DefaultCellStyle.Alignment==DataGridViewContentAlignment.MiddleRight).ToList().ForEach(c=>c.DefaultCellStyle.Font=new Font(grid.DefaultCellStyle.Font??grid.Font,FontStyle.Bold));
+   grid.Columns.OfType<DataGridViewColumn>().Where(c=>c.DefaultCellStyle.Alignment==DataGridViewContentAlignment.MiddleRight).ToList().ForEach(c=>c.DefaultCellStyle.Font=CariBold(grid.DefaultCellStyle.Font??grid.Font));
   };
   return g;
  }

@@ -157,7 +157,7 @@ internal partial class MainForm : Form {
     DataTable MachineRows(string name, string p) {
         var t = db.Tables[name].Clone();
         t.ExtendedProperties["ReportTitle"] = name + " · " + p + (displayAll ? "" : " · " + DisplayPeriodText());
-        foreach (DataRow r in db.Tables[name].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p)).OrderByDescending(r => (DateTime)r["Tarih"]))
+        foreach (DataRow r in db.Tables[name].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p) && InDisplayPeriod(r)).OrderByDescending(r => (DateTime)r["Tarih"]))
             t.ImportRow(r);
         return t;
     }
