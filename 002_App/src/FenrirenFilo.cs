@@ -68,7 +68,7 @@ using System.Text.RegularExpressions;
             {
                 if (data == null)
                     grid.DataSource = data = new DataView(Audit.Table(), "", "Tarih DESC", DataViewRowState.CurrentRows);
-                string q = query.Text.Replace("'", "''");
+                string q = EscapeLike(query.Text);
                 data.RowFilter = string.IsNullOrWhiteSpace(q) ? "" : "Kullanıcı LIKE '%" + q + "%' OR İşlem LIKE '%" + q + "%' OR Detay LIKE '%" + q + "%' OR [Windows Kullanıcısı] LIKE '%" + q + "%'";
                 FormatGrid(grid);
                 grid.Columns["Tarih"].DefaultCellStyle.Format = "g";
@@ -276,7 +276,7 @@ using System.Text.RegularExpressions;
                 {
                     for (int i = 0; i < choices.Length; i++)
                     {
-                        choices[i].BackColor = colors[i];
+                        choices[i].BackColor = colors[i]; choices[i].Text = (colors[i].ToArgb() == selected.ToArgb() ? "✓ " : "") + labels[i];
                         choices[i].ForeColor = ((colors[i].R * 299 + colors[i].G * 587 + colors[i].B * 114) / 1000 >= 145) ? Color.FromArgb(35, 25, 27) : Color.White;
                     }
                     var backButton = f.Controls.OfType<Control>().FirstOrDefault(c => c.Text == "Vazgeç") as RoundedButton;

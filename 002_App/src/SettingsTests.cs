@@ -73,6 +73,9 @@ internal partial class MainForm : Form {
     using(var image=new Bitmap(1440,990))using(var png=new MemoryStream()){image.Save(png,ImageFormat.Png);Preferences.SaveBackground(Convert.ToBase64String(png.ToArray()));}
     Drive("Giriş Arka Plan Resmini Değiştir",BackgroundSettings,f=>{Click(f,"Varsayılanı Kullan");Click(f,"Kaydet");});
     Preferences.Load();if(Preferences.LoginBackground!="")throw new Exception("Giriş görseli varsayılana dönmedi");
+    Drive("Tema Rengini Değiştir",()=>ThemeSettings(this),f=>{Click(f,"Mavi");Click(f,"Temayı Uygula");});
+    Preferences.Load();if(Preferences.ThemeArgb!=Color.FromArgb(30,105,180).ToArgb())throw new Exception("Seçilen tema rengi yeniden açılışta okunmadı");
+    Preferences.SaveTheme(Color.FromArgb(190,32,46));
 
     Preferences.SaveProfile(Preferences.Username,"YEDEK SAHİBİ","","","","");
     string backup=Path.Combine(folder,"ayar-testi.maayyedek"),extracted=Path.Combine(folder,"geri-yukleme");
@@ -90,10 +93,11 @@ internal partial class MainForm : Form {
     DataSet restored=FullBackup.ValidateAndExtract(backup,extracted);FullBackup.RestoreAuxiliary(extracted,this.folder);Preferences.Load();
     if(restored.Tables["İşler"].Rows.Find("ayar-is-1")==null||CompanyDocumentSettings.Load(CompanySettingsPath).Name!="YEDEK FİRMA"||restored.Tables["Cariler"].Rows.Count!=1||Preferences.FullName!="YEDEK SAHİBİ"||OperatorUsers.Authenticate("operator1","Op5678!x")==null)throw new Exception("Tam yedek geri yüklenemedi");
 
-    OpenTab(6);Audit.Event("Ayar Testi","aranacak-ozel-kayit");
+    OpenTab(6);Audit.Event("Ayar Testi","aranacak-ozel-kayit [%50*]");
     TabPage history=tabs.TabPages[6];DataGridView grid=AllControls(history).OfType<DataGridView>().First();TextBox query=AllControls(history).OfType<TextBox>().First();
     query.Text="aranacak-ozel-kayit";Click(history,"Yenile");
     if(grid.Rows.Count!=1)throw new Exception("İşlem Kayıtları yenilenmedi veya arama bulmadı");
+    query.Text="[%50*]";if(grid.Rows.Count!=1)throw new Exception("İşlem Kayıtları araması * % [ ] içeren metni bulmadı");
     query.Text=Environment.UserName;int mine=grid.Rows.Count;query.Text="";
     if(mine==0||mine!=grid.Rows.Count||!Audit.Table().Rows.Cast<DataRow>().Any(r=>Convert.ToString(r["İşlem"])=="Tüm Veriler Sıfırlandı"))throw new Exception("İşlem Kayıtları listesi");
   }

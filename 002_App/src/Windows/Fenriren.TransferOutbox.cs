@@ -61,7 +61,7 @@ internal static class Preferences
         var root = System.Xml.Linq.XElement.Load(path);
         salt = (string)root.Element("Salt"); hash = (string)root.Element("Hash");
         if ((salt == null) != (hash == null)) throw new Exception("Parola ayarları okunamadı. WhatsApp desteğine başvurun.");
-        Username = (string)root.Element("Username") ?? "fenriren"; ThemeArgb = System.Drawing.Color.FromArgb(190, 32, 46).ToArgb(); FullName = (string)root.Element("FullName") ?? ""; Phone = (string)root.Element("Phone") ?? ""; Email = (string)root.Element("Email") ?? ""; Photo = (string)root.Element("Photo") ?? ""; LoginBackground = (string)root.Element("LoginBackground") ?? "";
+        Username = (string)root.Element("Username") ?? "fenriren"; ThemeArgb = (int?)root.Element("ThemeArgb") ?? System.Drawing.Color.FromArgb(190, 32, 46).ToArgb(); FullName = (string)root.Element("FullName") ?? ""; Phone = (string)root.Element("Phone") ?? ""; Email = (string)root.Element("Email") ?? ""; Photo = (string)root.Element("Photo") ?? ""; LoginBackground = (string)root.Element("LoginBackground") ?? "";
         OnlineUrl = (string)root.Element("OnlineUrl") ?? "https://app.fleet-ledger.example"; OnlineCompanyId = (string)root.Element("OnlineCompanyId") ?? ""; OnlineCompanyName = (string)root.Element("OnlineCompanyName") ?? ""; OnlineUsername = (string)root.Element("OnlineUsername") ?? ""; OnlinePasswordCipher = (string)root.Element("OnlinePasswordCipher") ?? "";
         resetRequest = (string)root.Element("ResetRequest"); resetTime = (long?)root.Element("ResetTime") ?? 0;
         OfficialPaymentIban = (string)root.Element("OfficialPaymentIban") ?? (string)root.Element("PaymentIban") ?? "";
