@@ -17,7 +17,7 @@ partial class MainForm{
    string root=Path.Combine(Environment.CurrentDirectory,"operator-test-"+Guid.NewGuid().ToString("N")),data=Path.Combine(root,"data");Directory.CreateDirectory(data);
    OfflineLicense.Folder=Path.Combine(root,"license");OfflineLicense.Load();Preferences.Folder=Path.Combine(root,"settings");Preferences.Load();OperatorData.Folder=data;
    DataSet seed=Store.Schema();seed.Tables["Makineler"].Rows.Add("34 OPR 01","Manitou MT 1840","ALİ YILMAZ");seed.WriteXml(Path.Combine(data,"kayitlar.xml"),XmlWriteMode.WriteSchema);
-   string photo;using(var bmp=new Bitmap(64,64))using(var ms=new MemoryStream()){using(var g=Graphics.FromImage(bmp))g.Clear(Color.SteelBlue);bmp.Save(ms,ImageFormat.Png);photo=Convert.ToBase64String(ms.ToArray());}
+   string photo;using(var bmp=new Bitmap(64,32))using(var ms=new MemoryStream()){using(var g=Graphics.FromImage(bmp))g.Clear(Color.SteelBlue);bmp.SetPixel(0,0,Color.Red);bmp.Save(ms,ImageFormat.Png);photo=Convert.ToBase64String(ms.ToArray());}
    answers["WhatsApp Paylaş"]=DialogResult.No;
    using(Answering()){
    // Operatör: fotoğrafsız form reddedilir; iki form ve iki gider (biri bilinmeyen plakayla) gönderilir.
@@ -39,6 +39,9 @@ partial class MainForm{
     // Yeni bildirim uyarısı: başka sayfadayken ses çalınır, bildirim sayfasında okundu olarak kaydedilir.
     f.tabs.SelectedIndex=0;DateTime before=DateTime.Now;f.lastAlertSound=DateTime.MinValue;f.AlertTick();Assert(f.lastAlertSound>=before,"Yeni bildirim uyarısı çalmadı");
     f.tabs.SelectedIndex=7;f.AlertTick();Assert(OperatorData.Load().Tables["OperatorBildirimleri"].Rows.Cast<DataRow>().All(r=>true.Equals(r["Okundu"])),"Görülen bildirimler okundu kaydedilmedi");
+    // Görsel: iki kez sola döndürülen yatay form ters döner.
+    Pick(f,r=>(string)r["YapilanIs"]=="YÜKLEME");
+    Drive("Çalışma Formu · ALİ YILMAZ · "+DateTime.Today.ToString("dd.MM.yyyy"),f.ShowSubmissionImage,d=>{Click(d,"↶ Sola Döndür");Click(d,"↶ Sola Döndür");Bitmap shown=(Bitmap)AllControls(d).OfType<PictureBox>().First().Image;Assert(shown.Width==64&&shown.GetPixel(63,31).R==255,"Sola döndür ikinci basışta geri döndü");});
     // Aktarım: KDV dahil gelirden fazla tahsilat reddedilir; fiyatlı iş KDV dahil gelirle, diğeri sonra fiyatlandırılmak üzere aktarılır.
     Transfer(f,"YÜKLEME",(n,later,d)=>{n[0].Value=10000;n[1].Value=13000;Click(d,"Onayla ve Aktar");Assert(Said("Aktarım Yapılamadı")&&d.Visible,"Fazla tahsilat kabul edildi");n[1].Value=2000;Click(d,"Onayla ve Aktar");});
     Transfer(f,"TAŞIMA",(n,later,d)=>{later.Checked=true;Click(d,"Onayla ve Aktar");});

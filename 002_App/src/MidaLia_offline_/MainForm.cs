@@ -97,7 +97,8 @@ partial class MainForm : Form
         if (operatorGrid == null) return;
         DataTable source = db.Tables["OperatorBildirimleri"];
         string query = operatorSearch == null ? "" : operatorSearch.Text.Trim();
-        Func<DataRow, bool> matches = row => query.Length == 0 || string.Concat(row.ItemArray.Select(v => Convert.ToString(v)).ToArray()).IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0;
+        string[] hidden = { "Kimlik", "Gorsel", "IsKimlik", "Okundu", "Güncelleme Zamanı" };
+        Func<DataRow, bool> matches = row => query.Length == 0 || row.Table.Columns.Cast<DataColumn>().Where(c => !hidden.Contains(c.ColumnName)).Any(c => Convert.ToString(row[c]).IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0);
         DataTable view = source.Clone();
         view.TableName = operatorArchive ? "Arşiv" : "Bekleyen Bildirimler";
         view.Columns.Add("Bildirim");
@@ -107,7 +108,7 @@ partial class MainForm : Form
             view.Rows[view.Rows.Count - 1]["Bildirim"] = operatorArchive ? "" : "YENİ";
         }
         operatorGrid.DataSource = view;
-        foreach (var name in new[] { "Kimlik", "Gorsel", "IsKimlik", "Okundu", "Güncelleme Zamanı" }) if (operatorGrid.Columns.Contains(name)) operatorGrid.Columns[name].Visible = false;
+        foreach (var name in hidden) if (operatorGrid.Columns.Contains(name)) operatorGrid.Columns[name].Visible = false;
         operatorGrid.Columns["OperatorKullanici"].HeaderText = "KULLANICI";
         operatorGrid.Columns["OperatorAd"].HeaderText = "OPERATÖR";
         operatorGrid.Columns["Plaka"].HeaderText = "MAKİNE";
@@ -189,10 +190,10 @@ partial class MainForm : Form
             };
             var left = makeAction("↶ Sola Döndür"); var right = makeAction("Sağa Döndür ↷"); var close = makeAction("Kapat");
             bottom.Controls.Add(left, 0, 0); bottom.Controls.Add(right, 1, 0); bottom.Controls.Add(close, 2, 0);
-            left.Click += (s, e) => { if (original.Width >= original.Height) original.RotateFlip(RotateFlipType.Rotate270FlipNone); else original.RotateFlip(RotateFlipType.Rotate90FlipNone); picture.Image = null; picture.Image = original; };
-            right.Click += (s, e) => { if (original.Width >= original.Height) original.RotateFlip(RotateFlipType.Rotate90FlipNone); else original.RotateFlip(RotateFlipType.Rotate270FlipNone); picture.Image = null; picture.Image = original; };
+            left.Click += (s, e) => { original.RotateFlip(RotateFlipType.Rotate270FlipNone); picture.Image = null; picture.Image = original; };
+            right.Click += (s, e) => { original.RotateFlip(RotateFlipType.Rotate90FlipNone); picture.Image = null; picture.Image = original; };
             close.Click += (s, e) => form.Close();
-            form.Controls.Add(picture); form.Controls.Add(bottom); form.ShowDialog(this); picture.Image = null;
+            form.Controls.Add(picture); form.Controls.Add(bottom); form.ShowDialog(this); picture.Image = null; menu.Dispose();
         }
     }
 

@@ -50,7 +50,7 @@ internal partial class MainForm:Form{
     using(var image=UserImages.Decode(Convert.ToString(r["Gorsel"]))){
       if(image==null){MessageBox.Show("Bu gider kaydına fotoğraf eklenmemiş.","Görsel Bulunamadı");return;}
       var f=new Form{Text="Gider Fişi · "+Convert.ToString(r["Plaka"]),ClientSize=new Size(900,700),StartPosition=FormStartPosition.CenterParent,BackColor=Color.Black};
-      using(f){f.Controls.Add(new PictureBox{Dock=DockStyle.Fill,Image=new Bitmap(image),SizeMode=PictureBoxSizeMode.Zoom});f.ShowDialog(this);}
+      using(f)using(var copy=new Bitmap(image)){f.Controls.Add(new PictureBox{Dock=DockStyle.Fill,Image=copy,SizeMode=PictureBoxSizeMode.Zoom});f.ShowDialog(this);}
     }
   }
   private void WhatsAppSelectedSubmission(){var r=SelectedSubmission();if(r!=null)WhatsAppSubmission(r);}
