@@ -30,7 +30,7 @@ internal static class AccountPdf
         {
             g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit; g.Clear(Color.White);
             using (SolidBrush b = new SolidBrush(Theme.Teal)) g.FillRectangle(b, 0, 0, 1240, 20);
-            using (Font f = new Font("Segoe UI", 27, FontStyle.Bold)) g.DrawString("TORLEVO", f, new SolidBrush(Theme.Teal), 60, 55);
+            using (Font f = new Font("Segoe UI", 27, FontStyle.Bold)) using (SolidBrush b = new SolidBrush(Theme.Teal)) g.DrawString("TORLEVO", f, b, 60, 55);
             using (Bitmap logo = new Bitmap(Branding.Logo)) g.DrawImage(logo, 1060, 40, 115, 115);
             using (Font f = new Font("Segoe UI", 19, FontStyle.Bold)) g.DrawString("CARİ HESAP EKSTRESİ", f, Brushes.Black, 60, 125);
             using (Font f = new Font("Segoe UI", 11))
@@ -68,11 +68,11 @@ internal static class AccountPdf
             else y = 475;
             string[] headers = new[] { "Tarih", "İşlem", "Açıklama", "Çalışma Yeri", "Alacak Artışı", "Alacak Azalışı", "Bakiye" };
             int[] widths = new[] { 115, 165, 245, 150, 150, 150, 145 }; int x = 60;
-            using (SolidBrush b = new SolidBrush(Theme.Teal))
+            using (SolidBrush b = new SolidBrush(Theme.Teal), text = new SolidBrush(Theme.Contrast))
                 for (int i = 0; i < headers.Length; i++)
                 {
                     g.FillRectangle(b, x, y, widths[i], 48);
-                    using (Font f = new Font("Segoe UI", 9, FontStyle.Bold)) g.DrawString(headers[i], f, new SolidBrush(Theme.Contrast), x + 8, y + 14);
+                    using (Font f = new Font("Segoe UI", 9, FontStyle.Bold)) g.DrawString(headers[i], f, text, x + 8, y + 14);
                     x += widths[i];
                 }
             y += 48;

@@ -11,7 +11,7 @@ static class OnlineLiveSync
     static long localGeneration;
     static string lastXml = "", currentSource = "", cachedToken = "";
     static DateTime tokenValidUntil = DateTime.MinValue;
-    static readonly object tokenLock = new object();
+    static readonly object tokenLock = new object(), markerLock = new object();
     public static bool Connected { get; private set; }
     public static event Action<bool> ConnectionChanged;
 
@@ -136,7 +136,7 @@ static class OnlineLiveSync
         currentSource = source; Interlocked.Increment(ref localGeneration);
         if (!Ready() || !File.Exists(source)) { SetConnected(false); return; }
         Directory.CreateDirectory(Preferences.Folder);
-        File.WriteAllText(PendingFile(), Guid.NewGuid().ToString("N"));
+        lock (markerLock) File.WriteAllText(PendingFile(), Guid.NewGuid().ToString("N"));
         BeginPush(source);
     }
     static void RetryPending()
@@ -159,7 +159,7 @@ static class OnlineLiveSync
                 string token = Token();
                 SetConnected(true);
                 OnlineSyncDialog.Upload(Preferences.OnlineUrl + "/api/admin/companies/" + Preferences.OnlineCompanyId + "/import-desktop?live=true", token, source);
-                try { if (File.Exists(PendingFile()) && File.ReadAllText(PendingFile()) == generation) File.Delete(PendingFile()); } catch {}
+                try { lock (markerLock) if (File.Exists(PendingFile()) && File.ReadAllText(PendingFile()) == generation) File.Delete(PendingFile()); } catch {}
             }
             catch (Exception ex)
             {

@@ -9,7 +9,7 @@ internal static class Support
     {
         Button b = new SupportButton();
         b.Width = 232; b.Height = 46; b.Click += delegate{ Open(false); };
-        new ToolTip().SetToolTip(b,"WhatsApp üzerinden destek ekibimize yazın");
+        ToolTip tip = new ToolTip(); tip.SetToolTip(b,"WhatsApp üzerinden destek ekibimize yazın"); b.Disposed += delegate{ tip.Dispose(); };
         return b;
     }
 }
