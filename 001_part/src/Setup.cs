@@ -24,6 +24,7 @@ class Setup
             if (args.Length > 0 && args[0] == "--uninstall")
             {
                 if (MessageBox.Show("WelriNor kaldırılsın mı? İş ve makine kayıtlarınız korunacak.", "Kaldır", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                CloseRunningApplications();
                 string fileExe1 = Path.Combine(dir, "WelriNor.exe");
                 if (File.Exists(fileExe1)) File.Delete(fileExe1);
                 string fileExe2 = Path.Combine(dir, "MakineDefteri.exe");
