@@ -121,7 +121,7 @@ static class MediaBrand
     public static Button Button()
     {
         var button = new MediaButton { Dock = DockStyle.Right, Width = 140, AccessibleName = "Fenriren Medya web sitesini aç: maaymedya.example", Cursor = Cursors.Hand };
-        new ToolTip().SetToolTip(button, "maaymedya.example");
+        ToolTip tip = new ToolTip(); tip.SetToolTip(button, "maaymedya.example"); button.Disposed += (s, e) => tip.Dispose();
         button.Click += (s, e) =>
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://maaymedya.example") { UseShellExecute = true }); }
