@@ -1,70 +1,86 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 using System.IO;
-static class LoginBackdrop
-{
-    public static Image Load(string custom)
-    {
-        Image saved = UserImages.Decode(custom);
-        if (saved != null) return saved;
-        using (Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("DefaultBackground.jpg"))
-        using (Image image = Image.FromStream(s))
-            return new Bitmap(image);
+using System.Windows.Forms;
+
+internal class CropCanvas:Control{
+    public Image Source;private float offsetX,offsetY;private System.Drawing.Point previous;private bool dragging;
+    public float Zoom=1f;
+    public CropCanvas(Image source){Source=source;DoubleBuffered=true;Cursor=Cursors.SizeAll;Size=new Size(360,360);TabStop=true;AccessibleName="Kare kırpma alanı. Fotoğrafı sürükleyin veya ok tuşlarını kullanın.";}
+    float ImageScale{get{return Math.Max((float)Width/Source.Width,(float)Height/Source.Height)*Zoom;}}
+    void Clamp(){
+        float maxX=Math.Max(0,(Source.Width*ImageScale-Width)/2),maxY=Math.Max(0,(Source.Height*ImageScale-Height)/2);
+        offsetX=Math.Max(-maxX,Math.Min(maxX,offsetX));offsetY=Math.Max(-maxY,Math.Min(maxY,offsetY));
     }
-}
-class LoginCard : Panel
-{
-    public LoginCard()
-    {
-        DoubleBuffered = true;
-        BackColor = Color.FromArgb(255, 250, 248, 249);
+    public void SetZoom(float value){
+        float ratio=value/Zoom;offsetX*=ratio;offsetY*=ratio;Zoom=value;Clamp();Invalidate();
     }
-    protected override void OnPaintBackground(PaintEventArgs e)
-    {
-        base.OnPaintBackground(e);
-        Graphics g = e.Graphics;
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        RectangleF r = new RectangleF(1, 1, Width - 3, Height - 3);
-        using (GraphicsPath path = Shapes.Round(r, 24))
-        {
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(255, 250, 248, 249))) g.FillPath(b, path);
-            using (Pen pen = new Pen(Color.FromArgb(242, 222, 225), 1.2f)) g.DrawPath(pen, path);
+    public void MoveImage(float x,float y){
+        offsetX+=x;offsetY+=y;Clamp();Invalidate();
+    }
+    public void Center(){offsetX=offsetY=0;Invalidate();}
+    public RectangleF CropBounds{get{
+        Clamp();float scale=ImageScale;
+        return new RectangleF((Source.Width*scale-Width)/2/scale-offsetX/scale,
+            (Source.Height*scale-Height)/2/scale-offsetY/scale,Width/scale,Height/scale);
+    }}
+    public string Export(){return Export(512,512);}
+    public string Export(int width,int height){
+        using(Bitmap crop=new Bitmap(width,height,System.Drawing.Imaging.PixelFormat.Format32bppArgb)){
+            using(Graphics g=Graphics.FromImage(crop)){
+                g.Clear(Color.Transparent);g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.DrawImage(Source,new RectangleF(0,0,width,height),CropBounds,GraphicsUnit.Pixel);
+            }
+            using(MemoryStream ms=new MemoryStream()){crop.Save(ms,System.Drawing.Imaging.ImageFormat.Png);return Convert.ToBase64String(ms.ToArray());}
         }
     }
-}
-class BackgroundDialog : Form
-{
-    public string Result;
-    public CropCanvas Canvas;
-    public BackgroundDialog(Image source)
-    {
-        Text = "Giriş Arka Planını Ayarla"; Icon = Branding.Icon; ClientSize = new Size(760, 600); StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; Font = new Font("Segoe UI", 10);
-        BackColor = Theme.Bg;
-        Controls.Add(new Label { Text = "Resmi sürükleyin, yakınlaştırın ve giriş ekranına uygun kadrajı seçin.", AutoSize = true, Location = new Point(25, 20) });
-        Canvas = new CropCanvas(source) { Location = new Point(25, 58), Size = new Size(640, 440), AccessibleName = "Giriş arka planı kadrajı" };
-        Controls.Add(Canvas);
-        TrackBar zoom = new TrackBar { Minimum = 100, Maximum = 400, Value = 100, Orientation = Orientation.Vertical, Location = new Point(690, 60), Size = new Size(45, 370) };
-        zoom.ValueChanged += delegate { Canvas.SetZoom(zoom.Value / 100f); };
-        Controls.Add(zoom);
-        Button cancel = new Button { Text = "Vazgeç", DialogResult = DialogResult.Cancel, Location = new Point(430, 530), Size = new Size(115, 40) };
-        Button center = new Button { Text = "Ortala", Location = new Point(25, 530), Size = new Size(110, 40) };
-        center.Click += delegate { zoom.Value = 100; Canvas.Center(); };
-        Button ok = new Button { Text = "Kadrajı Kaydet", Location = new Point(560, 530), Size = new Size(170, 40) };
-        ok.Click += delegate { Result = Canvas.Export(1440, 990); DialogResult = DialogResult.OK; };
-        Controls.AddRange(new Control[] { center, cancel, ok });
-        CancelButton = cancel; AcceptButton = ok; Theme.Style(this);
+    protected override void OnMouseDown(MouseEventArgs e){base.OnMouseDown(e);if(e.Button!=MouseButtons.Left)return;Focus();dragging=true;previous=e.Location;Capture=true;}
+    protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(!dragging)return;
+        offsetX+=e.X-previous.X;offsetY+=e.Y-previous.Y;previous=e.Location;Clamp();Invalidate();}
+    protected override void OnMouseUp(MouseEventArgs e){dragging=false;Capture=false;base.OnMouseUp(e);}
+    protected override bool IsInputKey(Keys keyData){
+        switch(keyData){case Keys.Left:case Keys.Right:case Keys.Up:case Keys.Down:return true;default:return base.IsInputKey(keyData);}
     }
-    public static string Select(IWin32Window owner, string file)
-    {
-        if (new FileInfo(file).Length > 20971520) throw new Exception("En fazla 20 MB görsel seçin.");
-        using (Image image = Image.FromFile(file))
-        {
-            if (image.Width > 12000 || image.Height > 12000) throw new Exception("Görsel en fazla 12000 piksel olmalı.");
-            using (BackgroundDialog dialog = new BackgroundDialog(image))
-                return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.Result : null;
+    protected override void OnKeyDown(KeyEventArgs e){
+        if(e.KeyCode==Keys.Left)offsetX-=8;if(e.KeyCode==Keys.Right)offsetX+=8;if(e.KeyCode==Keys.Up)offsetY-=8;if(e.KeyCode==Keys.Down)offsetY+=8;
+        Clamp();Invalidate();base.OnKeyDown(e);
+    }
+    protected override void OnPaint(PaintEventArgs e){
+        Graphics g=e.Graphics;g.Clear(Color.White);
+        for(int y=0;y<Height;y+=16)for(int x=0;x<Width;x+=16)if((x/16+y/16)%2==0)using(SolidBrush b=new SolidBrush(Color.FromArgb(240,234,235)))g.FillRectangle(b,x,y,16,16);
+        g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+        g.DrawImage(Source,new RectangleF(0,0,Width,Height),CropBounds,GraphicsUnit.Pixel);
+        using(Pen p=new Pen(Color.FromArgb(150,255,255,255),1)){for(int i=1;i<3;i++){
+            g.DrawLine(p,Width*i/3,0,Width*i/3,Height);g.DrawLine(p,0,Height*i/3,Width,Height*i/3);}}
+        using(Pen p=new Pen(Theme.Teal,3))g.DrawRectangle(p,1,1,Width-3,Height-3);
+    }
+}
+internal class CropDialog:Form{
+    public string Result;public CropCanvas Canvas;TrackBar zoom;
+    public CropDialog(Image source){
+        Text="Görseli Kare Kırp";Icon=Branding.Icon;ClientSize=new Size(590,565);Font=new Font("Segoe UI",10);StartPosition=FormStartPosition.CenterParent;
+        FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;BackColor=Theme.Bg;
+        Controls.Add(new Label{Text="Görseli Kare Kırp",AutoSize=true,Font=new Font("Segoe UI",20,FontStyle.Bold),Location=new Point(24,17)});
+        Controls.Add(new Label{Text="Fotoğrafı sürükleyerek konumlandırın; yakınlaştırarak kadrajı seçin.",AutoSize=true,Location=new Point(26,63)});
+        Canvas=new CropCanvas(source){Location=new Point(25,97)};Controls.Add(Canvas);
+        Controls.Add(new Label{Text="Yakınlaştır",AutoSize=true,Location=new Point(406,106)});
+        zoom=new TrackBar{Minimum=100,Maximum=400,Value=100,TickFrequency=50,Orientation=Orientation.Vertical,Location=new Point(438,135),Size=new Size(45,240)};
+        zoom.ValueChanged+=delegate{Canvas.SetZoom(zoom.Value/100f);};Controls.Add(zoom);
+        Button centre=MakeButton("Ortala",delegate{zoom.Value=100;Canvas.Center();});centre.SetBounds(403,401,154,42);Controls.Add(centre);
+        Button cancel=MakeButton("Vazgeç",delegate{DialogResult=DialogResult.Cancel;Close();});
+        cancel.SetBounds(252,491,126,43);cancel.DialogResult=DialogResult.Cancel;Controls.Add(cancel);CancelButton=cancel;
+        Button apply=MakeButton("Kırpmayı Uygula",delegate{Result=Canvas.Export();DialogResult=DialogResult.OK;Close();});
+        apply.SetBounds(391,491,171,43);Controls.Add(apply);AcceptButton=apply;Theme.Style(this);
+    }
+    static Button MakeButton(string text,Action action){
+        RoundedButton b=new RoundedButton{Text=text,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Theme.Teal,ForeColor=Color.White};
+        b.Click+=delegate{try{action();}catch(Exception x){MessageBox.Show(x.Message,"Görsel işlenemedi");}};return b;
+    }
+    public static string Select(IWin32Window owner,string file){
+        if(new FileInfo(file).Length>20971520L)throw new Exception("En fazla 20 MB görsel seçebilirsiniz.");
+        using(Image source=Image.FromFile(file)){
+            if(source.Width>12000||source.Height>12000)throw new Exception("Görsel boyutu en fazla 12000 piksel olmalı.");
+            using(CropDialog d=new CropDialog(source))return d.ShowDialog(owner)==DialogResult.OK?d.Result:null;
         }
     }
 }

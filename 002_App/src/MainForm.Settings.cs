@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-// Settings page actions (Ayarlar, v2.00/Program.cs): profile save, view toggles, the pages the settings rows open.
+// Settings page actions (Ayarlar, MainForm.Profile.cs): profile save, view toggles, the pages the settings rows open.
 internal partial class MainForm : Form
 {
     void SaveProfile(TextBox[] fields, ImagePicker image, CheckBox monthly, CheckBox advanced, Label status)
