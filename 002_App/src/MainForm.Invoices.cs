@@ -504,7 +504,7 @@ internal partial class MainForm : Form
                 UISound.Confirm();
                 calculate();
                 AccountingService.Migrate(db);
-                new hi { azn = new hh { f = f }, azo = new hg { azm = this, customerId = customerId }, from = from, to = to, jobs = jobs, number = number, invoiceDate = invoiceDate, vat = vat, note = note, source = (DataTable)jobs.DataSource }.baa();
+                new InvoiceFormScope { dialog = new InvoiceDialogScope { f = f }, customer = new InvoiceCustomerScope { owner = this, customerId = customerId }, from = from, to = to, jobs = jobs, number = number, invoiceDate = invoiceDate, vat = vat, note = note, source = (DataTable)jobs.DataSource }.Save();
                 UISound.Success();
                 f.Close();
             });
@@ -540,7 +540,7 @@ internal partial class MainForm : Form
             Button save = Button("Tahsilatı Kaydet", delegate
             {
                 UISound.Confirm();
-                new hl { bah = new hk { f = f }, bai = new hj { bag = this, invoice = invoice, maximum = maximum }, date = date, amount = value, note = note }.baj();
+                new CollectionFormScope { dialog = new CollectionDialogScope { f = f }, collection = new CollectionScope { owner = this, invoice = invoice, maximum = maximum }, date = date, amount = value, note = note }.Save();
                 UISound.Success();
                 f.Close();
             });

@@ -11,22 +11,22 @@ internal partial class MainForm : Form
 {
 	private void FetchOnlineSnapshot()
 	{
-		OnlineLiveSync.FetchLatest(new System.Action<string, long>((string xml, long generation) => {
-            MainForm.ba a = new MainForm.ba();
-            a.xml = xml;
-            a.generation = generation;
-            a.agf = this;
-            if (this.IsDisposed || !this.IsHandleCreated) return;
-            this.BeginInvoke(new System.Action(a.agg));
-        }));
+		OnlineLiveSync.FetchLatest((xml, generation) => {
+            OnlineSnapshotScope scope = new OnlineSnapshotScope();
+            scope.xml = xml;
+            scope.generation = generation;
+            scope.owner = this;
+            if (IsDisposed || !IsHandleCreated) return;
+            BeginInvoke(new Action(scope.Apply));
+        });
 	}
 
-	private sealed class ba
+	private sealed class OnlineSnapshotScope
 	{
 		public string xml;
 		public long generation;
-		public MainForm agf;
-		public void agg() { if (OnlineLiveSync.CanApplyIncoming(generation)) agf.ApplyOnlineXml(xml, generation); }
+		public MainForm owner;
+		public void Apply() { if (OnlineLiveSync.CanApplyIncoming(generation)) owner.ApplyOnlineXml(xml, generation); }
 	}
 
 	private void OnFormClosedStopSync(object o, FormClosedEventArgs e)
