@@ -25,10 +25,10 @@ class Setup
             {
                 if (MessageBox.Show("WelriNor kaldırılsın mı? İş ve makine kayıtlarınız korunacak.", "Kaldır", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
                 CloseRunningApplications();
-                string fileExe1 = Path.Combine(dir, "WelriNor.exe");
-                if (File.Exists(fileExe1)) File.Delete(fileExe1);
-                string fileExe2 = Path.Combine(dir, "MakineDefteri.exe");
-                if (File.Exists(fileExe2)) File.Delete(fileExe2);
+                string exe = Path.Combine(dir, "WelriNor.exe");
+                if (File.Exists(exe)) File.Delete(exe);
+                string oldExe = Path.Combine(dir, "MakineDefteri.exe");
+                if (File.Exists(oldExe)) File.Delete(oldExe);
                 if (File.Exists(shortcut)) File.Delete(shortcut);
                 if (File.Exists(menu)) File.Delete(menu);
                 if (File.Exists(oldShortcut)) File.Delete(oldShortcut);
@@ -43,15 +43,15 @@ class Setup
                 Text = "WelriNor • Kurulum", ClientSize = new Size(540, 300), StartPosition = FormStartPosition.CenterScreen,
                 FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, Font = new Font("Segoe UI", 10)
             };
-            Button b = SetupPage.Build(form); b.Click += delegate
+            Button install = SetupPage.Build(form); install.Click += delegate
             {
                 try
                 {
                     CloseRunningApplications();
                     Directory.CreateDirectory(dir);
-                    string fileExe = Path.Combine(dir, "WelriNor.exe");
+                    string exe = Path.Combine(dir, "WelriNor.exe");
                     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("WelriNor.exe"))
-                    using (FileStream f = File.Create(fileExe)) s.CopyTo(f);
+                    using (FileStream f = File.Create(exe)) s.CopyTo(f);
                     string iconFile = Path.Combine(dir, "WelriNor.ico");
                     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("App.ico"))
                     using (FileStream f = File.Create(iconFile)) s.CopyTo(f);
@@ -59,16 +59,16 @@ class Setup
                     if (!string.Equals(Application.ExecutablePath, uninstall, StringComparison.OrdinalIgnoreCase)) File.Copy(Application.ExecutablePath, uninstall, true);
                     if (File.Exists(oldShortcut)) File.Delete(oldShortcut);
                     if (File.Exists(oldMenu)) File.Delete(oldMenu);
-                    Link(shortcut, fileExe, dir, iconFile); Link(menu, fileExe, dir, iconFile);
-                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegPath))
+                    Link(shortcut, exe, dir, iconFile); Link(menu, exe, dir, iconFile);
+                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegPath))
                     {
-                        k.SetValue("DisplayName", "WelriNor"); k.SetValue("DisplayVersion", "2.03.0"); k.SetValue("Publisher", "WelriNor");
-                        k.SetValue("InstallLocation", dir); k.SetValue("DisplayIcon", fileExe); k.SetValue("UninstallString", "\"" + uninstall + "\" --uninstall");
-                        k.SetValue("NoModify", 1); k.SetValue("NoRepair", 1);
+                        key.SetValue("DisplayName", "WelriNor"); key.SetValue("DisplayVersion", "2.03.0"); key.SetValue("Publisher", "WelriNor");
+                        key.SetValue("InstallLocation", dir); key.SetValue("DisplayIcon", exe); key.SetValue("UninstallString", "\"" + uninstall + "\" --uninstall");
+                        key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1);
                     }
                     MessageBox.Show("Güncelleme tamamlandı. Eski program kapatıldı ve yeni sürüm şimdi açılacak.", "WelriNor Güncellendi");
                     form.Close();
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fileExe) { WorkingDirectory = dir, UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = dir, UseShellExecute = true });
                 }
                 catch (Exception ex) { MessageBox.Show("Kurulum tamamlanamadı. Program açıksa kapatıp tekrar deneyin.\n" + ex.Message); }
             };
@@ -111,14 +111,14 @@ class Setup
         }
     }
     static void Link(string path, string target, string dir, string iconFile) {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        object shell = Activator.CreateInstance(t);
-        object link = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path });
-        Type lt = link.GetType();
-        lt.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { target });
-        lt.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { dir });
-        lt.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { iconFile + ",0" });
-        lt.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
+        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        object shell = Activator.CreateInstance(shellType);
+        object link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { path });
+        Type linkType = link.GetType();
+        linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { target });
+        linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { dir });
+        linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { iconFile + ",0" });
+        linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
     }
@@ -145,7 +145,7 @@ static class SetupPage
         storyPanel.Controls.Add(Label("Fenriren Medya Yazılım ve Reklam Hizmetleri", 19, 76, 220, 55, 11, true));
         storyPanel.Controls.Add(Label("Yazılım • Tasarım • Reklam\n\nDestek ve İletişim\n+90 555 000 00 00", 19, 137, 220, 105, 11));
         Button wa = new Button { Text = "WhatsApp İletişim", Location = new Point(19, 260), Size = new Size(221, 42), BackColor = Color.FromArgb(21, 128, 61), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
-        wa.Click += delegate { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://wa.me/905550000000") { UseShellExecute = true }); } catch { MessageBox.Show("WhatsApp açılamadı. İletişim: +90 555 000 00 00"); } }; storyPanel.Controls.Add(wa);
+        wa.Click += delegate { try { Process.Start(new ProcessStartInfo("https://wa.me/905550000000") { UseShellExecute = true }); } catch { MessageBox.Show("WhatsApp açılamadı. İletişim: +90 555 000 00 00"); } }; storyPanel.Controls.Add(wa);
         f.Controls.Add(storyPanel);
         f.Controls.Add(Label("7 Gün Ücretsiz Deneme", 28, 460, 600, 28, 12, true));
         f.Controls.Add(Label("Canlı sunucu bağlantısı açıldığında oturum güvenli biçimde hatırlanır ve veriler çift yönlü eşitlenir.\nGüncellemede mevcut kayıtlar ve lisans korunur. Masaüstü ve Başlat menüsüne kısayollar oluşturulur.", 28, 490, 744, 62, 9));
