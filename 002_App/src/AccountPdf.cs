@@ -9,7 +9,7 @@ using System.Linq;
 using System.Text;
 internal static class AccountPdf
 {
-    static readonly Encoding Ascii = Encoding.GetEncoding(28591);
+    static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
     static byte[] Jpeg(Bitmap image)
     {
         using (MemoryStream s = new MemoryStream())
@@ -50,16 +50,16 @@ internal static class AccountPdf
             }
             if (page == 1)
             {
-                decimal[] values2 = statement.Rows.Cast<DataRow>().Select(r => (decimal)r["Bakiye"]).ToArray();
+                decimal[] balances = statement.Rows.Cast<DataRow>().Select(r => (decimal)r["Bakiye"]).ToArray();
                 Rectangle chart = new Rectangle(60, 475, 1120, 220);
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(252, 248, 248))) g.FillRectangle(b, chart);
                 using (Font f = new Font("Segoe UI", 12, FontStyle.Bold)) g.DrawString("BAKİYE HAREKETİ", f, Brushes.Black, chart.X + 18, chart.Y + 15);
-                if (values2.Length > 0)
+                if (balances.Length > 0)
                 {
-                    decimal max = Math.Max(1, values2.Select(Math.Abs).Max()); int left = chart.X + 50, right = chart.Right - 25, top = chart.Y + 55, bottom = chart.Bottom - 25, zero = (top + bottom) / 2;
+                    decimal max = Math.Max(1, balances.Select(Math.Abs).Max()); int left = chart.X + 50, right = chart.Right - 25, top = chart.Y + 55, bottom = chart.Bottom - 25, zero = (top + bottom) / 2;
                     g.DrawLine(Pens.LightGray, left, zero, right, zero);
                     List<PointF> points = new List<PointF>();
-                    for (int i = 0; i < values2.Length; i++) points.Add(new PointF(left + (right - left) * i / (float)Math.Max(1, values2.Length - 1), zero - (float)(values2[i] / max) * (bottom - top) / 2f));
+                    for (int i = 0; i < balances.Length; i++) points.Add(new PointF(left + (right - left) * i / (float)Math.Max(1, balances.Length - 1), zero - (float)(balances[i] / max) * (bottom - top) / 2f));
                     if (points.Count > 1) using (Pen pen = new Pen(Theme.Teal, 4)) g.DrawLines(pen, points.ToArray());
                     foreach (PointF p in points) g.FillEllipse(Brushes.Firebrick, p.X - 5, p.Y - 5, 10, 10);
                 }
@@ -81,10 +81,10 @@ internal static class AccountPdf
                 {
                     DataRow r = statement.Rows[start + row]; x = 60;
                     if (row % 2 == 0) using (SolidBrush b = new SolidBrush(Color.FromArgb(255, 245, 246))) g.FillRectangle(b, x, y, 1120, 42);
-                    string[] values3 = new[] { ((DateTime)r["Tarih"]).ToString("dd.MM.yyyy"), Short(r["İşlem"], 27), Short(r["Açıklama"], 32), Short(r["Çalışma Yeri"], 20), ((decimal)r["Alacak Artışı"]).ToString("N2"), ((decimal)r["Alacak Azalışı"]).ToString("N2"), ((decimal)r["Bakiye"]).ToString("N2") };
-                    for (int i = 0; i < values3.Length; i++)
+                    string[] cells = new[] { ((DateTime)r["Tarih"]).ToString("dd.MM.yyyy"), Short(r["İşlem"], 27), Short(r["Açıklama"], 32), Short(r["Çalışma Yeri"], 20), ((decimal)r["Alacak Artışı"]).ToString("N2"), ((decimal)r["Alacak Azalışı"]).ToString("N2"), ((decimal)r["Bakiye"]).ToString("N2") };
+                    for (int i = 0; i < cells.Length; i++)
                     {
-                        g.DrawString(values3[i], f, Brushes.Black, new RectangleF(x + 7, y + 10, widths[i] - 12, 25));
+                        g.DrawString(cells[i], f, Brushes.Black, new RectangleF(x + 7, y + 10, widths[i] - 12, 25));
                         x += widths[i];
                     }
                     y += 42;
@@ -109,10 +109,10 @@ internal static class AccountPdf
         }
         using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            Action<string> W = v => { byte[] bytes = Ascii.GetBytes(v); stream.Write(bytes, 0, bytes.Length); };
+            Action<string> write = v => { byte[] bytes = Latin1.GetBytes(v); stream.Write(bytes, 0, bytes.Length); };
             List<long> offsets = new List<long>();
-            Action<int, string> obj = (id, value) => { while (offsets.Count < id) offsets.Add(0); offsets[id - 1] = stream.Position; W(id + " 0 obj\n" + value + "\nendobj\n"); };
-            W("%PDF-1.4\n%âãÏÓ\n");
+            Action<int, string> obj = (id, value) => { while (offsets.Count < id) offsets.Add(0); offsets[id - 1] = stream.Position; write(id + " 0 obj\n" + value + "\nendobj\n"); };
+            write("%PDF-1.4\n%âãÏÓ\n");
             obj(1, "<< /Type /Catalog /Pages 2 0 R >>");
             obj(2, "<< /Type /Pages /Count " + pages + " /Kids [" + string.Join(" ", Enumerable.Range(0, pages).Select(i => (5 + i * 3) + " 0 R")) + "] >>");
             for (int i = 0; i < pages; i++)
@@ -120,13 +120,13 @@ internal static class AccountPdf
                 int image = 3 + i * 3, content = image + 1, page = image + 2;
                 while (offsets.Count < image) offsets.Add(0);
                 offsets[image - 1] = stream.Position;
-                W(image + " 0 obj\n<< /Type /XObject /Subtype /Image /Width 1240 /Height 1754 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + images[i].Length + " >>\nstream\n"); stream.Write(images[i], 0, images[i].Length); W("\nendstream\nendobj\n");
+                write(image + " 0 obj\n<< /Type /XObject /Subtype /Image /Width 1240 /Height 1754 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + images[i].Length + " >>\nstream\n"); stream.Write(images[i], 0, images[i].Length); write("\nendstream\nendobj\n");
                 string cmd = "q 595 0 0 842 0 0 cm /Im0 Do Q"; obj(content, "<< /Length " + cmd.Length + " >>\nstream\n" + cmd + "\nendstream");
                 obj(page, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /XObject << /Im0 " + image + " 0 R >> >> /Contents " + content + " 0 R >>");
             }
             long startxref = stream.Position;
-            W("xref\n0 " + (offsets.Count + 1) + "\n0000000000 65535 f \n"); foreach (long off in offsets) W(off.ToString("0000000000") + " 00000 n \n");
-            W("trailer\n<< /Size " + (offsets.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + startxref + "\n%%EOF");
+            write("xref\n0 " + (offsets.Count + 1) + "\n0000000000 65535 f \n"); foreach (long off in offsets) write(off.ToString("0000000000") + " 00000 n \n");
+            write("trailer\n<< /Size " + (offsets.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + startxref + "\n%%EOF");
         }
     }
 }

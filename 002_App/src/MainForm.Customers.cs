@@ -78,28 +78,28 @@ internal partial class MainForm : Form {
         };
         whatsappMenu.Items.Add("Toplu Ödeme Hatırlatması", null, (s, e) => {
             try { ShowBulkReminders(); }
-            catch (Exception v) { MessageBox.Show(v.Message, "İşlem tamamlanamadı"); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "İşlem tamamlanamadı"); }
         });
         whatsappMenu.Items.Add("Ödeme Bilgileri (IBAN)", null, (s, e) => {
             try { EditPaymentDetails(); }
-            catch (Exception v) { MessageBox.Show(v.Message, "İşlem tamamlanamadı"); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "İşlem tamamlanamadı"); }
         });
         ContextMenuStrip moreMenu = new ContextMenuStrip {
             Font = new Font("Segoe UI", 10), ShowImageMargin = false
         };
         moreMenu.Items.Add("Excel / CSV Aktar", null, (s, e) => {
             try { Export((DataTable)customers.DataSource); }
-            catch (Exception v) { MessageBox.Show(v.Message, "İşlem tamamlanamadı"); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "İşlem tamamlanamadı"); }
         });
         moreMenu.Items.Add("Yazdır", null, (s, e) => {
             try { PrintTable((DataTable)customers.DataSource, "Cari Hesap",
                 onlyDebtors.Checked ? "Sadece Borçlu Müşteriler" : showArchived.Checked ? "Aktif ve Arşiv Hesapları" : "Aktif Hesaplar"); }
-            catch (Exception v) { MessageBox.Show(v.Message, "İşlem tamamlanamadı"); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "İşlem tamamlanamadı"); }
         });
         moreMenu.Items.Add(new ToolStripSeparator());
         moreMenu.Items.Add("Listeden Çıkar (pasife al)", null, (s, e) => {
             try { RemoveCustomer(); }
-            catch (Exception v) { MessageBox.Show(v.Message, "İşlem tamamlanamadı"); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "İşlem tamamlanamadı"); }
         });
         Button whatsappButton = null;
         whatsappButton = Button("Ödeme Hatırlatma  ▾", () => {

@@ -46,10 +46,10 @@ internal partial class MainForm : Form
             "Son Sıfırlama Onayı", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
         OfflineLicense.RequireWrite();
-        DataSet Reset = db.Copy();
+        DataSet before = db.Copy();
         db.Clear();
         db.Merge(Store.Schema());
-        Commit(Reset);
+        Commit(before);
 
         string operatorsPath = Path.Combine(Preferences.Folder, "operator-kullanicilari.xml");
         if (File.Exists(operatorsPath)) File.Delete(operatorsPath);
@@ -455,7 +455,6 @@ internal partial class MainForm : Form
             vat.Items.AddRange(new object[] { "%0", "%1", "%10", "%20" }); vat.Text = "%20";
             Label total = new Label { Location = new Point(712, 492), Size = new Size(224, 32), Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Theme.Teal };
             TextBox note = new TextBox { Location = new Point(24, 575), Size = new Size(912, 70), Multiline = true, MaxLength = 500, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
-            object source = null;
             Action calculate = delegate
             {
                 decimal net = 0, rate;

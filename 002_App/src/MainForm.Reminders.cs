@@ -300,7 +300,7 @@ internal partial class MainForm : Form
         var deniz = Accounts.FindName(db, "Deniz İnşaat");
         deniz["Telefon"] = "05550000001";
         RefreshAccounts();
-        int telefonlu = customers.Rows.Cast<DataGridViewRow>().Single(r =>
+        int denizIndex = customers.Rows.Cast<DataGridViewRow>().Single(r =>
             Convert.ToString(r.Cells["Kimlik"].Value) == (string)deniz["Kimlik"]).Index;
         using (var timer = new Timer { Interval = 200 })
         {
@@ -312,7 +312,7 @@ internal partial class MainForm : Form
                 dialog.Close();
             };
             timer.Start();
-            ActivateReminderRow(telefonlu);
+            ActivateReminderRow(denizIndex);
         }
         var empty = Accounts.Add(db, "Borcu Olmayan Örnek", "");
         RefreshAccounts();

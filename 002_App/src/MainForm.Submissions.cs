@@ -60,16 +60,16 @@ partial class MainForm : Form
         table.Controls.Add(operatorEmpty);
         operatorEmpty.BringToFront();
 
-        var imageMenu = new ContextMenuStrip { Font = new Font("Segoe UI", 10), ShowImageMargin = false, Padding = new Padding(6) };
-        imageMenu.Items.Add("Fiyatlandır / Günlük İşlere Aktar", null, (s, e) => { try { TransferSubmission(); } catch (Exception x) { MessageBox.Show(x.Message, "Aktarım Yapılamadı"); } });
-        imageMenu.Items.Add("Görseli Gör", null, (s, e) => { try { ShowSubmissionImage(); } catch (Exception x) { MessageBox.Show(x.Message, "Görsel Açılamadı"); } });
-        imageMenu.Items.Add("Bildirimi Düzenle", null, (s, e) => { try { EditSelectedSubmission(); } catch (Exception x) { MessageBox.Show(x.Message, "Düzenleme Yapılamadı"); } });
-        imageMenu.Items.Add(new ToolStripSeparator());
-        imageMenu.Items.Add("Görseli Bilgisayara Kaydet", null, (s, e) => { try { SaveSubmissionImage(); } catch (Exception x) { MessageBox.Show(x.Message, "Görsel Kaydedilemedi"); } });
-        imageMenu.Items.Add(new ToolStripSeparator());
-        var deleteMenu = imageMenu.Items.Add("Bildirimi Sil", null, (s, e) => { try { DeleteSelectedSubmission(); } catch (Exception x) { MessageBox.Show(x.Message, "Bildirim Silinemedi"); } });
+        var rowMenu = new ContextMenuStrip { Font = new Font("Segoe UI", 10), ShowImageMargin = false, Padding = new Padding(6) };
+        rowMenu.Items.Add("Fiyatlandır / Günlük İşlere Aktar", null, (s, e) => { try { TransferSubmission(); } catch (Exception x) { MessageBox.Show(x.Message, "Aktarım Yapılamadı"); } });
+        rowMenu.Items.Add("Görseli Gör", null, (s, e) => { try { ShowSubmissionImage(); } catch (Exception x) { MessageBox.Show(x.Message, "Görsel Açılamadı"); } });
+        rowMenu.Items.Add("Bildirimi Düzenle", null, (s, e) => { try { EditSelectedSubmission(); } catch (Exception x) { MessageBox.Show(x.Message, "Düzenleme Yapılamadı"); } });
+        rowMenu.Items.Add(new ToolStripSeparator());
+        rowMenu.Items.Add("Görseli Bilgisayara Kaydet", null, (s, e) => { try { SaveSubmissionImage(); } catch (Exception x) { MessageBox.Show(x.Message, "Görsel Kaydedilemedi"); } });
+        rowMenu.Items.Add(new ToolStripSeparator());
+        var deleteMenu = rowMenu.Items.Add("Bildirimi Sil", null, (s, e) => { try { DeleteSelectedSubmission(); } catch (Exception x) { MessageBox.Show(x.Message, "Bildirim Silinemedi"); } });
         deleteMenu.ForeColor = Color.Firebrick;
-        operatorGrid.ContextMenuStrip = imageMenu;
+        operatorGrid.ContextMenuStrip = rowMenu;
         operatorGrid.MouseDown += (s, e) =>
         {
             var hit = operatorGrid.HitTest(e.X, e.Y);

@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 
 static class OnlineLiveSync
 {
-    static int pending, pulling;
+    static int pushing, pulling;
     static long localGeneration;
     static string lastXml = "", currentSource = "", cachedToken = "";
     static DateTime tokenValidUntil = DateTime.MinValue;
@@ -15,8 +15,8 @@ static class OnlineLiveSync
     public static bool Connected { get; private set; }
     public static event Action<bool> ConnectionChanged;
 
-    public static void Start() { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
-    public static void Initialize(string source) { currentSource = source ?? ""; cachedToken = ""; tokenValidUntil = DateTime.MinValue; Start(); SetConnected(false); }
+    public static void UseTls12() { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
+    public static void Initialize(string source) { currentSource = source ?? ""; cachedToken = ""; tokenValidUntil = DateTime.MinValue; UseTls12(); SetConnected(false); }
     public static bool Ready() { return Preferences.OnlineUrl.Length > 0 && Preferences.OnlineCompanyId.Length > 0 && Preferences.OnlineUsername.Length > 0 && Preferences.OnlinePassword().Length > 0; }
     static void SetConnected(bool value)
     {
@@ -39,7 +39,7 @@ static class OnlineLiveSync
     public static void SaveOperator(string original, string username, string name, string password, bool active)
     {
         if (!Ready()) throw new Exception("Önce Ayarlar > Online Senkronizasyonu bölümünden online firmaya bağlanın.");
-        Start();
+        UseTls12();
         username = (username ?? "").Trim().ToLowerInvariant();
         JavaScriptSerializer ser = new JavaScriptSerializer();
         string token = Token();
@@ -66,7 +66,7 @@ static class OnlineLiveSync
         ThreadPool.QueueUserWorkItem(delegate(object _) {
             try
             {
-                Start();
+                UseTls12();
                 Dictionary<string,object> payload = new Dictionary<string,object> {
                     {"phone",Preferences.Phone ?? ""}, {"paymentBank","" },
                     {"paymentIban",Preferences.OfficialPaymentIban ?? ""}, {"paymentAccountHolder",Preferences.OfficialPaymentHolder ?? ""},
@@ -93,7 +93,7 @@ static class OnlineLiveSync
         if (HasPending()) { RetryPending(); return; }
         try
         {
-            Start();
+            UseTls12();
             string xml = OnlineSyncDialog.Get(PullUrl(), Token());
             if (!ValidXml(xml)) throw new Exception("Sunucudan geçerli WelriNor verisi alınamadı.");
             lastXml = xml; string tmp = target + ".sunucu.tmp";
@@ -115,7 +115,7 @@ static class OnlineLiveSync
         {
             try
             {
-                Start();
+                UseTls12();
                 string token = Token();
                 SetConnected(true);
                 string xml = OnlineSyncDialog.Get(PullUrl(), token);
@@ -129,7 +129,7 @@ static class OnlineLiveSync
     }
     public static bool CanApplyIncoming(long generation)
     {
-        return generation == Interlocked.Read(ref localGeneration) && !HasPending() && Volatile.Read(ref pending) == 0;
+        return generation == Interlocked.Read(ref localGeneration) && !HasPending() && Volatile.Read(ref pushing) == 0;
     }
     public static void QueuePush(string source)
     {
@@ -146,7 +146,7 @@ static class OnlineLiveSync
     }
     static void BeginPush(string source)
     {
-        if (Interlocked.Exchange(ref pending, 1) != 0) return;
+        if (Interlocked.Exchange(ref pushing, 1) != 0) return;
         string generation = "";
         try { generation = File.ReadAllText(PendingFile()); } catch {}
         ThreadPool.QueueUserWorkItem(delegate(object a)
@@ -155,7 +155,7 @@ static class OnlineLiveSync
             {
                 // Merge rapid edits/deletes into one request; all XML snapshots are complete.
                 Thread.Sleep(250);
-                Start();
+                UseTls12();
                 string token = Token();
                 SetConnected(true);
                 OnlineSyncDialog.Upload(Preferences.OnlineUrl + "/api/admin/companies/" + Preferences.OnlineCompanyId + "/import-desktop?live=true", token, source);
@@ -167,7 +167,7 @@ static class OnlineLiveSync
                 lock (tokenLock) { cachedToken = ""; tokenValidUntil = DateTime.MinValue; }
                 Log(ex);
             }
-            finally { Interlocked.Exchange(ref pending, 0); }
+            finally { Interlocked.Exchange(ref pushing, 0); }
         });
     }
     static void Log(Exception ex) { try { File.WriteAllText(Path.Combine(Preferences.Folder, "online-sync-error.log"), DateTime.Now + " " + ex.Message); } catch {} }

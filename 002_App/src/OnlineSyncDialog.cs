@@ -104,7 +104,7 @@ class OnlineSyncDialog : Form
         try
         {
             string result = Upload(BaseUrl() + "/api/admin/companies/" + target.Id + "/import-desktop", token, dataPath);
-            Preferences.SaveOnline(BaseUrl(), target.Id, target.Name); Preferences.SaveOnlineCredentials(user.Text, pass.Text); OnlineLiveSync.Start();
+            Preferences.SaveOnline(BaseUrl(), target.Id, target.Name); Preferences.SaveOnlineCredentials(user.Text, pass.Text); OnlineLiveSync.UseTls12();
             state.Text = "Canlı bağlantı etkin. " + result;
             MessageBox.Show(this, "Canlı bağlantı etkinleştirildi.\n\nProgram açılışta sunucudaki veriyi alacak ve değişiklikleri sunucuya yazacak.", "Bağlantı tamamlandı");
         }

@@ -191,8 +191,8 @@ static class PaymentReminder
         string moved = r.Substring(4) + r.Substring(0, 4); int remainder = 0;
         foreach (char c in moved)
         {
-            int value2 = c >= 'A' && c <= 'Z' ? c - 'A' + 10 : c - '0';
-            if (value2 >= 10) remainder = (remainder * 100 + value2) % 97; else remainder = (remainder * 10 + value2) % 97;
+            int digit = c >= 'A' && c <= 'Z' ? c - 'A' + 10 : c - '0';
+            if (digit >= 10) remainder = (remainder * 100 + digit) % 97; else remainder = (remainder * 10 + digit) % 97;
         }
         if (remainder != 1) throw new Exception("IBAN kontrolü başarısız. Numarayı kontrol edin.");
         return r;
@@ -230,7 +230,7 @@ class ReminderDialog : Form
 		var input = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Text = message, MaxLength = 4000, Location = new Point(27, 151), Size = new Size(665, 338) };
 		Controls.Add(input);
 		Display = new TextBox { ReadOnly = true, BorderStyle = BorderStyle.None, Location = new Point(27, 492), Width = 665, Font = new Font("Segoe UI", 8), ForeColor = Theme.Muted };
-		input.TextChanged += (s, e) => { try { Display.Text = PaymentReminder.Url("+" + phone, input.Text); } catch (Exception v) { Display.Text = v.Message; } };
+		input.TextChanged += (s, e) => { try { Display.Text = PaymentReminder.Url("+" + phone, input.Text); } catch (Exception ex) { Display.Text = ex.Message; } };
 		Display.Text = PaymentReminder.Url("+" + phone, message); Controls.Add(Display);
 		var open = ResetCodes.Button("WhatsApp'ta Aç", () => { Audit.Event("WhatsApp Hatırlatma", "Alıcı: " + name + " · " + phone + "\nMesaj WhatsApp’ta açılıyor; gönderim kullanıcıya aittir.\n" + input.Text); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(PaymentReminder.Url("+" + phone, input.Text)) { UseShellExecute = true }); });
 		open.BackColor = Color.FromArgb(21, 128, 61); open.Location = new Point(27, 510); Controls.Add(open);

@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-// WhatsApp support button (green, "WhatsApp Destek"); Support.CreateButton sets its size and click.
+// WhatsApp support button (green, "WhatsApp Destek Hattı"); Support.CreateButton sets its size and click.
 internal class SupportButton : RoundedButton
 {
     public SupportButton()
