@@ -11,7 +11,6 @@ internal static class ExcelReport
 {
     static XNamespace x = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
     static XNamespace c = "http://schemas.openxmlformats.org/drawingml/2006/chart";
-    static XNamespace a = "http://schemas.openxmlformats.org/drawingml/2006/main";
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     static XDocument Read(Package p, string path)
@@ -100,11 +99,11 @@ internal static class ExcelReport
             using (var p = Package.Open(temp, FileMode.Open, FileAccess.ReadWrite))
             {
                 var sheet = Read(p, "/xl/worksheets/sheet2.xml");
-                var data2 = sheet.Root.Element(x + "sheetData");
-                var even = new XElement(data2.Elements(x + "row").First(r => (int)r.Attribute("r") == 7));
-                var odd = new XElement(data2.Elements(x + "row").First(r => (int)r.Attribute("r") == 8));
-                var totals = new XElement(data2.Elements(x + "row").First(r => (int)r.Attribute("r") == 9));
-                data2.Elements(x + "row").Where(r => (int)r.Attribute("r") >= 7).Remove();
+                var sheetData = sheet.Root.Element(x + "sheetData");
+                var even = new XElement(sheetData.Elements(x + "row").First(r => (int)r.Attribute("r") == 7));
+                var odd = new XElement(sheetData.Elements(x + "row").First(r => (int)r.Attribute("r") == 8));
+                var totals = new XElement(sheetData.Elements(x + "row").First(r => (int)r.Attribute("r") == 9));
+                sheetData.Elements(x + "row").Where(r => (int)r.Attribute("r") >= 7).Remove();
                 int size = data.Rows.Count, last = 6 + Math.Max(1, size), totalRow = last + 1;
                 var values = new decimal[size, 8];
                 for (int i = 0; i < Math.Max(1, size); i++)
@@ -117,13 +116,13 @@ internal static class ExcelReport
                     if (i < size)
                     {
                         var d = data.Rows[i];
-                        decimal gelir = (decimal)d["Gelir"], gider = (decimal)d["Gider"], tah = (decimal)d["Tahsilat"];
-                        var v = new[] { 0m, gelir, gider, gelir - gider, tah, gelir - tah, Math.Max(0, gelir - gider), Math.Min(0, gelir - gider) };
+                        decimal gelir = (decimal)d["Gelir"], gider = (decimal)d["Gider"], tahsilat = (decimal)d["Tahsilat"];
+                        var v = new[] { 0m, gelir, gider, gelir - gider, tahsilat, gelir - tahsilat, Math.Max(0, gelir - gider), Math.Min(0, gelir - gider) };
                         for (int c = 0; c < 8; c++) values[i, c] = v[c];
                         Value(cells[0], Convert.ToString(d["Plaka"]));
                         for (int c = 1; c < 8; c++) Value(cells[c], v[c], c == 3 ? "B" + r + "-C" + r : c == 5 ? "B" + r + "-E" + r : c == 6 ? "MAX(D" + r + ",0)" : c == 7 ? "MIN(D" + r + ",0)" : null);
                     }
-                    data2.Add(row);
+                    sheetData.Add(row);
                 }
                 totals.SetAttributeValue("r", totalRow);
                 var sums = new decimal[8];
@@ -136,7 +135,7 @@ internal static class ExcelReport
                     if (c == 0) Value(cell, "TOPLAM");
                     else Value(cell, sums[c], "SUBTOTAL(109," + letter + "7:" + letter + last + ")");
                 }
-                data2.Add(totals);
+                sheetData.Add(totals);
                 Value(Cell(sheet, "A3"), period);
                 Value(Cell(sheet, "A4"), "Kaynak: WelriNor · Oluşturma: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
                 foreach (var cf in sheet.Descendants(x + "conditionalFormatting")) cf.SetAttributeValue("sqref", "D7:D" + totalRow);
@@ -159,10 +158,10 @@ internal static class ExcelReport
                 {
                     var path = "/xl/drawings/charts/chart" + k + ".xml";
                     var chart = Read(p, path);
-                    int s2 = 0;
+                    int seriesIndex = 0;
                     foreach (var ser in chart.Descendants(c + "ser"))
                     {
-                        int col = k == 1 ? s2 + 1 : s2 + 6; int plot = Math.Min(size, 12);
+                        int col = k == 1 ? seriesIndex + 1 : seriesIndex + 6; int plot = Math.Min(size, 12);
                         var cat = ser.Element(c + "cat").Element(c + "strRef"); var val = ser.Element(c + "val").Element(c + "numRef");
                         cat.Element(c + "f").Value = "'Makine Detayı'!$A$7:$A$" + (6 + Math.Max(plot, 1));
                         val.Element(c + "f").Value = "'Makine Detayı'!$" + (char)('A' + col) + "$7:$" + (char)('A' + col) + "$" + (6 + Math.Max(plot, 1));
@@ -173,7 +172,7 @@ internal static class ExcelReport
                             names.Add(new XElement(c + "pt", new XAttribute("idx", i), new XElement(c + "v", Convert.ToString(data.Rows[i]["Plaka"]))));
                             nums.Add(new XElement(c + "pt", new XAttribute("idx", i), new XElement(c + "v", values[i, col].ToString(Inv))));
                         }
-                        cat.Element(c + "strCache").ReplaceWith(names); val.Element(c + "numCache").ReplaceWith(nums); s2++;
+                        cat.Element(c + "strCache").ReplaceWith(names); val.Element(c + "numCache").ReplaceWith(nums); seriesIndex++;
                     }
                     Write(p, path, chart);
                 }

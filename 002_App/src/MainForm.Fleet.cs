@@ -12,12 +12,12 @@ partial class MainForm:Form{
   return (double)jobs.Rows.Cast<DataRow>().Where(r=>string.Equals(Convert.ToString(r["Plaka"]),plate,StringComparison.OrdinalIgnoreCase)&&!r.IsNull("Tarih")&&(from==null||(DateTime)r["Tarih"]>=from.Value)&&(DateTime)r["Tarih"]<=to
    &&(!jobs.Columns.Contains("Birim")||r.IsNull("Birim")||Convert.ToString(r["Birim"])==""||Convert.ToString(r["Birim"])=="Saat")).Sum(r=>r.IsNull("Saat")?0m:Convert.ToDecimal(r["Saat"]));
  }
- string TitleBox(DataRow machine,string plate){
+ string MachineTitle(DataRow machine,string plate){
   if(machine==null)return plate;
   string op=Convert.ToString(machine["Operatör"]).Trim();
   return "#"+machine["Sıra"]+"  "+plate+" · "+Convert.ToString(machine["Model"])+" · "+(op.Length==0?"OPERATÖR ATANMADI":op);
  }
- string MachinePanelData(string plate){return "Toplam çalışma "+Theme.PortHours(MachineWorkHours(plate,null,DateTime.MaxValue));}
+ string TotalHoursText(string plate){return "Toplam çalışma "+Theme.Hours(MachineWorkHours(plate,null,DateTime.MaxValue));}
  DataRow SelectedRow(DataGridView g){
   if(g.CurrentRow==null||!(g.CurrentRow.DataBoundItem is DataRowView))throw new Exception("Düzenlemek için listeden bir kayıt seçin.");
   DataRow copy=((DataRowView)g.CurrentRow.DataBoundItem).Row;

@@ -108,28 +108,28 @@ internal partial class MainForm : Form {
             reportBox.Controls.AddRange(new Control[] { reportTitle, reportNote, rangeBar, rangeHours, rangeInfo });
             reportPage.Controls.Add(reportBox);
             Action refreshRange = () => {
-                var range = rangeFrom.Value.Date <= rangeTo.Value.Date
+                var rangeStart = rangeFrom.Value.Date <= rangeTo.Value.Date
                     ? new DateTime?(new DateTime(rangeFrom.Value.Year, rangeFrom.Value.Month, rangeFrom.Value.Day, 0, 0, 0, DateTimeKind.Utc))
                     : null;
-                var rangeDate = new DateTime(rangeTo.Value.Year, rangeTo.Value.Month, rangeTo.Value.Day, 23, 59, 59, DateTimeKind.Utc);
+                var rangeEnd = new DateTime(rangeTo.Value.Year, rangeTo.Value.Month, rangeTo.Value.Day, 23, 59, 59, DateTimeKind.Utc);
                 if (rangeFrom.Value.Date > rangeTo.Value.Date) {
                     rangeHours.Text = "0,0 saat";
                     rangeInfo.Text = "Başlangıç tarihi bitişten sonra olamaz.";
                     return;
                 }
-                double hours = MachineWorkHours(p, range, rangeDate);
-                rangeHours.Text = Theme.PortHours(hours);
+                double hours = MachineWorkHours(p, rangeStart, rangeEnd);
+                rangeHours.Text = Theme.Hours(hours);
                 rangeInfo.Text = rangeFrom.Value.ToString("dd.MM.yyyy") + " – " + rangeTo.Value.ToString("dd.MM.yyyy")
                     + "  ·  En geç bir iş kaydına kadar hesaplanmıştır.";
             };
             rangeFrom.ValueChanged += (s, e) => refreshRange();
             rangeTo.ValueChanged += (s, e) => refreshRange();
             Action refresh = () => {
-                heading.Text = TitleBox(db.Tables["Makineler"].Rows.Find(p), p);
+                heading.Text = MachineTitle(db.Tables["Makineler"].Rows.Find(p), p);
                 var jobRows = db.Tables["İşler"].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p)).ToArray();
                 stats.Text = "  " + jobRows.Length + " iş  ·  Gelir " + Theme.Money(jobRows.Sum(r => (decimal)r["Gelir"])) + "  ·  Tahsil "
                     + Theme.Money(jobRows.Sum(r => Accounts.Paid(db, r))) + "  ·  Gider " + Theme.Money(db.Tables["Giderler"].Rows.Cast<DataRow>().Where(r => r["Plaka"].Equals(p)).Sum(r => (decimal)r["Tutar"])) + "  ·  ";
-                stats.Text += MachinePanelData(p);
+                stats.Text += TotalHoursText(p);
                 jobs.DataSource = MachineRows("İşler", p);
                 costs.DataSource = MachineRows("Giderler", p);
                 FormatGrid(jobs); FormatGrid(costs);

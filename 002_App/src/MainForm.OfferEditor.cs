@@ -375,8 +375,7 @@ internal partial class MainForm
                 headerChild.ForeColor = headerChild.Font.Size > 15
                     ? Color.White
                     : Color.FromArgb(255, 225, 229);
-            Action<Control> whiten = null;
-            whiten = form.whiten = form.WhitenChildren;
+            Action<Control> whiten = form.whiten = form.WhitenChildren;
             foreach (SettingsCard outerCard in cards)
             {
                 outerCard.BackColor = Color.White;

@@ -40,9 +40,8 @@ internal partial class MainForm : Form
                 BackColor = Color.White
             };
             int y = 8;
-            foreach (DataRow row in passive)
+            foreach (DataRow machine in passive)
             {
-                DataRow machine = row;
                 Panel item = new Panel
                 {
                     Location = new Point(8, y),
@@ -248,8 +247,7 @@ internal partial class MainForm : Form
         DataTable output = source.Clone();
         foreach (DataRow row in source.Rows.Cast<DataRow>().OrderByDescending(r => Convert.ToDateTime(r["Tarih"])))
         {
-            DataRow current = row;
-            output.ImportRow(current);
+            output.ImportRow(row);
         }
         output.Columns.Add("Toplam", typeof(decimal));
         foreach (DataRow row in output.Rows)

@@ -345,9 +345,8 @@ internal partial class MainForm : Form
 
             DataSet previous = data.owner.db.Copy();
             string[] tables = new string[4] { "İşler", "Giderler", "OperatorBildirimleri", "OperatorGiderBildirimleri" };
-            for (int num = 0; num < tables.Length; num++)
+            foreach (string tableName in tables)
             {
-                string tableName = tables[num];
                 if (!data.owner.db.Tables.Contains(tableName) || !data.owner.db.Tables[tableName].Columns.Contains("Plaka"))
                 {
                     continue;
@@ -728,10 +727,9 @@ internal partial class MainForm : Form
                 editor.owner.db.Tables["TeklifKalemleri"].Rows.Remove(item);
             }
 
-            int num = 1;
-            foreach (object row in saved.Rows)
+            int order = 1;
+            foreach (DataRow line in saved.Rows)
             {
-                DataRow line = (DataRow)row;
                 string text = Convert.ToString(line["Birim"]);
                 if (string.IsNullOrWhiteSpace(text))
                 {
@@ -742,7 +740,7 @@ internal partial class MainForm : Form
                 {
                 Guid.NewGuid().ToString(),
                 match.id,
-                num++,
+                order++,
                 Convert.ToString(line["Açıklama"]),
                 editor.owner.OfferDecimal(line, "Miktar", 1m),
                 text,

@@ -58,10 +58,10 @@ static class TableExport {
         for(int i=0;i<Math.Max(1,data.Rows.Count);i++) {
           XElement row=new XElement(x+"row",new XAttribute("r",i+7),new XAttribute("ht",40),new XAttribute("customHeight",1));
           for(int j=0;j<cols.Length;j++) {
-            DataColumn d=cols[j];bool money=d.DataType==typeof(decimal)&&d.ColumnName!="Saat";
-            int s=d.DataType==typeof(DateTime)?3:money?(d.ColumnName=="Gelir"||d.ColumnName=="Alacak Artışı"?4:(d.ColumnName=="Gider"||(d.ColumnName=="Tutar"&&data.TableName=="Giderler")?5:2)):d.DataType==typeof(decimal)?1:0;
-            XElement c=new XElement(rows[7+i%2].Elements(x+"c").ElementAt(s));c.SetAttributeValue("r",Col(j)+(i+7));
-            Set(c,i<data.Rows.Count?data.Rows[i][d]:null);row.Add(c);
+            DataColumn column=cols[j];bool money=column.DataType==typeof(decimal)&&column.ColumnName!="Saat";
+            int style=column.DataType==typeof(DateTime)?3:money?(column.ColumnName=="Gelir"||column.ColumnName=="Alacak Artışı"?4:(column.ColumnName=="Gider"||(column.ColumnName=="Tutar"&&data.TableName=="Giderler")?5:2)):column.DataType==typeof(decimal)?1:0;
+            XElement c=new XElement(rows[7+i%2].Elements(x+"c").ElementAt(style));c.SetAttributeValue("r",Col(j)+(i+7));
+            Set(c,i<data.Rows.Count?data.Rows[i][column]:null);row.Add(c);
           }
           sheet.Add(row);
         }

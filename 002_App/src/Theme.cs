@@ -44,7 +44,7 @@ internal static class Theme
         foreach(Control ch in c.Controls) Style(ch); c.Invalidate();
     }
     public static string Money(decimal value) { return value.ToString("N2")+" TL"; }
-    public static string PortHours(double hours) { return hours.ToString("N1")+" saat"; }
+    public static string Hours(double hours) { return hours.ToString("N1")+" saat"; }
     public static void Text(Graphics g,string text,Font font,Color color,Rectangle bounds) { DrawFitted(g,text,font,bounds,color,TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix|TextFormatFlags.VerticalCenter); }
     public static void DrawFitted(Graphics g,string text,Font font,Rectangle bounds,Color color,TextFormatFlags flags)
     {
