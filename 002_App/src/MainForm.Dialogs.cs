@@ -37,7 +37,7 @@ using System.Windows.Forms;
  Button PreviewButton(string text,Action run,int width){Button b=Button(text,()=>{run();refresh();});b.Tag="secondary";b.AutoSize=false;b.Size=new Size(width,38);b.Margin=new Padding(0,1,6,0);b.Font=new Font("Segoe UI",10,FontStyle.Bold);return b;}
  Action previous=()=>preview.StartPage=Math.Max(0,preview.StartPage-1);
  Action next=()=>preview.StartPage=Math.Min(pages()-1,preview.StartPage+1);
- Action<double> zoomBy=factor=>{double current=fit?preview.Zoom:preview.Zoom;fit=false;preview.AutoZoom=false;preview.Zoom=Math.Max(.25,Math.Min(3,current*factor));};
+ Action<double> zoomBy=factor=>{double current=preview.Zoom;fit=false;preview.AutoZoom=false;preview.Zoom=Math.Max(.25,Math.Min(3,current*factor));};
  Action fitPage=()=>{fit=true;preview.AutoZoom=true;};
  var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};
  buttons.Controls.AddRange(new Control[]{PreviewButton("‹",previous,44),PreviewButton("›",next,44),PreviewButton("−",()=>zoomBy(1/1.2),44),PreviewButton("+",()=>zoomBy(1.2),44),PreviewButton("Sığdır",fitPage,90),pageLabel,zoomLabel});

@@ -107,7 +107,7 @@ internal partial class MainForm : Form
                 Font = new Font("Segoe UI", 9f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft
             };
             profileCard.Controls.Add(profileStatus);
-            Action profileSaveRun = delegate { SaveProfile(new[] { fields[0], fields[1], fields[2], fields[3], fields[4] }, image, monthlyView, advancedFleet, profileStatus); };
+            Action profileSaveRun = delegate { SaveProfile(fields, image, monthlyView, advancedFleet, profileStatus); };
             Button profileSave = makeMenuItem("Profili Kaydet", profileSaveRun, 5);
             profileSave.Name = "save"; profileSave.Location = new Point(378, 296);
             profileCard.Controls.Add(profileSave);
@@ -135,12 +135,10 @@ internal partial class MainForm : Form
             manageTab.Controls.Add(manageList);
 
             SettingsGroup viewGroup = new SettingsGroup("Görünüm");
-            SettingRow monthlyRow = null;
-            SettingRow advancedRow = null;
             SettingRow jobFieldsRow = null;
-            monthlyRow = viewGroup.Add(3, "Aylık Görünüm", "Özet ve raporlarda yalnızca içinde bulunulan ayı göster", delegate { ToggleMonthlyOverview(); });
+            SettingRow monthlyRow = viewGroup.Add(3, "Aylık Görünüm", "Özet ve raporlarda yalnızca içinde bulunulan ayı göster", delegate { ToggleMonthlyOverview(); });
             monthlyRow.IsToggle = true; monthlyRow.Checked = Preferences.MonthlyView;
-            advancedRow = viewGroup.Add(0, "Gelişmiş Filo Modu", "Araç türü, fiyat birimi ve miktara göre otomatik fiyatlandırma", delegate { ToggleAdvancedFleetFeatures(); jobFieldsRow.Visible = Preferences.AdvancedFleet; viewGroup.Relayout(); });
+            SettingRow advancedRow = viewGroup.Add(0, "Gelişmiş Filo Modu", "Araç türü, fiyat birimi ve miktara göre otomatik fiyatlandırma", delegate { ToggleAdvancedFleetFeatures(); jobFieldsRow.Visible = Preferences.AdvancedFleet; viewGroup.Relayout(); });
             advancedRow.IsToggle = true; advancedRow.Checked = Preferences.AdvancedFleet;
             SettingRow motionRow = null;
             motionRow = viewGroup.Add(10, "Hareketli Menü Arka Planı", "Sol menüde yavaşça süzülen ışık efekti", delegate {
@@ -168,7 +166,7 @@ internal partial class MainForm : Form
             SettingRow onlineRow = null;
             onlineRow = system.Add(15, "Online Senkronizasyonu", "Masaüstü program ile online paneli eşitleyin", delegate { SetupOnlineSynchronization(); onlineRow.Value = OnlineLiveSync.Ready() ? "Bağlı" : "Bağlı değil"; });
             onlineRow.Value = OnlineLiveSync.Ready() ? "Bağlı" : "Bağlı değil";
-            system.Add(18, "Sürüm Güncelle", "Yeni sürüm olup olmadığını kontrol edin", () => CheckAppUpdate(true)).Value = "v2.03";
+            system.Add(18, "Sürüm Güncelle", "Yeni sürüm olup olmadığını kontrol edin", () => CheckAppUpdate(true)).Value = "v" + DesktopUpdater.CurrentVersion;
 
             manageGroups = new[] { viewGroup, work, workspace, system };
             foreach (SettingsGroup group in manageGroups) manageList.Controls.Add(group);
@@ -283,7 +281,7 @@ internal partial class MainForm : Form
         Timer profileClose = new Timer { Interval = 250 };
         profileClose.Tick += delegate {
             foreach (Form form in Application.OpenForms) {
-                if (!(form is Form) || form == this || !((Form)form).Visible) continue;
+                if (form == this || !form.Visible) continue;
                 TextBox[] texts = form.Controls.Find("gfield4", true).OfType<TextBox>().ToArray();
                 if (texts.Length == 0) continue;
                 foreach (TextBox text in form.Controls.Find("pass", true).OfType<TextBox>()) text.Text = "test5678";
@@ -296,7 +294,7 @@ internal partial class MainForm : Form
         Timer machineClose = new Timer { Interval = 250 };
         machineClose.Tick += delegate {
             foreach (Form form in Application.OpenForms) {
-                if (!(form is Form) || form == this || !((Form)form).Visible) continue;
+                if (form == this || !form.Visible) continue;
                 TextBox[] text = form.Controls.Find("gfield2", true).OfType<TextBox>().ToArray(); if (text.Length == 0) continue;
                 ImagePicker picker = form.Controls.Find("gimg", true).OfType<ImagePicker>().First();
                 picker.Data = sample; text[0].Text = "W200"; seen = true;

@@ -58,8 +58,7 @@ internal partial class MainForm : Form
                 p.Controls.Add(new Label { Text = "KDV oranı", AutoSize = true, Padding = new Padding(0, 9, 0, 0) });
                 p.Controls.Add(vat);
                 Label vatTotal = new Label { AutoSize = true, ForeColor = Theme.Teal, Padding = new Padding(0, 7, 0, 0) };
-                Action updateVat = null;
-                updateVat = delegate { UpdateVatTotal(inputs, vat, vatTotal); };
+                Action updateVat = delegate { UpdateVatTotal(inputs, vat, vatTotal); };
                 vat.TextChanged += delegate(object sender,EventArgs eventArgs) { updateVat(); };
                 ((NumericUpDown)inputs["Gelir"]).ValueChanged += delegate(object sender,EventArgs eventArgs) { updateVat(); };
                 updateVat();
@@ -86,11 +85,11 @@ internal partial class MainForm : Form
             inputs["Birim Fiyat"].Enabled = automaticPricing.Checked;
             calculate();
         }
-        Control customerPhone = null;
+        ComboBox customerPhone = null;
         if (name == "İşler") {
             customerPhone = new ComboBox { Dock = DockStyle.Top, Margin = new Padding(3, 6, 3, 6), MaxLength = 50, DropDownStyle = ComboBoxStyle.DropDown, AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems };
-            foreach (string phone in db.Tables["Cariler"].Rows.Cast<DataRow>().Select(c => Convert.ToString(c["Telefon"]).Trim()).Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(x => x)) ((ComboBox)customerPhone).Items.Add(phone);
-            if(row != null) { DataRow customer=db.Tables["Cariler"].Rows.Find(Convert.ToString(row["CariKimlik"])); if(customer!=null) ((ComboBox)customerPhone).Text=Convert.ToString(customer["Telefon"]); }
+            foreach (string phone in db.Tables["Cariler"].Rows.Cast<DataRow>().Select(c => Convert.ToString(c["Telefon"]).Trim()).Where(x => x.Length > 0).Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(x => x)) customerPhone.Items.Add(phone);
+            if(row != null) { DataRow customer=db.Tables["Cariler"].Rows.Find(Convert.ToString(row["CariKimlik"])); if(customer!=null) customerPhone.Text=Convert.ToString(customer["Telefon"]); }
             p.Controls.Add(new Label { Text = "Müşteri telefonu", AutoSize = true, Padding = new Padding(0, 9, 0, 0) }); p.Controls.Add(customerPhone);
             p.Controls.Add(new Label()); p.Controls.Add(new Label { Text="Numara otomatik atanmaz. Yazdıkça daha önce kullanılan numaralar önerilir; yeni bir numarayı da elle girebilirsiniz.", AutoSize=true, MaximumSize=new Size(390,0), ForeColor=Theme.Muted, Margin=new Padding(3,0,3,8) });
         }
@@ -106,9 +105,9 @@ internal partial class MainForm : Form
             Label note = new Label { Text = "Cari Hesap bölümünde girilen tahsilatları burada tekrar eklemeyin.", AutoSize = true, Margin = new Padding(3, 8, 3, 8) };
             p.Controls.Add(note); p.SetColumnSpan(note, 2);
         }
-        Button save = Button("Kaydet", delegate { SaveRecord(name, rowKey, row, f, inputs, automaticPricing, machineImage, (ComboBox)customerPhone); });
+        Button save = Button("Kaydet", delegate { SaveRecord(name, rowKey, row, f, inputs, automaticPricing, machineImage, customerPhone); });
         save.Name = "save"; p.Controls.Add(new Label()); p.Controls.Add(save); Button delete = null;
-        if (name == "Makineler" && row != null) { string text = "Makineyi Sil"; deleteRow = delegate { DeleteMachineAndClose(row, f); }; delete = Button(text, deleteRow); p.Controls.Add(new Label()); p.Controls.Add(delete); }
+        if (name == "Makineler" && row != null) { deleteRow = delegate { DeleteMachineAndClose(row, f); }; delete = Button("Makineyi Sil", deleteRow); p.Controls.Add(new Label()); p.Controls.Add(delete); }
         Theme.Style(f); if(delete != null) { delete.BackColor = Color.Firebrick; delete.ForeColor = Color.White; }
         ShowWorkspace(f);
         }

@@ -9,7 +9,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -261,8 +260,7 @@ partial class MainForm:Form{
       picker.Controls.Add(new Label{Text="Hangi IBAN gönderilsin?",Location=new Point(24,22),AutoSize=true,Font=new Font("Segoe UI",16,FontStyle.Bold)});
       picker.Controls.Add(new Label{Text="WhatsApp mesajında seçtiğiniz hesap adı ve IBAN yer alacak.",Location=new Point(26,58),Size=new Size(440,34),ForeColor=Theme.Muted});
       int y=110;
-      foreach(PaymentAccount item in accounts){
-        PaymentAccount account=item;
+      foreach(PaymentAccount account in accounts){
         Button option=Button(account.Title+" · "+account.Holder,()=>{chosen=account;picker.DialogResult=DialogResult.OK;});
         option.Location=new Point(24,y);option.Size=new Size(440,42);picker.Controls.Add(option);y+=50;
       }

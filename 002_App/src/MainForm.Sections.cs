@@ -23,10 +23,9 @@ using System.Text.RegularExpressions;
             if (customerContextId != customerId)
                 throw new Exception("Sağ tık satırı seçilmedi");
             bool opened = false;
-            EventHandler closeEditor = null;
             using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
             {
-                timer.Tick += closeEditor = delegate
+                timer.Tick += delegate
                 {
                     foreach (Form f in Application.OpenForms)
                     {
@@ -99,8 +98,7 @@ using System.Text.RegularExpressions;
             {
                 var chosen = Preferences.LoginBackground;
                 var preview = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Bg };
-                Action update = null;
-                update = delegate { if (preview.Image != null) preview.Image.Dispose(); preview.Image = LoginBackdrop.Load(chosen); };
+                Action update = delegate { if (preview.Image != null) preview.Image.Dispose(); preview.Image = LoginBackdrop.Load(chosen); };
                 update();
                 var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 105, Padding = new Padding(12) };
                 bottom.Controls.Add(Button("Resim Seç / Kadrajla", delegate { using (var d = new OpenFileDialog { Filter = "Resimler|*.jpg;*.jpeg;*.png;*.bmp" }) if (d.ShowDialog(this) == DialogResult.OK) try { chosen = BackgroundDialog.Select(this, d.FileName) ?? chosen; } catch (Exception ex) { Failure("Resim seçilemedi", ex); } update(); }));
@@ -202,8 +200,7 @@ using System.Text.RegularExpressions;
                 }
                 else
                 {
-                    Color warning = Color.Firebrick;
-                    ui.Left.BarColor = ui.Right.BarColor = warning;
+                    ui.Left.BarColor = ui.Right.BarColor = Color.Firebrick;
                     decimal total = rows.Sum(r => (decimal)r["Tutar"]);
                     labels = new[] { "GİDER KAYDI", "TOPLAM GİDER", "BU AY GİDER", "GİDERİ OLAN MAKİNE" };
                     values = new[] { rows.Length.ToString(), Theme.Money(total), Theme.Money(rows.Where(r => ((DateTime)r["Tarih"]).Year == DateTime.Today.Year && ((DateTime)r["Tarih"]).Month == DateTime.Today.Month).Sum(r => (decimal)r["Tutar"])), rows.Select(r => Convert.ToString(r["Plaka"])).Distinct().Count().ToString() };

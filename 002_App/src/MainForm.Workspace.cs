@@ -37,8 +37,7 @@ partial class MainForm : Form {
         bar.Controls.Add(title); bar.Controls.Add(back); host.Controls.Add(bar);
         form.TopLevel = false; form.FormBorderStyle = FormBorderStyle.None; form.AutoScaleMode = AutoScaleMode.Dpi; form.Padding = new Padding(0); host.Controls.Add(form);
         Action layout = new WorkspaceHostScope { host = host, bar = bar, form = form }.LayoutHost;
-        EventHandler hostResize = delegate { layout(); };
-        host.Resize += hostResize;
+        host.Resize += delegate { layout(); };
         layout();
         if (workspaceHosts.Count == 0) {
             foreach (Control c in mainContent.Controls.Cast<Control>().ToArray())
@@ -96,8 +95,7 @@ partial class MainForm : Form {
         bar.Controls.Add(new Label { Text = "–", AutoSize = true, Padding = new Padding(5, 7, 5, 0) });
         bar.Controls.Add(to);
         bar.Controls.Add(allDates);
-        foreach (string preset in new[] { "Bu ay", "Geçen ay", "Bu yıl" }) {
-            string name = preset;
+        foreach (string name in new[] { "Bu ay", "Geçen ay", "Bu yıl" }) {
             RoundedButton b = new RoundedButton { Text = name, Tag = "secondary", AutoSize = false, Size = new Size(TextRenderer.MeasureText(name, new Font("Segoe UI", 9, FontStyle.Bold)).Width + 26, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Theme.Teal, Font = new Font("Segoe UI", 9, FontStyle.Bold), Cursor = Cursors.Hand, Margin = new Padding(name == "Bu ay" ? 14 : 4, 1, 0, 0) };
             b.FlatAppearance.BorderColor = Theme.Line;
             b.FlatAppearance.BorderSize = 1;

@@ -62,9 +62,9 @@ internal partial class MainForm : Form
          string image = "";
          Button logo = Button("Firma Logosu Seç", delegate()
          {
-             using (var dialog2 = new OpenFileDialog { Filter = "Resim dosyaları|*.png;*.jpg;*.jpeg|Tüm dosyalar|*.*" })
+             using (var open = new OpenFileDialog { Filter = "Resim dosyaları|*.png;*.jpg;*.jpeg|Tüm dosyalar|*.*" })
              {
-                 if (dialog2.ShowDialog(this) == DialogResult.OK) image = dialog2.FileName;
+                 if (open.ShowDialog(this) == DialogResult.OK) image = open.FileName;
              }
          });
          Button save = Button("Şirket Bilgilerini Kaydet", delegate()
@@ -104,11 +104,10 @@ internal partial class MainForm : Form
      foreach (string type in new[] { "Proforma", "Fiyat Teklifi" })
      {
          bool opened = false, separate = false;
-         EventHandler ready = null;
          var timer = new System.Windows.Forms.Timer { Interval = 120 };
          try
          {
-             timer.Tick += ready = delegate(object sender, EventArgs e)
+             timer.Tick += delegate(object sender, EventArgs e)
              {
                  separate = OwnedForms.Length != 0;
                  opened = CaptureEditorPreview(timer, type);

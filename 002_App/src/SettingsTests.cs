@@ -27,7 +27,7 @@ static class SettingsTests {
 }
 
 internal partial class MainForm : Form {
-  // UI-driving helpers of the new *Tests files.
+  // UI-driving helpers of the *Tests files.
   internal static void Assert(bool ok,string message){if(!ok)throw new Exception(message);}
   internal static T Named<T>(Control root,string text) where T:Control{return AllControls(root).OfType<T>().First(c=>c.Text==text);}
   internal static void Click(Control root,string text){Named<Button>(root,text).PerformClick();Application.DoEvents();}
