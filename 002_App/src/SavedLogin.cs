@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 internal static class SavedLogin
 {
     const string Target = "WelriNor/Giris";
-    const int Generic = 1, LocalMachine = 2, NotFound = 1168, NoLogonSession = 1312;
+    internal const int Generic = 1, LocalMachine = 2, NotFound = 1168, NoLogonSession = 1312;
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct Credential { public int Flags, Type; public string TargetName, Comment; public long LastWritten; public int BlobSize; public IntPtr Blob; public int Persist, AttributeCount; public IntPtr Attributes; public string TargetAlias, UserName; }
     [DllImport("advapi32.dll", EntryPoint = "CredWriteW", CharSet = CharSet.Unicode, SetLastError = true)] static extern bool CredWrite(ref Credential c, int flags);
