@@ -31,7 +31,7 @@ partial class MainForm:Form{
   t.ExtendedProperties["ReportTitle"]="Makine Hakkında · "+plate;
   Export(t);
  }
- public void ValidateV162(){
+ public void ValidateMonthlyViewAndPhone(){
   if(displayAll)throw new Exception("Aylık görünüm açılışta uygulanmadı");
   DataTable jobs=FilteredJobs(),costs=FilteredCosts();
   if(jobs.Rows.Count!=1||Convert.ToString(jobs.Rows[0]["Kimlik"])!="current"||costs.Rows.Count!=1||Convert.ToString(costs.Rows[0]["Kimlik"])!="current-cost")throw new Exception("Aylık görünüm tarih filtresi");

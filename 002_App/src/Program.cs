@@ -86,7 +86,7 @@ class Program
   }
   if(args.Length>0&&args[0]=="--v162-test")
   {
-   try{V162Tests.Run();}
+   try{MonthlyViewTests.Run();}
    catch(Exception ex){File.WriteAllText("v162-failure.txt",ex.ToString());Environment.Exit(1);}
    return;
   }

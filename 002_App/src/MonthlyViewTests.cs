@@ -3,7 +3,7 @@ using System.Data;
 using System.IO;
 using System.Windows.Forms;
 
-internal static class V162Tests
+internal static class MonthlyViewTests
 {
     static void Assert(bool condition, string message)
     {
@@ -39,7 +39,7 @@ internal static class V162Tests
         {
             form.Show();
             Application.DoEvents();
-            form.ValidateV162();
+            form.ValidateMonthlyViewAndPhone();
             form.Close();
         }
         finally
