@@ -29,8 +29,8 @@ internal static class AccountPdf
         using (Graphics g = Graphics.FromImage(bmp))
         {
             g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit; g.Clear(Color.White);
-            using (SolidBrush b = new SolidBrush(Theme.Teal)) g.FillRectangle(b, 0, 0, 1240, 20);
-            using (Font f = new Font("Segoe UI", 27, FontStyle.Bold)) using (SolidBrush b = new SolidBrush(Theme.Teal)) g.DrawString("TORLEVO", f, b, 60, 55);
+            using (SolidBrush b = new SolidBrush(Theme.Accent)) g.FillRectangle(b, 0, 0, 1240, 20);
+            using (Font f = new Font("Segoe UI", 27, FontStyle.Bold)) using (SolidBrush b = new SolidBrush(Theme.Accent)) g.DrawString("TORLEVO", f, b, 60, 55);
             using (Bitmap logo = new Bitmap(Branding.Logo)) g.DrawImage(logo, 1060, 40, 115, 115);
             using (Font f = new Font("Segoe UI", 19, FontStyle.Bold)) g.DrawString("CARİ HESAP EKSTRESİ", f, Brushes.Black, 60, 125);
             using (Font f = new Font("Segoe UI", 11))
@@ -60,7 +60,7 @@ internal static class AccountPdf
                     g.DrawLine(Pens.LightGray, left, zero, right, zero);
                     List<PointF> points = new List<PointF>();
                     for (int i = 0; i < balances.Length; i++) points.Add(new PointF(left + (right - left) * i / (float)Math.Max(1, balances.Length - 1), zero - (float)(balances[i] / max) * (bottom - top) / 2f));
-                    if (points.Count > 1) using (Pen pen = new Pen(Theme.Teal, 4)) g.DrawLines(pen, points.ToArray());
+                    if (points.Count > 1) using (Pen pen = new Pen(Theme.Accent, 4)) g.DrawLines(pen, points.ToArray());
                     foreach (PointF p in points) g.FillEllipse(Brushes.Firebrick, p.X - 5, p.Y - 5, 10, 10);
                 }
                 y = 730;
@@ -68,7 +68,7 @@ internal static class AccountPdf
             else y = 475;
             string[] headers = new[] { "Tarih", "İşlem", "Açıklama", "Çalışma Yeri", "Alacak Artışı", "Alacak Azalışı", "Bakiye" };
             int[] widths = new[] { 115, 165, 245, 150, 150, 150, 145 }; int x = 60;
-            using (SolidBrush b = new SolidBrush(Theme.Teal), text = new SolidBrush(Theme.Contrast))
+            using (SolidBrush b = new SolidBrush(Theme.Accent), text = new SolidBrush(Theme.Contrast))
                 for (int i = 0; i < headers.Length; i++)
                 {
                     g.FillRectangle(b, x, y, widths[i], 48);
@@ -89,7 +89,7 @@ internal static class AccountPdf
                     }
                     y += 42;
                 }
-            using (Pen p = new Pen(Theme.Teal, 2)) g.DrawLine(p, 60, 1682, 1180, 1682);
+            using (Pen p = new Pen(Theme.Accent, 2)) g.DrawLine(p, 60, 1682, 1180, 1682);
             using (Font f = new Font("Segoe UI", 9))
             {
                 g.DrawString("Fenriren Medya Yazılım ve Reklam Hizmetleri", f, Brushes.DimGray, 60, 1695); g.DrawString("Sayfa " + page + " / " + pages, f, Brushes.DimGray, 1090, 1695);

@@ -52,7 +52,7 @@ internal class CropCanvas:Control{
         g.DrawImage(Source,new RectangleF(0,0,Width,Height),CropBounds,GraphicsUnit.Pixel);
         using(Pen p=new Pen(Color.FromArgb(150,255,255,255),1)){for(int i=1;i<3;i++){
             g.DrawLine(p,Width*i/3,0,Width*i/3,Height);g.DrawLine(p,0,Height*i/3,Width,Height*i/3);}}
-        using(Pen p=new Pen(Theme.Teal,3))g.DrawRectangle(p,1,1,Width-3,Height-3);
+        using(Pen p=new Pen(Theme.Accent,3))g.DrawRectangle(p,1,1,Width-3,Height-3);
     }
 }
 internal class CropDialog:Form{
@@ -73,7 +73,7 @@ internal class CropDialog:Form{
         apply.SetBounds(391,491,171,43);Controls.Add(apply);AcceptButton=apply;Theme.Style(this);
     }
     static Button MakeButton(string text,Action action){
-        RoundedButton b=new RoundedButton{Text=text,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Theme.Teal,ForeColor=Color.White};
+        RoundedButton b=new RoundedButton{Text=text,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Theme.Accent,ForeColor=Color.White};
         b.Click+=delegate{try{action();}catch(Exception x){MessageBox.Show(x.Message,"Görsel işlenemedi");}};return b;
     }
     public static string Select(IWin32Window owner,string file){

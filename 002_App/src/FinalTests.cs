@@ -22,7 +22,7 @@ internal static class FinalTests
         Assert(Convert.ToString(open.Tables["Cariler"].Rows.Find(id)["Şirket Adı"])=="ARSLAN YAPI A.Ş.","Şirket adı kalıcı değil");
         Preferences.Folder=Path.Combine(Environment.CurrentDirectory,"operator-test-v21-"+Guid.NewGuid().ToString("N")); Preferences.Load();
         Theme.Use(Preferences.ThemeArgb);
-        Assert(Theme.Teal.ToArgb()==Color.FromArgb(190,32,46).ToArgb(),"Fenriren kırmızısı sabit tema değil");
+        Assert(Theme.Accent.ToArgb()==Color.FromArgb(190,32,46).ToArgb(),"Fenriren kırmızısı sabit tema değil");
         OperatorUsers.Put(null,"operator1","ALİ YILMAZ","34 PDF 019","Test5678!",true);
         OperatorAccount op=OperatorUsers.Authenticate("operator1","Test5678!");
         Assert(op!=null && op.Name=="ALİ YILMAZ" && op.Plate=="34 PDF 019","Operatör girişi veya makine ataması çalışmadı");

@@ -31,7 +31,7 @@ internal class LoginForm : Form
         bottom.Controls.Add(MediaBrand.Button());
         bottom.Controls.Add(support);
         Controls.Add(bottom);
-        var brand = new Panel { Dock = DockStyle.Left, Width = 365, BackColor = Theme.Teal, Tag="brand" };
+        var brand = new Panel { Dock = DockStyle.Left, Width = 365, BackColor = Theme.Accent, Tag="brand" };
         var mark = Branding.Picture();
         mark.SetBounds(42, 38, 280, 280);
         brand.Controls.Add(mark);
@@ -47,14 +47,14 @@ internal class LoginForm : Form
         username.SetBounds(2, 154, 380, 32); username.Font = new Font("Segoe UI", 14); username.MaxLength = 80; username.TabIndex = 0; form.Controls.Add(username);
         form.Controls.Add(new Label { Text = "Şifre", ForeColor = Theme.Ink, AutoSize = true, Location = new Point(2, 205) });
         password.SetBounds(2, 235, 380, 32); password.Font = new Font("Segoe UI", 14); password.UseSystemPasswordChar = true; password.MaxLength = 128; password.TabIndex = 1; form.Controls.Add(password);
-        var reset = new LinkLabel { Text="Şifremi unuttum", AutoSize=true, Location=new Point(239,287), LinkColor=Theme.Teal, ActiveLinkColor=Theme.Teal, TabIndex=2 };
+        var reset = new LinkLabel { Text="Şifremi unuttum", AutoSize=true, Location=new Point(239,287), LinkColor=Theme.Accent, ActiveLinkColor=Theme.Accent, TabIndex=2 };
         reset.LinkClicked += delegate {
             try { using (var dialog=new ResetDialog()) { if(dialog.ShowDialog(this)==DialogResult.OK) { username.Text=Preferences.Username; password.Clear(); password.Focus(); } } }
             catch(Exception ex){ MessageBox.Show(this,ex.Message,"Parola Sıfırlama"); }
         };
         form.Controls.Add(reset);
         AddRemember(form);
-        enter = new Button { Text = "Giriş yap", BackColor = Theme.Teal, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 12, FontStyle.Bold), Location = new Point(2, 335), Size = new Size(380, 48), Cursor = Cursors.Hand, TabIndex=3 };
+        enter = new Button { Text = "Giriş yap", BackColor = Theme.Accent, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 12, FontStyle.Bold), Location = new Point(2, 335), Size = new Size(380, 48), Cursor = Cursors.Hand, TabIndex=3 };
         enter.FlatAppearance.BorderSize = 0;
         enter.Click+=delegate(object s, EventArgs e){ try{TryLogin();}catch(Exception ex){error.Text=ex.Message;} };
         form.Controls.Add(enter);
@@ -100,7 +100,7 @@ internal class LoginForm : Form
         OfflineLicense.Load();
         var panel=new Panel{Dock=DockStyle.Bottom,Height=58,Padding=new Padding(20,6,20,6)};
         loginLicenseSummary=new Label{Text=OfflineLicense.Summary,Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,AutoEllipsis=true,Font=new Font("Segoe UI",10,FontStyle.Bold)};
-        var importButton=new RoundedButton{Text="Lisans Dosyası Yükle",Dock=DockStyle.Right,Width=205,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Theme.Teal,ForeColor=Color.White};
+        var importButton=new RoundedButton{Text="Lisans Dosyası Yükle",Dock=DockStyle.Right,Width=205,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Theme.Accent,ForeColor=Color.White};
         importButton.Click+=delegate{try{using(var open=new OpenFileDialog{Filter="Fenriren lisansı|*.maaylisans"}){if(open.ShowDialog(this)==DialogResult.OK){Audit.Event("Lisans Yükleme","Başlatıldı");OfflineLicense.Import(open.FileName);Audit.Event("Lisans Yükleme",OfflineLicense.Summary);loginLicenseSummary.Text=OfflineLicense.Summary;MessageBox.Show(this,OfflineLicense.Summary,"Lisans Bilgisi");}}}catch(Exception ex){MessageBox.Show(this,ex.Message,"Lisans yüklenemedi");}};
         panel.Controls.Add(loginLicenseSummary);panel.Controls.Add(importButton);Controls.Add(panel);
         loginLicenseTimer=new Timer{Interval=60000};loginLicenseTimer.Tick+=delegate{OfflineLicense.Tick();loginLicenseSummary.Text=OfflineLicense.Summary;};loginLicenseTimer.Start();FormClosed+=delegate{loginLicenseTimer.Dispose();};
@@ -178,7 +178,7 @@ internal class SplashForm : Form
         double t=clock.Elapsed.TotalMilliseconds;
         float p=(float)Math.Min(1.0,t/650.0);
         p=1-(float)Math.Pow(1-p,3);
-        using(LinearGradientBrush bg=new LinearGradientBrush(ClientRectangle,Color.FromArgb(104,16,28),Theme.Teal,25f)){g.FillRectangle(bg,ClientRectangle);}
+        using(LinearGradientBrush bg=new LinearGradientBrush(ClientRectangle,Color.FromArgb(104,16,28),Theme.Accent,25f)){g.FillRectangle(bg,ClientRectangle);}
         using(SolidBrush soft=new SolidBrush(Color.FromArgb(48,255,255,255))){g.FillEllipse(soft,540,-190,420,420);}
         float startSize=220,finalSize=248,s=startSize+(finalSize-startSize)*p;
         float x=(Width-s)/2,y=(Height-s)/2+((1-p)*18);

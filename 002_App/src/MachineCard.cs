@@ -21,8 +21,8 @@ internal class MachineCard : Button
         Graphics g=e.Graphics; g.Clear(Parent==null?Theme.Bg:Parent.BackColor); g.SmoothingMode=SmoothingMode.AntiAlias;
         Rectangle rect=new Rectangle(1,1,Width-3,Height-3);
         using(SolidBrush b=new SolidBrush(hover ? Theme.Hover : Theme.Surface)) g.FillRectangle(b,rect);
-        using(Pen p=new Pen((hover||Focused)?Theme.Teal:Theme.Line,(hover||Focused)?2:1)) g.DrawRectangle(p,rect);
-        using(SolidBrush b=new SolidBrush(Theme.Teal)) g.FillRectangle(b,1,1,4,68);
+        using(Pen p=new Pen((hover||Focused)?Theme.Accent:Theme.Line,(hover||Focused)?2:1)) g.DrawRectangle(p,rect);
+        using(SolidBrush b=new SolidBrush(Theme.Accent)) g.FillRectangle(b,1,1,4,68);
         using(Font title=new Font("Segoe UI",16.5f,FontStyle.Bold)) using(Font small=new Font("Segoe UI",10.5f)) using(Font tiny=new Font("Segoe UI",9.5f)) using(Font value=new Font("Segoe UI",13,FontStyle.Bold))
         {
             UserImages.Draw(g,ModelImage,new Rectangle(Width-94,12,76,76),0);

@@ -210,7 +210,7 @@ internal partial class MainForm : Form
                 if (b != null && Convert.ToString(b.Tag) == "secondary")
                 {
                     b.BackColor = Color.White;
-                    b.ForeColor = Theme.Teal;
+                    b.ForeColor = Theme.Accent;
                     b.FlatAppearance.BorderColor = Theme.Line;
                     b.FlatAppearance.BorderSize = 1;
                 }
@@ -267,7 +267,7 @@ internal partial class MainForm : Form
             status.Items.Add("Tüm durumlar");
             status.Items.AddRange(InvoiceStatuses.Cast<object>().ToArray());
             status.SelectedIndex = 0;
-            Label summary = new Label { AutoSize = true, Padding = new Padding(12, 9, 0, 0), Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Theme.Teal };
+            Label summary = new Label { AutoSize = true, Padding = new Padding(12, 9, 0, 0), Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Theme.Accent };
             FlowLayoutPanel filters = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 58, Padding = new Padding(12) };
             filters.Controls.Add(new Label { Text = "Fatura durumu", AutoSize = true, Padding = new Padding(0, 8, 6, 0) });
             filters.Controls.Add(status);
@@ -294,7 +294,7 @@ internal partial class MainForm : Form
             grid.CellFormatting += delegate(object s, DataGridViewCellFormattingEventArgs e)
             {
                 if (grid.Columns[e.ColumnIndex].Name == "Fatura Toplamı" && e.Value != null && e.Value != DBNull.Value)
-                    e.CellStyle.ForeColor = Theme.Teal;
+                    e.CellStyle.ForeColor = Theme.Accent;
             };
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(12) };
             actions.Controls.Add(Button("Seçili İşi Düzenle", delegate
@@ -448,12 +448,12 @@ internal partial class MainForm : Form
                 AllowUserToAddRows = false, AllowUserToDeleteRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect
             };
-            Label selectedTotal = new Label { Location = new Point(24, 420), Size = new Size(460, 30), Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Theme.Teal };
+            Label selectedTotal = new Label { Location = new Point(24, 420), Size = new Size(460, 30), Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Theme.Accent };
             TextBox number = new TextBox { Location = new Point(24, 492), Width = 270, MaxLength = 80 };
             DateTimePicker invoiceDate = new DateTimePicker { Format = DateTimePickerFormat.Short, Value = DateTime.Today, Location = new Point(320, 492), Width = 190 };
             ComboBox vat = new ComboBox { DropDownStyle = ComboBoxStyle.DropDown, Location = new Point(536, 492), Width = 150 };
             vat.Items.AddRange(new object[] { "%0", "%1", "%10", "%20" }); vat.Text = "%20";
-            Label total = new Label { Location = new Point(712, 492), Size = new Size(224, 32), Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Theme.Teal };
+            Label total = new Label { Location = new Point(712, 492), Size = new Size(224, 32), Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Theme.Accent };
             TextBox note = new TextBox { Location = new Point(24, 575), Size = new Size(912, 70), Multiline = true, MaxLength = 500, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             Action calculate = delegate
             {

@@ -76,11 +76,11 @@ internal partial class MainForm : Form {
             StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Bg, Font = this.Font
         }) {
             var heading = new Label { Dock = DockStyle.Top, Height = 104, Padding = new Padding(22, 19, 0, 0), Font = new Font("Segoe UI", 17f, FontStyle.Bold), ForeColor = Theme.Ink };
-            var stats = new Label { Dock = DockStyle.Fill, Padding = new Padding(22, 4, 0, 0), ForeColor = Theme.Teal, Font = new Font("Segoe UI", 12f, FontStyle.Bold) };
+            var stats = new Label { Dock = DockStyle.Fill, Padding = new Padding(22, 4, 0, 0), ForeColor = Theme.Accent, Font = new Font("Segoe UI", 12f, FontStyle.Bold) };
             var hoursChart = new SectionBars {
                 Dock = DockStyle.Right, Width = 405, Margin = new Padding(0, 10, 20, 10),
                 Title = "Çalışma Süresi", Note = "Makinenin güncel saat özeti", Unit = " Saat",
-                BarColor = Theme.Teal
+                BarColor = Theme.Accent
             };
             var machineHeader = new Panel { Dock = DockStyle.Top, Height = 182, Padding = new Padding(0, 0, 14, 0) };
             var machineLeft = new Panel { Dock = DockStyle.Fill };
@@ -103,7 +103,7 @@ internal partial class MainForm : Form {
             rangeBar.Controls.Add(rangeFrom);
             rangeBar.Controls.Add(new Label { Text = "Bitiş", AutoSize = true, Padding = new Padding(18, 8, 5, 0) });
             rangeBar.Controls.Add(rangeTo);
-            var rangeHours = new Label { Location = new Point(28, 184), Size = new Size(710, 54), Font = new Font("Segoe UI", 24f, FontStyle.Bold), ForeColor = Theme.Teal };
+            var rangeHours = new Label { Location = new Point(28, 184), Size = new Size(710, 54), Font = new Font("Segoe UI", 24f, FontStyle.Bold), ForeColor = Theme.Accent };
             var rangeInfo = new Label { Location = new Point(31, 244), Size = new Size(710, 48), Font = new Font("Segoe UI", 11f), ForeColor = Theme.Muted };
             reportBox.Controls.AddRange(new Control[] { reportTitle, reportNote, rangeBar, rangeHours, rangeInfo });
             reportPage.Controls.Add(reportBox);
@@ -143,7 +143,7 @@ internal partial class MainForm : Form {
             tools.Controls.Add(Button("Yazdır", export));
             tools.Controls.Add(Button("Excel / CSV", () => ExportCurrent(tabs.SelectedTab == costsPage ? "Giderler" : tabs.SelectedTab == reportPage ? "Makineler" : "İşler", p)));
             Action editMachine = () => { DataRow edited = db.Tables["Makineler"].Rows.Find(p); if (edited != null) Edit("Makineler", edited); DataRow machine = db.Tables["Makineler"].Rows.Find(p); if (machine == null || !Convert.ToBoolean(machine["Aktif"])) f.Close(); else refresh(); };
-            var jobButton = Button("+  İş ekle", () => { Edit("İşler", null, p); refresh(); }); jobButton.BackColor = Theme.Teal; jobButton.ForeColor = Color.White;
+            var jobButton = Button("+  İş ekle", () => { Edit("İşler", null, p); refresh(); }); jobButton.BackColor = Theme.Accent; jobButton.ForeColor = Color.White;
             tools.Controls.Add(jobButton);
             tools.Controls.Add(Button("+  Gider ekle", () => { Edit("Giderler", null, p); refresh(); }));
             tools.Controls.Add(Button("Makineyi düzenle", editMachine));

@@ -35,7 +35,7 @@ partial class MainForm:Form{
   }
  }
  bool InDisplayPeriod(DataRow row){if(displayAll||!row.Table.Columns.Contains("Tarih"))return true;var date=Convert.ToDateTime(row["Tarih"]);return date>=displayFrom&&date<=displayTo;}
- void BuildNavigation(){AnimatedSidebar side=new AnimatedSidebar{Dock=DockStyle.Left,Width=235,BackColor=Theme.Teal,Tag="brand",Padding=new Padding(18)};
+ void BuildNavigation(){AnimatedSidebar side=new AnimatedSidebar{Dock=DockStyle.Left,Width=235,BackColor=Theme.Accent,Tag="brand",Padding=new Padding(18)};
   navigationSide=side;
   PictureBox brand=Branding.Picture();brand.Dock=DockStyle.Top;brand.Height=170;brand.Margin=Padding.Empty;
   FlowLayoutPanel nav=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(0,8,0,0),Tag="brand",AutoScroll=false};
@@ -54,14 +54,14 @@ partial class MainForm:Form{
   Panel settingsPanel=new Panel{Dock=DockStyle.Bottom,Height=54,Tag="brand",Padding=new Padding(0,5,0,5)};Button settings=Button("Ayarlar",()=>ShowProfile());settings.Dock=DockStyle.Fill;settings.AutoSize=false;settings.FlatAppearance.BorderSize=0;settings.TextAlign=ContentAlignment.MiddleLeft;settings.Padding=new Padding(10,4,2,4);((RoundedButton)settings).MenuIcon=10;settingsPanel.Controls.Add(settings);
   side.Controls.Add(nav);side.Controls.Add(foot);side.Controls.Add(settingsPanel);side.Controls.Add(userPanel);side.Controls.Add(brand);Action fit=()=>FitSidebar(side,brand,nav,foot,userPanel,settingsPanel);side.Resize+=(s,e)=>fit();fit();Controls.Add(side);UpdateNav();
  }
- void UpdateNav(){int[]targets={0,3,4,5,1,7,9};for(int i=0;i<navButtons.Count;i++){navButtons[i].BackColor=targets[i]==tabs.SelectedIndex?Theme.Dark:Theme.Teal;navButtons[i].ForeColor=Color.White;}}
+ void UpdateNav(){int[]targets={0,3,4,5,1,7,9};for(int i=0;i<navButtons.Count;i++){navButtons[i].BackColor=targets[i]==tabs.SelectedIndex?Theme.Dark:Theme.Accent;navButtons[i].ForeColor=Color.White;}}
  void UpdateOnlineStatus(bool connected){if(onlineStatus==null)return;onlineStatus.Text=connected?"● ÇEVRİMİÇİ":"YEREL ÇALIŞMA";onlineStatus.BackColor=connected?Color.FromArgb(22,163,74):Color.FromArgb(150,24,38);onlineStatus.ForeColor=connected?Color.White:Color.FromArgb(255,226,229);onlineStatus.FlatAppearance.BorderColor=onlineStatus.BackColor;onlineStatus.Refresh();}
  void ApplyAdvancedFleetMode(){if(fleetTitleLabel!=null)fleetTitleLabel.Text=Preferences.AdvancedFleet?"Araçlar ve Makineler":"Makinelerim";
   if(fleetAddButton!=null)fleetAddButton.Text=Preferences.AdvancedFleet?"+  Araç / Makine Ekle":"+  Makine Ekle";
   foreach(DataGridView g in AllControls(this).OfType<DataGridView>()){foreach(string c in new[]{"Araç Türü","Saatlik Bedel","Fiyat Birimi","Birim Fiyat","Birim"})if(g.Columns.Contains(c))g.Columns[c].Visible=Preferences.AdvancedFleet;if(g.Columns.Contains("Fiyat Otomatik"))g.Columns["Fiyat Otomatik"].Visible=false;
    if(g.Columns.Contains("Saat"))g.Columns["Saat"].HeaderText=Preferences.AdvancedFleet?"Miktar":"Saat";if(g.Columns.Contains("Saatlik Bedel"))g.Columns["Saatlik Bedel"].HeaderText=Preferences.AdvancedFleet?"Birim Bedel":"Saatlik Bedel";}
   RefreshFleet();}
- void BuildFleet(){fleetPage=new TabPage("Makinelerim"){BackColor=Theme.Bg,Padding=new Padding(8)};tabs.TabPages.Add(fleetPage);Panel title=new Panel{Dock=DockStyle.Top,Height=90};fleetTitleLabel=new Label{Text=Preferences.AdvancedFleet?"Araçlar ve Makineler":"Makinelerim",Font=new Font("Segoe UI",25,FontStyle.Bold),ForeColor=Theme.Ink,Location=new Point(0,7),AutoSize=true};title.Controls.Add(fleetTitleLabel);title.Controls.Add(new Label{Text="Filonuzun işi, kazancı ve gideri bir arada.",ForeColor=Theme.Muted,Location=new Point(3,56),AutoSize=true});Button add=Button(Preferences.AdvancedFleet?"+  Araç / Makine Ekle":"+  Makine Ekle",()=>Edit("Makineler",null,null,null));fleetAddButton=add;add.BackColor=Theme.Teal;add.ForeColor=Color.White;add.Anchor=AnchorStyles.Top|AnchorStyles.Right;title.Controls.Add(add);
+ void BuildFleet(){fleetPage=new TabPage("Makinelerim"){BackColor=Theme.Bg,Padding=new Padding(8)};tabs.TabPages.Add(fleetPage);Panel title=new Panel{Dock=DockStyle.Top,Height=90};fleetTitleLabel=new Label{Text=Preferences.AdvancedFleet?"Araçlar ve Makineler":"Makinelerim",Font=new Font("Segoe UI",25,FontStyle.Bold),ForeColor=Theme.Ink,Location=new Point(0,7),AutoSize=true};title.Controls.Add(fleetTitleLabel);title.Controls.Add(new Label{Text="Filonuzun işi, kazancı ve gideri bir arada.",ForeColor=Theme.Muted,Location=new Point(3,56),AutoSize=true});Button add=Button(Preferences.AdvancedFleet?"+  Araç / Makine Ekle":"+  Makine Ekle",()=>Edit("Makineler",null,null,null));fleetAddButton=add;add.BackColor=Theme.Accent;add.ForeColor=Color.White;add.Anchor=AnchorStyles.Top|AnchorStyles.Right;title.Controls.Add(add);
  Button archive=Button("Makine Arşivi",()=>{ShowMachineArchive();RefreshFleet();});
  Button merge=Button("Kopyaları Birleştir",()=>{ShowMachineMerge();RefreshFleet();});
  Button order=Button("Sıralama ve Kayıtlar",()=>{tabs.SelectedIndex=2;UpdateNav();});

@@ -27,7 +27,7 @@ internal partial class MainForm
             {
                 Dock = DockStyle.Top,
                 Height = 74,
-                BackColor = Theme.Teal,
+                BackColor = Theme.Accent,
                 Tag = "brand",
                 Padding = new Padding(28, 12, 28, 10)
             };
@@ -270,11 +270,11 @@ internal partial class MainForm
                     Height = strong ? 52 : 46,
                     Margin = new Padding(8, 0, 8, 0),
                     Padding = new Padding(10, 7, 10, 7),
-                    BackColor = strong ? Theme.Teal : Color.White
+                    BackColor = strong ? Theme.Accent : Color.White
                 };
                 w.Paint += (s, e) =>
                 {
-                    using (var pen = new Pen(strong ? Theme.Teal : Theme.Line))
+                    using (var pen = new Pen(strong ? Theme.Accent : Theme.Line))
                         e.Graphics.DrawRectangle(pen, 0, 0, w.Width - 1, w.Height - 1);
                 };
                 v.Dock = DockStyle.Right;
@@ -370,7 +370,7 @@ internal partial class MainForm
             f.Controls.Add(body); f.Controls.Add(header); f.Controls.Add(footer);
             Theme.Style(f);
             // Match the document dialog palette with the rest of the app.
-            header.BackColor = Theme.Teal;
+            header.BackColor = Theme.Accent;
             foreach (Control headerChild in header.Controls)
                 headerChild.ForeColor = headerChild.Font.Size > 15
                     ? Color.White

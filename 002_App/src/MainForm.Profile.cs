@@ -99,7 +99,7 @@ internal partial class MainForm : Form
             monthlyView.Visible = false;
             advancedFleet = new CheckBox {
                 Text = "Gelişmiş Filo Modu", Checked = Preferences.AdvancedFleet,
-                AutoSize = true, Location = new Point(28, 558), Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Theme.Teal
+                AutoSize = true, Location = new Point(28, 558), Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Theme.Accent
             };
             advancedFleet.Visible = false;
             profileStatus = new Label {

@@ -57,7 +57,7 @@ internal partial class MainForm : Form
                 inputs["KDV Oranı"] = vat;
                 p.Controls.Add(new Label { Text = "KDV oranı", AutoSize = true, Padding = new Padding(0, 9, 0, 0) });
                 p.Controls.Add(vat);
-                Label vatTotal = new Label { AutoSize = true, ForeColor = Theme.Teal, Padding = new Padding(0, 7, 0, 0) };
+                Label vatTotal = new Label { AutoSize = true, ForeColor = Theme.Accent, Padding = new Padding(0, 7, 0, 0) };
                 Action updateVat = delegate { UpdateVatTotal(inputs, vat, vatTotal); };
                 vat.TextChanged += delegate(object sender,EventArgs eventArgs) { updateVat(); };
                 ((NumericUpDown)inputs["Gelir"]).ValueChanged += delegate(object sender,EventArgs eventArgs) { updateVat(); };
@@ -75,7 +75,7 @@ internal partial class MainForm : Form
           p.Controls.Add(machineImage);
         }
         if (name == "İşler" && Preferences.AdvancedFleet) {
-            automaticPricing = new CheckBox { Text = "Miktar × birim fiyat ile otomatik hesapla", Checked = row == null || (db.Tables["İşler"].Columns.Contains("Fiyat Otomatik") && !row.IsNull("Fiyat Otomatik") && Convert.ToBoolean(row["Fiyat Otomatik"])), AutoSize = true, Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Theme.Teal, Margin = new Padding(3, 10, 3, 10) };
+            automaticPricing = new CheckBox { Text = "Miktar × birim fiyat ile otomatik hesapla", Checked = row == null || (db.Tables["İşler"].Columns.Contains("Fiyat Otomatik") && !row.IsNull("Fiyat Otomatik") && Convert.ToBoolean(row["Fiyat Otomatik"])), AutoSize = true, Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Theme.Accent, Margin = new Padding(3, 10, 3, 10) };
             p.Controls.Add(new Label { Text = "Fiyatlandırma", AutoSize = true, Padding = new Padding(0, 12, 0, 0) }); p.Controls.Add(automaticPricing);
             pricingHint = new Label { AutoSize = true, MaximumSize = new Size(390, 0), Margin = new Padding(3, 0, 3, 8), Font = new Font("Segoe UI", 9, FontStyle.Bold) };
             p.Controls.Add(new Label()); p.Controls.Add(pricingHint);

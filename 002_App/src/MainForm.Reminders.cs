@@ -195,7 +195,7 @@ internal partial class MainForm : Form
         accountCards[0].Value = Theme.Money(openTotal);
         accountCards[1].Value = Theme.Money(periodSettled);
         accountCards[2].Value = Theme.Money(overdueTotal);
-        accountCards[2].AmountColor = overdueTotal > 0m ? Theme.Teal : Theme.Ink;
+        accountCards[2].AmountColor = overdueTotal > 0m ? Theme.Accent : Theme.Ink;
         accountCards[3].Value = debtorCount + " Müşteri";
         foreach (var card in accountCards) card.Invalidate();
         accountTotals.Text = t.Rows.Count + " müşteri listeleniyor  ·  Bakiyeler " +

@@ -611,7 +611,7 @@ internal partial class MainForm : Form
             box.Controls.Add(cap);
             totalsFlow.Controls.Add(box);
             tints.Add(Tuple.Create<Control, Color>(cap, Theme.Muted));
-            tints.Add(Tuple.Create<Control, Color>(val, big ? Theme.Teal : Theme.Ink));
+            tints.Add(Tuple.Create<Control, Color>(val, big ? Theme.Accent : Theme.Ink));
         }
 
         public void UpdateTotals()

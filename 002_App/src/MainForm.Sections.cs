@@ -210,7 +210,7 @@ using System.Text.RegularExpressions;
                     Bind(ui.Right, rows, r => Convert.ToString(r["Plaka"]), amount);
                 }
                 Bind(ui.Left, rows, key, amount);
-                for (int i = 0; i < 4; i++) { ui.Cards[i].Caption = labels[i]; ui.Cards[i].Value = values[i]; ui.Cards[i].AmountColor = ui.Name == "Giderler" && i > 0 && i < 3 ? Theme.Teal : ui.Name == "İşler" && i == 1 ? Color.FromArgb(21, 128, 61) : Theme.Ink; ui.Cards[i].Invalidate(); }
+                for (int i = 0; i < 4; i++) { ui.Cards[i].Caption = labels[i]; ui.Cards[i].Value = values[i]; ui.Cards[i].AmountColor = ui.Name == "Giderler" && i > 0 && i < 3 ? Theme.Accent : ui.Name == "İşler" && i == 1 ? Color.FromArgb(21, 128, 61) : Theme.Ink; ui.Cards[i].Invalidate(); }
             }
         }
 
@@ -308,7 +308,7 @@ using System.Text.RegularExpressions;
             // Keep chart series in the operational colors while syncing accents/backgrounds.
             foreach (var ui in this.sectionUis)
             {
-                if (ui.Name == "Makineler") ui.Left.BarColor = ui.Right.BarColor = Theme.Teal;
+                if (ui.Name == "Makineler") ui.Left.BarColor = ui.Right.BarColor = Theme.Accent;
                 else if (ui.Name == "Giderler") ui.Left.BarColor = ui.Right.BarColor = Color.Firebrick;
                 ui.Left.Invalidate(); ui.Right.Invalidate();
             }

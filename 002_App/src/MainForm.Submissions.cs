@@ -32,7 +32,7 @@ partial class MainForm : Form
             c.Controls.Add(value); return c;
         };
         operatorWaitingStat = new Label(); operatorArchiveStat = new Label(); operatorHoursStat = new Label();
-        stats.Controls.Add(statCard("BEKLEYEN ONAY", Theme.Teal, operatorWaitingStat), 0, 0);
+        stats.Controls.Add(statCard("BEKLEYEN ONAY", Theme.Accent, operatorWaitingStat), 0, 0);
         stats.Controls.Add(statCard("TAMAMLANAN / ARŞİV", Color.FromArgb(40, 104, 86), operatorArchiveStat), 1, 0);
         stats.Controls.Add(statCard("BEKLEYEN ÇALIŞMA", Theme.Dark, operatorHoursStat), 2, 0);
 
@@ -129,8 +129,8 @@ partial class MainForm : Form
         decimal pendingHours = source.Rows.Cast<DataRow>().Where(r => Convert.ToString(r["Durum"]) == "Bekliyor").Sum(r => Convert.ToDecimal(r["Saat"]));
         pendingButton.Text = "Bekleyenler  " + pending;
         archiveButton.Text = "Arşiv  " + archive;
-        pendingButton.BackColor = operatorArchive ? Theme.Teal : Theme.Dark;
-        archiveButton.BackColor = operatorArchive ? Theme.Dark : Theme.Teal;
+        pendingButton.BackColor = operatorArchive ? Theme.Accent : Theme.Dark;
+        archiveButton.BackColor = operatorArchive ? Theme.Dark : Theme.Accent;
         if (operatorWaitingStat != null) operatorWaitingStat.Text = pending.ToString("N0");
         if (operatorArchiveStat != null) operatorArchiveStat.Text = archive.ToString("N0");
         if (operatorHoursStat != null) operatorHoursStat.Text = pendingHours.ToString("N1") + " saat";
@@ -179,13 +179,13 @@ partial class MainForm : Form
             var menu = new ContextMenuStrip();
             menu.Items.Add("Görseli Bilgisayara Kaydet", null, (s, e) => { try { SaveSubmissionImage(); } catch (Exception x) { MessageBox.Show(x.Message, "Görsel Kaydedilemedi"); } });
             picture.ContextMenuStrip = menu;
-            var bottom = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 52, ColumnCount = 3, RowCount = 1, Padding = new Padding(0), BackColor = Theme.Teal };
+            var bottom = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 52, ColumnCount = 3, RowCount = 1, Padding = new Padding(0), BackColor = Theme.Accent };
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.34f));
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
             Func<string, Button> makeAction = text => new Button
             {
-                Text = text, Dock = DockStyle.Fill, Margin = new Padding(1, 0, 1, 0), BackColor = Theme.Teal, ForeColor = Theme.Contrast,
+                Text = text, Dock = DockStyle.Fill, Margin = new Padding(1, 0, 1, 0), BackColor = Theme.Accent, ForeColor = Theme.Contrast,
                 FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 11, FontStyle.Bold)
             };
             var left = makeAction("↶ Sola Döndür"); var right = makeAction("Sağa Döndür ↷"); var close = makeAction("Kapat");
@@ -221,7 +221,7 @@ partial class MainForm : Form
             var paid = new NumericUpDown { Maximum = 1000000000, DecimalPlaces = 2, ThousandsSeparator = true, Location = new Point(25, 125), Width = 445 };
             var vat = new NumericUpDown { Minimum = 0, Maximum = 100, DecimalPlaces = 2, Value = 20, Location = new Point(25, 195), Width = 445 };
             var billedHours = new NumericUpDown { Minimum = 0.5M, Maximum = 24, DecimalPlaces = 1, Increment = 0.5M, Value = hours, Location = new Point(25, 265), Width = 445 };
-            var vatTotal = new Label { Location = new Point(25, 305), Size = new Size(445, 42), ForeColor = Theme.Teal, Font = new Font("Segoe UI", 10, FontStyle.Bold) };
+            var vatTotal = new Label { Location = new Point(25, 305), Size = new Size(445, 42), ForeColor = Theme.Accent, Font = new Font("Segoe UI", 10, FontStyle.Bold) };
             var later = new CheckBox { Text = "Daha Sonra Fiyatlandır", AutoSize = true, Location = new Point(25, 357), Font = new Font("Segoe UI", 10, FontStyle.Bold) };
             Func<decimal> grossIncome = () => Math.Round(gross.Value * (1 + vat.Value / 100), 2);
             Action updateVat = () => vatTotal.Text = "KDV Dahil Toplam: " + (later.Checked ? "0.00" : grossIncome().ToString("N2")) + " TL";

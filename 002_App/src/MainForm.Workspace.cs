@@ -96,7 +96,7 @@ partial class MainForm : Form {
         bar.Controls.Add(to);
         bar.Controls.Add(allDates);
         foreach (string name in new[] { "Bu ay", "Geçen ay", "Bu yıl" }) {
-            RoundedButton b = new RoundedButton { Text = name, Tag = "secondary", AutoSize = false, Size = new Size(TextRenderer.MeasureText(name, new Font("Segoe UI", 9, FontStyle.Bold)).Width + 26, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Theme.Teal, Font = new Font("Segoe UI", 9, FontStyle.Bold), Cursor = Cursors.Hand, Margin = new Padding(name == "Bu ay" ? 14 : 4, 1, 0, 0) };
+            RoundedButton b = new RoundedButton { Text = name, Tag = "secondary", AutoSize = false, Size = new Size(TextRenderer.MeasureText(name, new Font("Segoe UI", 9, FontStyle.Bold)).Width + 26, 28), FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Theme.Accent, Font = new Font("Segoe UI", 9, FontStyle.Bold), Cursor = Cursors.Hand, Margin = new Padding(name == "Bu ay" ? 14 : 4, 1, 0, 0) };
             b.FlatAppearance.BorderColor = Theme.Line;
             b.FlatAppearance.BorderSize = 1;
             b.Click += delegate { ApplyPeriodPreset(name); };

@@ -277,7 +277,7 @@ internal partial class MainForm : Form
  }
  private Button Button(string text, Action action)
  {
-  var b = new RoundedButton { Text=text, AutoSize=true, Height=42, FlatStyle=FlatStyle.Flat, BackColor=Theme.Teal, ForeColor=Color.White, Cursor=Cursors.Hand, Font=new Font("Segoe UI",10F,FontStyle.Bold), Padding=new Padding(12,5,12,5), Margin=new Padding(0, 0, 10, 0)};
+  var b = new RoundedButton { Text=text, AutoSize=true, Height=42, FlatStyle=FlatStyle.Flat, BackColor=Theme.Accent, ForeColor=Color.White, Cursor=Cursors.Hand, Font=new Font("Segoe UI",10F,FontStyle.Bold), Padding=new Padding(12,5,12,5), Margin=new Padding(0, 0, 10, 0)};
   b.FlatAppearance.BorderColor=Theme.Line;b.Click+=Safe(action);return b;
  }
  private DataGridView Grid()

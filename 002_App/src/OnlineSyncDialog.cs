@@ -52,7 +52,7 @@ class OnlineSyncDialog : Form
     }
     Button Make(string text, Action run, int left, int top)
     {
-        Button b = new Button { Text = text, Location = new Point(left, top), Size = new Size(235, 40), BackColor = Theme.Teal, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+        Button b = new Button { Text = text, Location = new Point(left, top), Size = new Size(235, 40), BackColor = Theme.Accent, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
         b.Click += delegate { try { run(); } catch (Exception ex) { state.Text = ex.Message; } };
         Controls.Add(b);
         return b;

@@ -81,7 +81,7 @@ internal class OperatorForm : Form
         company.MaxLength=160; place.MaxLength=180; work.MaxLength=250; work.Multiline=true; work.Height=70; BusinessText.Attach(company); BusinessText.Attach(place); BusinessText.Attach(work);
         foreach (var p in new[] { startTime, endTime }) { p.Format=DateTimePickerFormat.Custom; p.CustomFormat="HH:mm"; p.ShowUpDown=true; }
         startTime.Value=DateTime.Today.AddHours(8); endTime.Value=DateTime.Today.AddHours(17);
-        startTime.ValueChanged += (s, e) => UpdateDuration(); endTime.ValueChanged += (s, e) => UpdateDuration(); duration.AutoSize=true; duration.Font=new Font("Segoe UI", 10, FontStyle.Bold); duration.ForeColor=Theme.Teal; duration.Padding=new Padding(0,8,0,8);
+        startTime.ValueChanged += (s, e) => UpdateDuration(); endTime.ValueChanged += (s, e) => UpdateDuration(); duration.AutoSize=true; duration.Font=new Font("Segoe UI", 10, FontStyle.Bold); duration.ForeColor=Theme.Accent; duration.Padding=new Padding(0,8,0,8);
         add("Çalışılan Firma", company); add("Çalışma Yeri", place); add("Yapılan İş", work); add("Başlangıç Saati", startTime); add("Bitiş Saati", endTime); panel.Controls.Add(new Label{Text="Toplam Çalışma",AutoSize=true,Padding=new Padding(0,9,0,0),Font=new Font("Segoe UI",10,FontStyle.Bold)}); panel.Controls.Add(duration); add("Çalışma Formu Fotoğrafı", image);
 
         var send=new RoundedButton{Text="Bildirimi Gönder",MenuIcon=11,TextAlign=System.Drawing.ContentAlignment.MiddleLeft,Padding=new System.Windows.Forms.Padding(12,0,0,0),AutoSize=false,Height=48,Dock=DockStyle.Top,FlatStyle=FlatStyle.Flat,Font=new Font("Segoe UI",11,FontStyle.Bold)};
@@ -98,7 +98,7 @@ internal class OperatorForm : Form
 
     void UpdateDuration()
     {
-        try{var h=Hours();var minutes=(int)Math.Round(h*60m);duration.Text=(minutes/60)+" Saat"+(minutes%60==0?"":" "+(minutes%60)+" Dakika");duration.ForeColor=Theme.Teal;}
+        try{var h=Hours();var minutes=(int)Math.Round(h*60m);duration.Text=(minutes/60)+" Saat"+(minutes%60==0?"":" "+(minutes%60)+" Dakika");duration.ForeColor=Theme.Accent;}
         catch{duration.Text="Geçerli saat aralığı seçin";duration.ForeColor=Color.Firebrick;}
     }
 

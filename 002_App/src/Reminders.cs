@@ -51,7 +51,7 @@ static class ResetCodes
     }
     public static Button Button(string text, Action action)
     {
-        var button = new RoundedButton { Text = text, AutoSize = true, Height = 42, FlatStyle = FlatStyle.Flat, BackColor = Theme.Teal, ForeColor = Color.White, Font = new Font("Segoe UI", 10, FontStyle.Bold), Padding = new Padding(12, 5, 12, 5), Margin = new Padding(0, 0, 10, 0) };
+        var button = new RoundedButton { Text = text, AutoSize = true, Height = 42, FlatStyle = FlatStyle.Flat, BackColor = Theme.Accent, ForeColor = Color.White, Font = new Font("Segoe UI", 10, FontStyle.Bold), Padding = new Padding(12, 5, 12, 5), Margin = new Padding(0, 0, 10, 0) };
         button.Click += (s, e) => { try { action(); } catch (Exception ex) { MessageBox.Show(ex.Message, "İşlem Tamamlanamadı"); } };
         return button;
     }

@@ -49,7 +49,7 @@ internal class ReportAmount : Control {
     protected override void OnPaint(PaintEventArgs e){
         Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;g.Clear(Theme.Bg);
         using(GraphicsPath p=Shapes.Round(new RectangleF(1,1,Width-3,Height-3),12)){
-            using(SolidBrush b=new SolidBrush(Primary?Theme.Teal:Color.White))g.FillPath(b,p);
+            using(SolidBrush b=new SolidBrush(Primary?Theme.Accent:Color.White))g.FillPath(b,p);
             using(Pen pen=new Pen(Theme.Line))g.DrawPath(pen,p);
         }
         using(Font f=new Font("Segoe UI",9,FontStyle.Bold),f2=new Font("Segoe UI",18,FontStyle.Bold)){

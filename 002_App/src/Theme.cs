@@ -4,12 +4,12 @@ using System.Windows.Forms;
 
 internal static class Theme
 {
-    public static Color Surface = Color.White, Hover = Color.FromArgb(255,246,247), Selection = Color.FromArgb(250,219,223), Bg = Color.FromArgb(252,246,246), Ink = Color.FromArgb(57,29,33), Muted = Color.FromArgb(115,88,93), Line = Color.FromArgb(234,211,214), Teal = Color.FromArgb(190,32,46), Orange = Color.FromArgb(242,165,56), HeaderBg = Color.FromArgb(58,44,48);
-    public static Color Contrast { get { return (Teal.R*299+Teal.G*587+Teal.B*114)/1000 >= 145 ? Color.FromArgb(35,25,27) : Color.White; } }
-    public static Color Dark { get { return Color.FromArgb(Math.Max(0,Teal.R-55),Math.Max(0,Teal.G-55),Math.Max(0,Teal.B-55)); } }
-    public static void Use(int argb) { Teal=Color.FromArgb(argb); Bg=Blend(Teal,Color.White,.965); Line=Blend(Teal,Color.White,.82); Hover=Blend(Teal,Color.White,.94); Selection=Blend(Teal,Color.White,.82); }
+    public static Color Surface = Color.White, Hover = Color.FromArgb(255,246,247), Selection = Color.FromArgb(250,219,223), Bg = Color.FromArgb(252,246,246), Ink = Color.FromArgb(57,29,33), Muted = Color.FromArgb(115,88,93), Line = Color.FromArgb(234,211,214), Accent = Color.FromArgb(190,32,46), Orange = Color.FromArgb(242,165,56), HeaderBg = Color.FromArgb(58,44,48);
+    public static Color Contrast { get { return (Accent.R*299+Accent.G*587+Accent.B*114)/1000 >= 145 ? Color.FromArgb(35,25,27) : Color.White; } }
+    public static Color Dark { get { return Color.FromArgb(Math.Max(0,Accent.R-55),Math.Max(0,Accent.G-55),Math.Max(0,Accent.B-55)); } }
+    public static void Use(int argb) { Accent=Color.FromArgb(argb); Bg=Blend(Accent,Color.White,.965); Line=Blend(Accent,Color.White,.82); Hover=Blend(Accent,Color.White,.94); Selection=Blend(Accent,Color.White,.82); }
     static Color Blend(Color a,Color b,double amount){return Color.FromArgb((int)(a.R*(1-amount)+b.R*amount),(int)(a.G*(1-amount)+b.G*amount),(int)(a.B*(1-amount)+b.B*amount));}
-    public static Color AccentText { get { return Teal; } }
+    public static Color AccentText { get { return Accent; } }
     public static Color MutedInk { get { return Muted; } }
     public static Button ButtonText(Button b) { b.Font=new Font("Segoe UI",9.5f,FontStyle.Bold); b.ForeColor=Ink; b.TextAlign=ContentAlignment.MiddleCenter; b.UseMnemonic=false; return b; }
     public static void ApplyAnimated(Control root,bool on) { if(root is AnimatedSidebar) ((AnimatedSidebar)root).Animated=on; foreach(Control c in root.Controls) ApplyAnimated(c,on); }
@@ -23,8 +23,8 @@ internal static class Theme
             Button b=(Button)c;
             if(!b.Text.StartsWith("WhatsApp") && !b.Text.StartsWith("DESTEK HATTI"))
             {
-                b.BackColor=secondary?Color.White:Teal; b.ForeColor=secondary?Teal:Contrast;
-                b.FlatAppearance.BorderColor=secondary?Line:Teal; b.FlatAppearance.BorderSize=1;
+                b.BackColor=secondary?Color.White:Accent; b.ForeColor=secondary?Accent:Contrast;
+                b.FlatAppearance.BorderColor=secondary?Line:Accent; b.FlatAppearance.BorderSize=1;
             }
         }
         else if(c is DataGridView)
@@ -38,9 +38,9 @@ internal static class Theme
             c.BackColor=Surface; c.ForeColor=Ink;
             if(c is NumericUpDown) NumberEntry.Attach((NumericUpDown)c);
         }
-        else if(c is LinkLabel) ((LinkLabel)c).LinkColor=Teal;
+        else if(c is LinkLabel) ((LinkLabel)c).LinkColor=Accent;
         else if(c is Label) c.ForeColor=brand?Contrast:Ink;
-        else { c.BackColor = brand ? Teal : Bg; c.ForeColor=Ink; }
+        else { c.BackColor = brand ? Accent : Bg; c.ForeColor=Ink; }
         foreach(Control ch in c.Controls) Style(ch); c.Invalidate();
     }
     public static string Money(decimal value) { return value.ToString("N2")+" TL"; }
