@@ -142,7 +142,7 @@ internal partial class MainForm : Form
             }
         }
 
-    private static readonly string[] InvoiceStatuses = new string[4] { "Belirtilmedi", "Fatura bekliyor", "Faturalandı", "Fatura gerekmiyor" };
+    private static readonly string[] InvoiceStatuses = { "Belirtilmedi", "Fatura bekliyor", "Faturalandı", "Fatura gerekmiyor" };
 
     private sealed class WorkspaceHostScope
     {
@@ -344,7 +344,7 @@ internal partial class MainForm : Form
             }
 
             DataSet previous = data.owner.db.Copy();
-            string[] tables = new string[4] { "İşler", "Giderler", "OperatorBildirimleri", "OperatorGiderBildirimleri" };
+            string[] tables = { "İşler", "Giderler", "OperatorBildirimleri", "OperatorGiderBildirimleri" };
             foreach (string tableName in tables)
             {
                 if (!data.owner.db.Tables.Contains(tableName) || !data.owner.db.Tables[tableName].Columns.Contains("Plaka"))
@@ -582,8 +582,8 @@ internal partial class MainForm : Form
 
         public void SizeItemsCard()
         {
-            int num = Math.Max(1, Enumerable.Count(Enumerable.Cast<DataRow>(items.Rows), (DataRow x) => x.RowState != DataRowState.Deleted && x.RowState != DataRowState.Detached));
-            itemsCard.Height = Math.Min(560, Math.Max(210, 56 + grid.ColumnHeadersHeight + num * grid.RowTemplate.Height + 24));
+            int rows = Math.Max(1, items.Rows.Cast<DataRow>().Count(x => x.RowState != DataRowState.Deleted && x.RowState != DataRowState.Detached));
+            itemsCard.Height = Math.Min(560, Math.Max(210, 56 + grid.ColumnHeadersHeight + rows * grid.RowTemplate.Height + 24));
         }
 
         public void OnFooterPaint(object s, PaintEventArgs e)
@@ -616,11 +616,11 @@ internal partial class MainForm : Form
 
         public void UpdateTotals()
         {
-            decimal d = Enumerable.Sum(Enumerable.Where(Enumerable.Cast<DataRow>(items.Rows), IsNotDeleted), new Func<DataRow, decimal>(LineTotal));
-            subValue.Text = Theme.Money(d);
+            decimal subtotal = items.Rows.Cast<DataRow>().Where(IsNotDeleted).Sum(LineTotal);
+            subValue.Text = Theme.Money(subtotal);
             vatCaption.Text = "KDV (%" + vat.Value.ToString("0.##") + ")";
-            vatValue.Text = Theme.Money(d * vat.Value / 100m);
-            grandValue.Text = Theme.Money(d * (vat.Value / 100m + 1m));
+            vatValue.Text = Theme.Money(subtotal * vat.Value / 100m);
+            grandValue.Text = Theme.Money(subtotal * (vat.Value / 100m + 1m));
             grid.Invalidate();
             sizeItems();
         }
@@ -680,7 +680,7 @@ internal partial class MainForm : Form
                 throw new Exception("Müşteri zorunludur.");
             }
 
-            DataRow[] filled = Enumerable.ToArray(Enumerable.Where(Enumerable.Cast<DataRow>(items.Rows), IsFilledItem));
+            DataRow[] filled = items.Rows.Cast<DataRow>().Where(IsFilledItem).ToArray();
             if (filled.Length == 0)
             {
                 throw new Exception("En az bir ürün veya hizmet kalemi ekleyin.");
@@ -722,7 +722,7 @@ internal partial class MainForm : Form
                 editor.owner.db.Tables["Teklifler"].Rows.Add(offer);
             }
 
-            foreach (DataRow item in Enumerable.ToArray(Enumerable.Where(Enumerable.Cast<DataRow>(editor.owner.db.Tables["TeklifKalemleri"].Rows), new Func<DataRow, bool>(match.Matches))))
+            foreach (DataRow item in editor.owner.db.Tables["TeklifKalemleri"].Rows.Cast<DataRow>().Where(match.Matches).ToArray())
             {
                 editor.owner.db.Tables["TeklifKalemleri"].Rows.Remove(item);
             }
@@ -755,15 +755,15 @@ internal partial class MainForm : Form
 
         public void SizePage()
         {
-            int num = Math.Max(640, Math.Min(1180, body.ClientSize.Width - 48));
+            int width = Math.Max(640, Math.Min(1180, body.ClientSize.Width - 48));
             foreach (SettingsCard card in cards)
             {
-                card.Width = num;
+                card.Width = width;
             }
 
-            page.Location = new Point(Math.Max(24, (body.ClientSize.Width - num) / 2) + body.AutoScrollPosition.X, body.AutoScrollPosition.Y);
-            int num2 = Math.Max(28, (footer.Width - num) / 2);
-            footer.Padding = new Padding(num2, 12, num2, 12);
+            page.Location = new Point(Math.Max(24, (body.ClientSize.Width - width) / 2) + body.AutoScrollPosition.X, body.AutoScrollPosition.Y);
+            int side = Math.Max(28, (footer.Width - width) / 2);
+            footer.Padding = new Padding(side, 12, side, 12);
         }
 
         public void OnBodyResize(object s, EventArgs e)
