@@ -27,7 +27,7 @@ partial class MainForm : Form
  else {if(collection&&includeVat.Checked&&BusinessText.ParseVatRate(vatRate.Text,0m)<=0){vatRate.Focus();MessageBox.Show("KDV dahil tahsilat seçildi; KDV oranını 1, 10 veya 20 girin.","Cari Tahsilat",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
  row["Tarih"]=date.Value.Date;row["Tutar"]=amount.Value;row["Açıklama"]=BusinessText.Clean(note.Text,250);if(collection){decimal vatPercent=includeVat.Checked?BusinessText.ParseVatRate(vatRate.Text,0m):0m;row["KDV Oranı"]=vatPercent;row["KDV Tutarı"]=decimal.Round(amount.Value*vatPercent/100m,2,MidpointRounding.AwayFromZero);}}
  Commit(before);f.DialogResult=DialogResult.OK;});ok.Location=new Point(24,collection?365:276);f.Controls.Add(ok);Theme.Style(f);ShowWorkspace(f);}}
- static void SendCueBanner(TextBox box,string text){try{CueBannerNative(box.Handle,0x1501,new IntPtr(1),text);}catch{}}
+ static void SendCueBanner(TextBox box,string text){try{SendMessage(box.Handle,0x1501,new IntPtr(1),text);}catch{}}
  static Font CariBold(Font f)
  {
    Font bold;if(!cariBoldFonts.TryGetValue(f.SizeInPoints,out bold))

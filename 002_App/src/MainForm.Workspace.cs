@@ -202,5 +202,5 @@ partial class MainForm : Form {
     DateTime lastAlertSound = DateTime.MinValue;
     System.Media.SoundPlayer messageSound;
     [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-    static extern IntPtr CueBannerNative(IntPtr h, int msg, IntPtr w, string l);
+    static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, string l);
 }
