@@ -37,34 +37,34 @@ internal class LoginForm : Form
         brand.Controls.Add(mark);
         brand.Controls.Add(new Label { Text = "WelriNor", Tag="brand", ForeColor=Color.White, Font = new Font("Segoe UI", 18, FontStyle.Bold), AutoSize = true, Location = new Point(30, 350)});
         var host = new Panel { Dock = DockStyle.Fill };
-        var form = new LoginCard { Size = new Size(390, 470), BackColor = Theme.Bg };
-        host.Controls.Add(form);
-        host.Resize += delegate(object s, EventArgs e){ form.Location=new Point(Math.Max(10,(host.Width-form.Width)/2),Math.Max(10,(host.Height-form.Height)/2));};
+        var card = new LoginCard { Size = new Size(390, 470), BackColor = Theme.Bg };
+        host.Controls.Add(card);
+        host.Resize += delegate(object s, EventArgs e){ card.Location=new Point(Math.Max(10,(host.Width-card.Width)/2),Math.Max(10,(host.Height-card.Height)/2));};
         Controls.Add(host); Controls.Add(brand);
-        form.Controls.Add(new Label { Text = "Hoş geldiniz", Font = new Font("Segoe UI", 27, FontStyle.Bold), ForeColor = Theme.Ink, AutoSize = true, Location = new Point(0, 8) });
-        form.Controls.Add(new Label { Text = "Devam etmek için hesabınıza giriş yapın.", ForeColor = Theme.Muted, AutoSize = true, Location = new Point(2, 70) });
-        form.Controls.Add(new Label { Text = "Kullanıcı adı", ForeColor = Theme.Ink, AutoSize = true, Location = new Point(2, 124) });
-        username.SetBounds(2, 154, 380, 32); username.Font = new Font("Segoe UI", 14); username.MaxLength = 80; username.TabIndex = 0; form.Controls.Add(username);
-        form.Controls.Add(new Label { Text = "Şifre", ForeColor = Theme.Ink, AutoSize = true, Location = new Point(2, 205) });
-        password.SetBounds(2, 235, 380, 32); password.Font = new Font("Segoe UI", 14); password.UseSystemPasswordChar = true; password.MaxLength = 128; password.TabIndex = 1; form.Controls.Add(password);
+        card.Controls.Add(new Label { Text = "Hoş geldiniz", Font = new Font("Segoe UI", 27, FontStyle.Bold), ForeColor = Theme.Ink, AutoSize = true, Location = new Point(0, 8) });
+        card.Controls.Add(new Label { Text = "Devam etmek için hesabınıza giriş yapın.", ForeColor = Theme.Muted, AutoSize = true, Location = new Point(2, 70) });
+        card.Controls.Add(new Label { Text = "Kullanıcı adı", ForeColor = Theme.Ink, AutoSize = true, Location = new Point(2, 124) });
+        username.SetBounds(2, 154, 380, 32); username.Font = new Font("Segoe UI", 14); username.MaxLength = 80; username.TabIndex = 0; card.Controls.Add(username);
+        card.Controls.Add(new Label { Text = "Şifre", ForeColor = Theme.Ink, AutoSize = true, Location = new Point(2, 205) });
+        password.SetBounds(2, 235, 380, 32); password.Font = new Font("Segoe UI", 14); password.UseSystemPasswordChar = true; password.MaxLength = 128; password.TabIndex = 1; card.Controls.Add(password);
         var reset = new LinkLabel { Text="Şifremi unuttum", AutoSize=true, Location=new Point(239,287), LinkColor=Theme.Accent, ActiveLinkColor=Theme.Accent, TabIndex=2 };
         reset.LinkClicked += delegate {
             try { using (var dialog=new ResetDialog()) { if(dialog.ShowDialog(this)==DialogResult.OK) { username.Text=Preferences.Username; password.Clear(); password.Focus(); } } }
             catch(Exception ex){ MessageBox.Show(this,ex.Message,"Parola Sıfırlama"); }
         };
-        form.Controls.Add(reset);
-        AddRemember(form);
+        card.Controls.Add(reset);
+        AddRemember(card);
         enter = new Button { Text = "Giriş yap", BackColor = Theme.Accent, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 12, FontStyle.Bold), Location = new Point(2, 335), Size = new Size(380, 48), Cursor = Cursors.Hand, TabIndex=3 };
         enter.FlatAppearance.BorderSize = 0;
         enter.Click+=delegate(object s, EventArgs e){ try{TryLogin();}catch(Exception ex){error.Text=ex.Message;} };
-        form.Controls.Add(enter);
+        card.Controls.Add(enter);
         AcceptButton=enter;
-        error.SetBounds(2, 397, 380, 60); error.ForeColor = Color.Firebrick; error.Font = new Font("Segoe UI", 10); form.Controls.Add(error);
+        error.SetBounds(2, 397, 380, 60); error.ForeColor = Color.Firebrick; error.Font = new Font("Segoe UI", 10); card.Controls.Add(error);
         Controls.Remove(bottom);
         AddLoginLicense();
         Controls.Add(bottom);
         Theme.Style(this);
-        ApplyBackground(brand, host, form);
+        ApplyBackground(brand, host, card);
         Shown+=delegate { username.Focus(); };
     }
     internal static bool Authenticate(string user, string secret){
